@@ -499,8 +499,8 @@ namespace UsbGuard
                 {
                     var v = string.Equals(r.Def.Severity, "High", StringComparison.OrdinalIgnoreCase) ||
                             string.Equals(r.Def.Severity, "Critical", StringComparison.OrdinalIgnoreCase)
-                        ? ThreatVerdict.KillThreat
-                        : ThreatVerdict.Warning;
+                        ? ThreatVerdict.Malicious
+                        : ThreatVerdict.Suspicious;
                     results.Add(new LayerFinding
                     {
                         Layer = LayerId.Layer3HashAndPattern,

@@ -267,6 +267,28 @@ namespace UsbGuard
         public string Error;
     }
 
+    /// <summary>
+    /// What InspectZip found in one archive, nested archives included: every inner finding, the
+    /// entries judged Malicious or Suspicious, the number of file entries seen, and the first cap
+    /// that stopped the inspection early.
+    /// </summary>
+    public class ArchiveInspectionResult
+    {
+        public CollectionsGeneric.List<LayerFinding> Findings;
+        public CollectionsGeneric.List<string> MaliciousEntries;
+        public CollectionsGeneric.List<string> SuspiciousEntries;
+        public int TotalEntries;
+        public bool ExceededZipBombCap;
+        public string CapReason;
+
+        public ArchiveInspectionResult()
+        {
+            Findings = new CollectionsGeneric.List<LayerFinding>();
+            MaliciousEntries = new CollectionsGeneric.List<string>();
+            SuspiciousEntries = new CollectionsGeneric.List<string>();
+        }
+    }
+
     public class DbUpdateReport
     {
         public bool Success;
