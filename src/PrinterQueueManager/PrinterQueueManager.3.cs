@@ -359,7 +359,15 @@ namespace PrinterQueueManager
         Swap,
         QrCode,
         Image,
-        PrinterSearch
+        PrinterSearch,
+        Shield,
+        ShieldAlert,
+        Undo,
+        Share,
+        Plus,
+        PaperOutput,
+        Info,
+        Database
     }
 }
 /// <summary>
