@@ -12,7 +12,7 @@ using Xunit;
 public class DataDirCollection { }
 
 [Collection("DORROLINSUITE_DATA_DIR")]
-public class UsbEngineTests : IDisposable
+public partial class UsbEngineTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "usbengine-" + Guid.NewGuid().ToString("N"));
     readonly string work;
