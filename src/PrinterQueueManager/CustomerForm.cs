@@ -353,11 +353,12 @@ namespace PrinterQueueManager
 
 
         /// <summary>
-        /// Both public constructors pass no previous version and no preview flag.
+        /// Both public constructors pass no preview flag. They serve the stand-alone start
+        /// (CustomerProgram.Run), so they also build the tray icon, which a hosted window lacks.
         /// </summary>
         public CustomerForm(bool startHidden) : this(startHidden, null) { }
 
-        public CustomerForm(bool startHidden, string updatedFrom) : this(startHidden, updatedFrom, false) { }
+        public CustomerForm(bool startHidden, string updatedFrom) : this(startHidden, updatedFrom, false) { BuildTray(); }
 
         /// <summary>
         /// Previous version text after an update; when not null, OnShown reports health and logs
@@ -377,7 +378,7 @@ namespace PrinterQueueManager
         /// _timer and _licChanged null; OnShown returns early for preview and Dispose tolerates
         /// both being null.
         /// </summary>
-        internal CustomerForm(bool startHidden, string updatedFrom, bool preview)
+        internal CustomerForm(bool startHidden = false, string updatedFrom = null, bool preview = false)
         {
             previewOnly = preview;
             _startHidden = startHidden;
@@ -1673,7 +1674,7 @@ namespace PrinterQueueManager
                         // IsSpoolerOperationInProgress block auto-heal and other repairs
                         // meanwhile; finally clears the mark even when the call throws.
                         PrinterService.MarkSpoolerOperationStart();
-                        try { res = PrinterService.RunElevatedSelfAction("force-clear-spooler", "", 0); }
+                        try { res = PrinterService.RunElevatedSelfAction("force-clear", "", 0); }
                         finally { PrinterService.MarkSpoolerOperationEnd(); }
                     }
 
