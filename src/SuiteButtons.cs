@@ -94,7 +94,7 @@ internal static class SuiteButtons
     /// Can be called again to change the theme: the stored state is updated and the tree walked
     /// again, while the Attached flag keeps handlers from being added twice.
     /// </summary>
-    internal static void Attach(Control root, SuiteHubForm.HubTheme theme, bool preview)
+    internal static void Attach(Control root, SuiteHubForm.HubTheme theme, bool preview = false)
     {
         var state = states.GetOrCreateValue(root);
         state.Theme = theme;

@@ -19,6 +19,9 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using UsbGuard;
+using ShareStatus = PrinterQueueManager.ShareablePrinterInfo;
+using ZaldeMex;
+using NetworkFileShare = LanFolderItem;
 
 internal sealed partial class SuiteHubForm : Form
 {
@@ -247,7 +250,7 @@ internal sealed partial class SuiteHubForm : Form
             // Any previously hosted tool is disposed before a new one is created, so only one
             // hosted form exists at a time.
             CloseDetails();
-            if (current.ProductId == "printer-doctor") hosted = new PrinterQueueManager.CustomerForm(preview: preview) { OpenSharingModule = openSharing };
+            if (current.ProductId == "printer-doctor") hosted = new PrinterQueueManager.CustomerForm(false, null, preview) { OpenSharingModule = openSharing };
             else if (current.ProductId == "printer-doctor-share") hosted = new ShareMainForm(preview: preview);
             else if (current.ProductId == "network-file-share") hosted = new FileShareForm(preview: preview);
             else if (current.ProductId == "usb-guard" && preview) hosted = MainForm.CreatePreview();
@@ -259,7 +262,7 @@ internal sealed partial class SuiteHubForm : Form
                 ThreatDatabase db = new ThreatDatabase();
                 QuarantineVault vault = new QuarantineVault();
                 hostedVt = new VirusTotalClient();
-                hosted = new MainForm(db, vault, new ScanOrchestrator(db, vault, hostedVt), new UsbMonitorAndRepair(), new ThreatDbUpdater(db));
+                hosted = new MainForm(db, vault, new ScanOrchestrator(db, vault, hostedVt), new UsbMonitorAndRepair(), new ThreatDbUpdater(db), null, false);
             }
             else { ShowDashboard(); return; }
             // The details panel is brought to the front so it covers the summary layout without
@@ -322,7 +325,7 @@ internal sealed partial class SuiteHubForm : Form
                         lock (usbGate) { before = lastUsb; first = !watching; watching = true; }
                         // Drive enumeration runs off the UI thread. The snapshot is replaced
                         // afterwards under the same lock.
-                        List<UsbDriveInfo> now = await Task.Factory.StartNew(() => UsbMonitorAndRepair.FindUsbDrives());
+                        List<UsbDriveInfo> now = await Task.Factory.StartNew(() => UsbMonitorAndRepair.GetConnectedUsbDrives());
                         List<UsbDriveInfo> pending = PendingUsb(before, now);
                         lock (usbGate) lastUsb = now;
                         // Conditions are re-checked after the await because disposal, a stop
@@ -330,20 +333,20 @@ internal sealed partial class SuiteHubForm : Form
                         if (stopScan || IsDisposed || pending.Count == 0 || scanning || list.IsDisposed) return;
                         // Only the last untrusted newly arrived drive is scanned per tick; any
                         // others must wait for later arrivals.
-                        await ScanDrive(pending[pending.Count - 1], first ? ScanMode.Full : ScanMode.Fast);
+                        await ScanDrive(pending[pending.Count - 1], first ? ScanMode.UsbAutoFull : ScanMode.UsbFastGuard);
                         if (!IsDisposed && !list.IsDisposed) RefreshState();
                     }
-                    else if (current is SharingModuleInfo sharing && current.Unlocked && details == null && hosted == null)
+                    else if (current.ProductId == "printer-doctor-share" && current.Unlocked && details == null && hosted == null)
                     {
                         List<ShareStatus> shareBefore; bool shareFirst;
                         lock (shareGate) { shareBefore = lastShares; shareFirst = !watchingShares; watchingShares = true; }
-                        List<ShareStatus> shareNow = await Task.Factory.StartNew(() => PrinterShareManager.Inspect());
+                        List<ShareStatus> shareNow = await Task.Factory.StartNew(() => ShareEngine.ListPrinters().ToList());
                         List<ShareStatus> shareChanged = PendingShares(shareBefore, shareNow);
                         lock (shareGate) lastShares = shareNow;
                         // Re-validates the module, licence state and absence of an open tool after
                         // the background inspection, since any of them may have changed during the
                         // await.
-                        if (!IsDisposed && !list.IsDisposed && current is SharingModuleInfo sharingNow && sharingNow.Unlocked && details == null && hosted == null)
+                        if (!IsDisposed && !list.IsDisposed && current.ProductId == "printer-doctor-share" && current.Unlocked && details == null && hosted == null)
                         {
                             // Changes are not shown on the first pass, which only records the
                             // baseline. Otherwise the most recent change is reported; with no
@@ -351,24 +354,24 @@ internal sealed partial class SuiteHubForm : Form
                             // module's index.
                             if (!shareFirst && shareChanged.Count > 0) ShowShareChange(shareChanged[shareChanged.Count - 1], shareNow);
                             else if (Index == addPrinterIndex) UpdateAdditionAction(shareNow);
-                            else if (Index == 0 && live) UpdateSharingAction();
+                            else if (Index == 2 && live) UpdateSharingAction();
                         }
                     }
-                    else if (current is FileSharingModuleInfo filesharing && current.Unlocked && details == null && hosted == null)
+                    else if (current.ProductId == "network-file-share" && current.Unlocked && details == null && hosted == null)
                     {
                         List<NetworkFileShare> fileBefore; bool fileFirst;
                         lock (fileGate) { fileBefore = lastFiles; fileFirst = !watchingFiles; watchingFiles = true; }
-                        List<NetworkFileShare> fileNow = await Task.Factory.StartNew(() => FileShareManager.Inspect());
+                        List<NetworkFileShare> fileNow = await Task.Factory.StartNew(() => FileShareEngine.ListShares());
                         List<NetworkFileShare> fileChanged = PendingFiles(fileBefore, fileNow);
                         lock (fileGate) lastFiles = fileNow;
                         // Same re-validation as the printer share branch, for folder shares.
-                        if (!IsDisposed && !list.IsDisposed && current is FileSharingModuleInfo filesharingNow && filesharingNow.Unlocked && details == null && hosted == null)
+                        if (!IsDisposed && !list.IsDisposed && current.ProductId == "network-file-share" && current.Unlocked && details == null && hosted == null)
                         {
                             // Reports the latest folder share change except on the baseline pass;
                             // otherwise refreshes the file sharing action for the module at index
-                            // 1.
+                            // 3.
                             if (!fileFirst && fileChanged.Count > 0) ShowFileChange(fileChanged[fileChanged.Count - 1], fileNow);
-                            else if (Index == 1 && live) UpdateFileSharingAction();
+                            else if (Index == 3 && live) UpdateFileSharingAction();
                         }
                     }
                 }
@@ -513,55 +516,11 @@ internal sealed partial class SuiteHubForm : Form
             if (current.ProductId != "usb-guard") return;
             // Untrusted drives are preferred; when every drive is trusted, the first one is
             // scanned anyway.
-            List<UsbDriveInfo> usbDrives = UsbMonitorAndRepair.FindUsbDrives();
+            List<UsbDriveInfo> usbDrives = UsbMonitorAndRepair.GetConnectedUsbDrives();
             if (usbDrives.Count == 0) { state.Text = "ยังไม่พบไดรฟ์ USB"; action.Enabled = refresh.Enabled = key.Enabled = true; return; }
             UsbDriveInfo drive = usbDrives[0];
             foreach (UsbDriveInfo candidate in usbDrives) if (!candidate.IsTrusted) { drive = candidate; break; }
-            await ScanDrive(drive, ScanMode.Fast);
-        }
-
-        private async Task ScanDrive(UsbDriveInfo drive, ScanMode mode)
-        {
-            // `scanning` blocks the watcher, full view and vault actions; `stopScan` is reset so
-            // the progress loop and cancellation callback run.
-            scanning = true; stopScan = false;
-            extra.Enabled = restore.Enabled = delete.Enabled = false;
-            key.Enabled = false;
-            list.Items.Clear();
-            foreach (String value in new[] { "ไดรฟ์", drive.DriveRoot, "สถานะ", "กำลังสแกน", "สแกนทันที", "เริ่มแล้ว", "การตรวจ", mode == ScanMode.Fast ? "สแกนเร็ว เฉพาะรายการที่เสี่ยงสูง" : "สแกนลึก ข้ามไฟล์มีเดียขนาดใหญ่" }) list.Items.Add(Row(value));
-            // Background loop that polls `ScanOrchestrator.LastProgress` every second after an
-            // initial 0.5 s. It posts stage and file counts into rows 3 and 4 through BeginInvoke,
-            // and exits on `stopScan`, disposal or a failed invoke.
-            Task job = Task.Factory.StartNew(delegate { Thread.Sleep(500); while (!stopScan && !IsDisposed && list.IsHandleCreated) { ScanProgress progress = ScanOrchestrator.LastProgress; String raw = progress.Stage + "\r\n" + progress.CompletedFiles + "\r\n" + progress.TotalFiles; if (!stopScan && !IsDisposed && list.IsHandleCreated) try { list.BeginInvoke(new Action(delegate { if (!stopScan && !IsDisposed && list.Items.Count >= 6 && scanning) { list.Items[3] = Row(progress.Stage); list.Items[4] = Row("ความคืบหน้า " + progress.CompletedFiles + "/" + progress.TotalFiles); } })); } catch { break; } Thread.Sleep(1000); } });
-            try
-            {
-                ScanSummary summary = await Task.Factory.StartNew(() => ScanReal(drive, mode, delegate { return stopScan; }));
-                // Row 3 shows a limitation notice when the summary carries a user message;
-                // otherwise it shows a safe result or the threat count.
-                list.Items[3] = Row(String.IsNullOrEmpty(summary.UserMessage) ? (summary.TotalThreatsFound == 0 ? "ปลอดภัย" : summary.TotalThreatsFound + " รายการ") : "เสร็จสิ้นพร้อมข้อจำกัด");
-                AddResult(summary);
-                condition.QuickComplete = true;
-            }
-            catch (Exception error)
-            {
-                // A busy vault is recognised by the message text that `ScanReal` throws when
-                // another instance holds the mutex.
-                Boolean busy = error.Message.Contains("คลังกักกันกำลังใช้งาน");
-                list.Items[3] = Row(busy ? "รอคิวก่อน" : "สแกนไม่สำเร็จ");
-                if (busy) { action.Visible = refresh.Visible = key.Visible = full.Visible = false; state.Text = error.Message; stopScan = true; await job.ContinueWith(delegate { }); return; }
-                list.Items.Add(Row("ข้อผิดพลาด", error.Message));
-            }
-            finally
-            {
-                if (!IsDisposed && !list.IsDisposed)
-                {
-                    // Setting `stopScan` ends the progress loop, and awaiting it ensures no late
-                    // progress update lands after `scanning` is cleared. `ContinueWith` makes the
-                    // await complete even if the loop faulted.
-                    stopScan = true; state.Text = "ผลสแกนรอบล่าสุด"; await job.ContinueWith(delegate { });
-                    scanning = false; extra.Enabled = delete.Enabled = true; restore.Enabled = current.Unlocked; key.Enabled = !current.Unlocked;
-                }
-            }
+            await ScanDrive(drive, ScanMode.UsbFastGuard);
         }
 
         private static ScanSummary ScanReal(UsbDriveInfo drive, ScanMode mode, Func<bool> cancelled)
@@ -605,7 +564,7 @@ internal sealed partial class SuiteHubForm : Form
                 // Drive removal asks for confirmation first. A No answer throws
                 // OperationCanceledException, which the catch below reports as cancelled;
                 // otherwise every drive flagged dangerous is removed.
-                await Task.Factory.StartNew(delegate { if (command == "dangerous-usb") { if (MessageBox.Show("ยืนยันลบไดรฟ์ USB เสี่ยงสูงที่ lab ตั้งใจทดสอบ?", CustomerText.AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) throw new OperationCanceledException(); foreach (UsbDriveInfo d in UsbMonitorAndRepair.FindUsbDrives()) if (UsbMonitorAndRepair.IsDangerousUsb(d)) UsbMonitorAndRepair.RemoveLogicalDrive(d); } else UsbMonitorAndRepair.RepairUsbPorts(); });
+                await Task.Factory.StartNew(delegate { if (command == "dangerous-usb") { if (MessageBox.Show("ยืนยันลบไดรฟ์ USB เสี่ยงสูงที่ lab ตั้งใจทดสอบ?", AppCpuHistory.Own, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) throw new OperationCanceledException(); foreach (UsbDriveInfo d in UsbMonitorAndRepair.GetConnectedUsbDrives()) if (UsbMonitorAndRepair.IsDangerousUsb(d)) UsbMonitorAndRepair.RemoveLogicalDrive(d); } else UsbMonitorAndRepair.RepairUsbPorts(); });
                 list.Items.Add(Row("สถานะ", command == "dangerous-usb" ? "ลบไดรฟ์เสี่ยงสูงตามที่ยืนยันแล้ว" : "ซ่อม USB Port เรียบร้อย"));
             }
             catch (Exception error) { list.Items.Add(Row("ข้อผิดพลาด", error is OperationCanceledException ? "ยกเลิกแล้ว" : error.Message)); }

@@ -1,7 +1,7 @@
 /*
  * Shows the module picked in the hub, themes whatever tool form it hosts, and runs USB drive
- * scans. SetModule swaps the current module, RefreshWithResult hands list filling to that module's
- * handler, and the tools menu sends command strings through Command. ApplyTheme stores the theme
+ * scans. SetModule swaps the current module, RefreshState reloads the page through LoadAsync, and
+ * the tools menu sends command strings through Command. ApplyTheme stores the theme
  * in masterTheme and pushes it to the hosted form, the details panel and the command bar. Polling
  * and scanning share the polling, scanning, stopScan and previous fields, so only one enumeration
  * and one scan run at a time and drives already seen are not scanned again. Scan status shows in
@@ -9,6 +9,11 @@
  */
 using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
+using UsbGuard;
+using ShareStatus = PrinterQueueManager.ShareablePrinterInfo;
+using ZaldeMex;
+using NetworkFileShare = LanFolderItem;
 using System.Drawing;
 using System.Linq;
 using System.Management;
@@ -110,31 +115,57 @@ internal sealed partial class SuiteHubForm : Form
             current = module;
             RefreshState();
         }
-        internal void RefreshState() { RefreshWithResult(null); }
-        async void RefreshWithResult(string result)
+        internal void RefreshState() { LoadAsync(null); }
+        private SuiteModuleInfo current;
+        private Panel details;
+        private Form hosted;
+        private VirusTotalClient hostedVt;
+        private bool hostedLive, scanning, stopScan, vaultView, live, reading, summaryRequested, polling, watching, watchingShares, watchingFiles;
+        private int generation, previewPage;
+        private List<UsbDriveInfo> previous, lastUsb;
+        private List<ShareStatus> lastShares;
+        private List<NetworkFileShare> lastFiles;
+        private readonly object usbGate = new object(), shareGate = new object(), fileGate = new object();
+        private readonly Action<SuiteModuleInfo> unlock;
+        private readonly Action openSharing;
+        /// <summary>
+        /// No default module adds printers, so the watcher's addition branch matches none.
+        /// </summary>
+        private readonly int addPrinterIndex = -1;
+        private static ListViewItem Row(string label, string value) { return new ListViewItem(new[] { label, value }) { Tag = new[] { label, value } }; }
+        /// <summary>
+        /// Printers whose share state differs from the previous pass; nothing on the first pass.
+        /// </summary>
+        internal static List<ShareStatus> PendingShares(List<ShareStatus> before, List<ShareStatus> now)
         {
-            // With no module selected, it shows the prompt and clears the list, the state text and
-            // the bar, and disables the action.
-            if (current == null)
-            {
-                title.Text = "เลือกโมดูลจากแถบด้านซ้าย";
-                list.Visible = true;
-                list.Items.Clear();
-                state.Text = "";
-                action.Enabled = false;
-                bar.Controls.Clear();
-                return;
-            }
-            title.Text = current.Name + "   " + current.State;
-            bar.Controls.Clear();
-            // The bar was emptied first so the handler can rebuild it. RefreshState passes a null
-            // result and does not wait for this to finish.
-            await current.Handler.RefreshAsync(result);
+            return before == null ? new List<ShareStatus>() : now.Where(n => !before.Any(b => b.Name == n.Name && b.Shared == n.Shared)).ToList();
         }
-        async System.Threading.Tasks.Task Act()
+        /// <summary>
+        /// Folder shares that are new or point elsewhere since the previous pass.
+        /// </summary>
+        internal static List<NetworkFileShare> PendingFiles(List<NetworkFileShare> before, List<NetworkFileShare> now)
+        {
+            return before == null ? new List<NetworkFileShare>() : now.Where(n => !before.Any(b => b.ShareName == n.ShareName && b.LocalPath == n.LocalPath)).ToList();
+        }
+        void ShowShareChange(ShareStatus changed, List<ShareStatus> now) { LoadAsync(changed.Name + (changed.Shared ? " · เริ่มแชร์แล้ว" : " · หยุดแชร์แล้ว")); }
+        void ShowFileChange(NetworkFileShare changed, List<NetworkFileShare> now) { LoadAsync("แชร์โฟลเดอร์ " + changed.ShareName + " · " + changed.LocalPath); }
+        void UpdateAdditionAction(List<ShareStatus> now) { UpdateSharingAction(); }
+        void UpdateFileSharingAction() { action.Enabled = !scanning && current.Unlocked; }
+        /// <summary>
+        /// Tools-menu commands: usb-guard's scan, folder, settings and database commands run in
+        /// OperateAsync behind the usb-guard licence; its scan history and every printer and share
+        /// command go to Work, which checks the licence itself.
+        /// </summary>
+        async void Command(string command, string label)
         {
             if (current == null) return;
-            await current.Handler.ActAsync();
+            if (current.ProductId == "usb-guard" && command != "logs")
+            {
+                if (!Authorized("usb-guard")) { state.Text = "ตัวอย่าง · " + label + " ใช้กับเครื่องจริงหลังปลดล็อก"; return; }
+                try { await OperateAsync(command); }
+                catch (Exception error) { if (!IsDisposed) state.Text = error.Message; }
+            }
+            else Work(command, label);
         }
         void OpenTools()
         {
@@ -184,7 +215,7 @@ internal sealed partial class SuiteHubForm : Form
         {
             // Each item captures its own command string. The "copy" string is shared by both
             // sharing modules.
-            menu.Items.Add(label, null, delegate { Command(command); });
+            menu.Items.Add(label, null, delegate { Command(command, label); });
         }
         void ShowText(string title, string text)
         {

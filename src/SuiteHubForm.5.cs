@@ -166,7 +166,7 @@ internal sealed partial class SuiteHubForm : Form
             {
                 if (index == 0) { ShowDashboard(); return; }
                 if (index == 4) { await ScanSelected(); return; }
-                if (index == 3) { RefreshWithResult(HostedSharingActions.OpenProfiles()); return; }
+                if (index == 3) { LoadAsync(HostedSharingActions.OpenProfiles()); return; }
                 if (list.SelectedItems.Count == 0) { state.Text = "กรุณาเลือกรายการก่อน"; return; }
                 string target = ((string[])list.SelectedItems[0].Tag)[0];
                 // A printer row with the not-shared status starts sharing, and any other status
@@ -194,13 +194,13 @@ internal sealed partial class SuiteHubForm : Form
                         // elevated child runs.
                         await Task.Run(() => child.WaitForExit());
                         if (!IsDisposed && current == module)
-                            RefreshWithResult(ElevatedAction.Result(child.ExitCode, arg));
+                            LoadAsync(ElevatedAction.Result(child.ExitCode, arg));
                     }
                 }
                 catch (Exception ex)
                 {
                     // The button is enabled again only on failure, because on success
-                    // RefreshWithResult reloads the page.
+                    // LoadAsync reloads the page.
                     if (!IsDisposed && current == module) { action.Enabled = true; state.Text = ex.Message; }
                 }
             }

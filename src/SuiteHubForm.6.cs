@@ -126,7 +126,7 @@ internal sealed partial class SuiteHubForm : Form
                     // After the await the workspace may be closed or showing another module. The
                     // result is then dropped so it is never shown against the wrong tool.
                     if (IsDisposed || current.ProductId != productId) return;
-                    RefreshWithResult(ElevatedAction.Result(child.ExitCode, command));
+                    LoadAsync(ElevatedAction.Result(child.ExitCode, command));
                 }
             }
             catch (Exception exception) { if (!IsDisposed) state.Text = exception.Message; }

@@ -67,6 +67,11 @@ internal sealed partial class SuiteHubForm : Form {
         }
       }
     }
+    /// <summary>
+    /// After a PC Doctor check the chart is shown in technician mode only; ReadSample hides it
+    /// again when the technician check stops passing.
+    /// </summary>
+    internal void Load(System.Collections.IEnumerable entries) { Visible = hub.technician; }
     protected override void Dispose(bool disposing) { if (disposing) timer.Dispose(); base.Dispose(disposing); }
   }
 }

@@ -20,6 +20,10 @@ using System.Threading;
 using System.Linq;
 using System.Net;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Threading.Tasks;
+using Microsoft.Win32;
 
 internal sealed partial class SuiteHubForm : Form
 {
@@ -80,6 +84,395 @@ internal sealed partial class SuiteHubForm : Form
     private Action layoutRail;
     private Label toast;
     private System.Windows.Forms.Timer toastLife;
+
+    /// <summary>
+    /// Builds the whole window: the rail on the left (home, PC Doctor, the five modules, the
+    /// Startup & App Manager and the footer actions) and the main host with the overview, the
+    /// module workspace and the startup manager. The care and preferences pages are built on first
+    /// use. Licences are read from their caches at once and checked with the shop off the UI
+    /// thread when the window is shown and then every 30 minutes.
+    /// </summary>
+    internal SuiteHubForm()
+    {
+        modules = SuiteLicenseChecker.CreateDefaultModules();
+        startupTool = SuiteLicenseChecker.CreateStartupTool();
+        suite = SuiteLicenseChecker.CreateSuite();
+        usage = new AppCpuHistory();
+        themeMode = ReadThemeMode();
+        theme = HubTheme.Palette(IsDarkMode(themeMode));
+        Text = "PC Care Tools";
+        Font = new Font("Leelawadee UI", 9.5f);
+        StartPosition = FormStartPosition.CenterScreen;
+        ClientSize = new Size(1240, 800);
+        MinimumSize = new Size(900, 620);
+        panels.Clear();
+
+        mainHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(22, 16, 22, 12) };
+        overview = new OverviewPanel(this) { Dock = DockStyle.Fill };
+        workspace = new ModuleWorkspace(Unlock, () => BeginInvoke(new Action(() => SelectModule(2)))) { Dock = DockStyle.Fill, Visible = false };
+        foreach (var module in modules) panels.Add(workspace);
+        manager = new StartupManager(usage, startupTool, () => Unlock(startupTool)) { Visible = false };
+        careProgress = new ProgressBar { Dock = DockStyle.Top, Height = 4, Style = ProgressBarStyle.Continuous };
+        toast = new Label { AutoSize = true, Visible = false, Padding = new Padding(16, 9, 16, 9), Font = new Font("Leelawadee UI", 10f, FontStyle.Bold) };
+        toastLife = new System.Windows.Forms.Timer { Interval = 2600 };
+        toastLife.Tick += (_, _) => { toastLife.Stop(); toast.Visible = false; };
+        mainHost.Controls.AddRange(new Control[] { overview, workspace, manager });
+        var body = new Panel { Dock = DockStyle.Fill };
+        body.Controls.Add(mainHost);
+
+        // The rail: each row of sideLayout holds one entry; the footer keeps the actions together
+        // at the bottom.
+        careHome = new RailButton(true) { Text = "ภาพรวม", AccessibleName = "ภาพรวม" };
+        careHome.Click += (_, _) => ShowOverview();
+        healthNav = new RailButton(false) { Text = "ตรวจสุขภาพเครื่อง", AccessibleName = "ตรวจสุขภาพเครื่อง", Dock = DockStyle.Fill };
+        healthNav.Click += (_, _) => OpenCare();
+        navItems = new ModuleSidebarItem[modules.Length];
+        for (int i = 0; i < modules.Length; i++)
+        {
+            int index = i;
+            navItems[i] = new ModuleSidebarItem(i, modules[i], () => SelectModule(index)) { Dock = DockStyle.Fill };
+        }
+        managerNav = new ModuleSidebarItem(5, startupTool, ShowManager) { Dock = DockStyle.Fill };
+        var fold = new Label { Dock = DockStyle.Fill, ForeColor = Color.White, Font = new Font("Leelawadee UI", 12f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.Hand, AccessibleName = "ย่อหรือขยายแถบเมนู" };
+        fold.Click += (_, _) => { folded = !folded; layoutRail(); };
+        var scanNow = new SidebarAction(0) { Text = "ตรวจเครื่องตอนนี้", Dock = DockStyle.Fill };
+        scanNow.Click += (_, _) => OpenCare();
+        suiteUnlock = new SidebarAction(3) { Text = "ปลดล็อกทั้งชุด", Dock = DockStyle.Fill };
+        suiteUnlock.Click += (_, _) => Unlock(suite);
+        shopContact = new SidebarAction(1) { Text = "ติดต่อร้าน", Dock = DockStyle.Fill };
+        shopContact.Click += (_, _) => ShowShopContact();
+        var settings = new SidebarAction(2) { Text = "ตั้งค่าและสิทธิ์", Dock = DockStyle.Fill };
+        settings.Click += (_, _) => ShowPreferences(false);
+        themeSwitch = new Button { Dock = DockStyle.Fill, FlatStyle = FlatStyle.Flat, ForeColor = Color.FromArgb(183, 228, 251), BackColor = RailColor, Cursor = Cursors.Hand };
+        themeSwitch.FlatAppearance.BorderSize = 0;
+        themeSwitch.Click += (_, _) => SetThemeMode(theme.IsDark ? "light" : "dark");
+        footer = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Margin = Padding.Empty, BackColor = RailColor };
+        foreach (var control in new Control[] { scanNow, suiteUnlock, shopContact, settings, themeSwitch })
+        {
+            footer.RowStyles.Add(new RowStyle(SizeType.Absolute, SuiteRow));
+            control.Margin = new Padding(0, 2, 0, 2);
+            footer.Controls.Add(control);
+        }
+        sideLayout = new TableLayoutPanel { Dock = DockStyle.Left, ColumnCount = 1, BackColor = RailColor, Padding = new Padding(10, 8, 10, 10) };
+        var rail = new List<Control> { fold, careHome, healthNav };
+        rail.AddRange(navItems);
+        rail.Add(managerNav);
+        foreach (var control in rail)
+        {
+            sideLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, control is ModuleSidebarItem ? 58 : 46));
+            control.Margin = new Padding(0, 1, 0, 1);
+            sideLayout.Controls.Add(control);
+        }
+        sideLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        sideLayout.Controls.Add(new Panel { Margin = Padding.Empty });
+        sideLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 5 * SuiteRow + 2));
+        sideLayout.Controls.Add(footer);
+        // Narrow windows and the fold toggle both draw the rail icon-only.
+        layoutRail = () =>
+        {
+            bool narrow = folded || ClientSize.Width < 1000;
+            sideLayout.Width = narrow ? 84 : 256;
+            fold.Text = narrow ? "  ☰" : "  ☰   PC Care Tools";
+            sideLayout.Invalidate(true);
+        };
+        Resize += (_, _) => layoutRail();
+        Controls.Add(body);
+        Controls.Add(sideLayout);
+        Controls.Add(toast);
+        layoutRail();
+        ApplyTheme();
+
+        licenseTimer = new System.Windows.Forms.Timer { Interval = 30 * 60 * 1000 };
+        licenseTimer.Tick += (_, _) => RefreshLicenses();
+        Shown += (_, _) => { licenseTimer.Start(); RefreshLicenses(); };
+        foreach (var module in modules.Concat(new[] { startupTool, suite }))
+            if (SuiteLicenseChecker.HasSignedLicense(module.ProductId)) module.Unlocked = true;
+        SyncLicenses();
+        ShowOverview();
+        Disposed += (_, _) => { licenseTimer.Dispose(); toastLife.Dispose(); usage.Dispose(); };
+    }
+
+    private static readonly List<ModuleWorkspace> panels = new List<ModuleWorkspace>();
+    internal static readonly Color RailColor = Color.FromArgb(11, 18, 32);
+    private static readonly Font CareText = new Font("Leelawadee UI", 15f, FontStyle.Regular, GraphicsUnit.Pixel);
+    private static readonly Font CareStrong = new Font("Leelawadee UI", 15f, FontStyle.Bold, GraphicsUnit.Pixel);
+    private static string ThemeFile { get => Path.Combine(SuiteLicenseChecker.DataFolder, "theme.mode"); }
+
+    internal static GraphicsPath RoundedRect(RectangleF r, float radius) { return ZaldeMex.MonitorWindow.RoundedRect(r, radius); }
+
+    /// <summary>
+    /// One accent per rail entry, in the order of the default modules, then the startup tool.
+    /// </summary>
+    internal static Color ModuleAccent(int index)
+    {
+        var night = HubTheme.Palette(true);
+        return new[] { night.Blue, night.Amber, night.Teal, night.Violet, night.Green, night.Red }[Math.Max(0, Math.Min(5, index))];
+    }
+
+    internal static void DrawModuleGlyph(Graphics g, int index, Color color, RectangleF bounds)
+    {
+        var icons = new[] { PrinterQueueManager.Ui3Icon.Chip, PrinterQueueManager.Ui3Icon.Printer, PrinterQueueManager.Ui3Icon.Network,
+            PrinterQueueManager.Ui3Icon.Swap, PrinterQueueManager.Ui3Icon.ShieldCheck, PrinterQueueManager.Ui3Icon.Gear };
+        PrinterQueueManager.Ui3IconPainter.DrawIcon(g, icons[Math.Max(0, Math.Min(5, index))], bounds, color);
+    }
+
+    /// <summary>
+    /// Counts the unlocked entries among the five modules and the startup tool, the six that the
+    /// overview's "n / 6" speaks of.
+    /// </summary>
+    internal int UnlockedCount() { return modules.Count(m => m.Unlocked) + (startupTool.Unlocked ? 1 : 0); }
+
+    private static string ReadThemeMode()
+    {
+        try { var mode = File.ReadAllText(ThemeFile).Trim(); if (mode is "system" or "light" or "dark") return mode; }
+        catch (IOException) { } catch (UnauthorizedAccessException) { }
+        return "system";
+    }
+
+    /// <summary>
+    /// "system" follows the Windows app setting (AppsUseLightTheme 0 means dark); a missing value
+    /// counts as light.
+    /// </summary>
+    private static bool IsDarkMode(string mode)
+    {
+        if (mode != "system") return mode == "dark";
+        try
+        {
+            using var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
+            return key?.GetValue("AppsUseLightTheme") is int light && light == 0;
+        }
+        catch { return false; }
+    }
+
+    private void SetThemeMode(string mode)
+    {
+        themeMode = mode;
+        try { Directory.CreateDirectory(SuiteLicenseChecker.DataFolder); File.WriteAllText(ThemeFile, mode); }
+        catch (Exception ex) { CareLog.Record("theme", ex); }
+        theme = HubTheme.Palette(IsDarkMode(mode));
+        ApplyTheme();
+    }
+
+    /// <summary>
+    /// Pushes the current palette to every part of the window; the rail keeps its own dark colours.
+    /// </summary>
+    private void ApplyTheme()
+    {
+        BackColor = mainHost.BackColor = theme.Canvas;
+        ForeColor = theme.Ink;
+        workspace.ApplyTheme(theme);
+        overview.Recolor();
+        manager.ApplyTheme(theme);
+        PaintCare();
+        PaintPreferences();
+        toast.BackColor = theme.Ink; toast.ForeColor = theme.Canvas;
+        themeSwitch.Text = theme.IsDark ? "☀  โหมดกลางวัน" : "☾  โหมดกลางคืน";
+        if (IsHandleCreated) DarkFrame(); else HandleCreated += (_, _) => DarkFrame();
+    }
+
+    private void DarkFrame()
+    {
+        try { int dark = theme.IsDark ? 1 : 0; DwmSetWindowAttribute(Handle, 20, ref dark, 4); } catch { /* no DWM: default frame */ }
+    }
+
+    /// <summary>
+    /// Checks every module, the startup tool and the suite with the shop off the UI thread, then
+    /// syncs the rail, overview, manager and workspace. The suite check also feeds update offers.
+    /// </summary>
+    private async void RefreshLicenses()
+    {
+        if (refreshing) return;
+        refreshing = true;
+        try { await Task.Run(() => RefreshAll()); }
+        finally { refreshing = false; }
+        if (!IsDisposed) { SyncLicenses(); workspace.RefreshState(); }
+    }
+
+    private void RefreshAll()
+    {
+        foreach (var module in modules.Concat(new[] { startupTool, suite }))
+        {
+            try { SuiteLicenseChecker.RefreshModule(module, null); }
+            catch (Exception ex) { CareLog.Record("license-refresh", ex); }
+        }
+    }
+
+    private void SyncLicenses()
+    {
+        foreach (var item in navItems) item.SyncState();
+        managerNav.SyncState();
+        overview.SyncLicense();
+        manager.SyncLicense();
+        PaintPreferences();
+    }
+
+    /// <summary>
+    /// Opens the key dialog for one module. A suite key may unlock every module, so after a suite
+    /// unlock all licences are checked again before the dialog closes.
+    /// </summary>
+    private void Unlock(SuiteModuleInfo module)
+    {
+        if (module == null) return;
+        Func<Task<string>> after = null;
+        if (module == suite) after = async () => { await Task.Run(() => RefreshAll()); return null; };
+        using (var dialog = new KeyUnlockDialog(module, theme, SuiteLicenseChecker.GetMachineCode(), after))
+            dialog.ShowDialog(this);
+        SyncLicenses();
+        if (workspace.Visible) workspace.RefreshState();
+    }
+
+    private void HidePages()
+    {
+        overview.Visible = false;
+        if (preferences != null) preferences.Visible = false;
+        ((RailButton)careHome).Active = ((RailButton)healthNav).Active = false;
+        careHome.Invalidate(); healthNav.Invalidate();
+    }
+
+    /// <summary>
+    /// Leaves whatever page is shown: the care page, a module, the manager or preferences.
+    /// </summary>
+    private void LeavePages()
+    {
+        HideCare();
+        HidePages();
+        workspace.Visible = manager.Visible = false;
+        foreach (var item in navItems) item.SetSelected(false);
+        managerNav.SetSelected(false);
+    }
+
+    private void ShowOverview()
+    {
+        LeavePages();
+        overview.Visible = true;
+        overview.BringToFront();
+        ((RailButton)careHome).Active = true;
+    }
+
+    private void SelectModule(int index)
+    {
+        LeavePages();
+        navItems[index].SetSelected(true);
+        workspace.Visible = true;
+        workspace.BringToFront();
+        workspace.SetModule(modules[index]);
+    }
+
+    private void ShowManager()
+    {
+        LeavePages();
+        managerNav.SetSelected(true);
+        manager.Visible = true;
+        manager.BringToFront();
+    }
+
+    private bool ConfirmAction(string title, string message, string action) { return CareDialog.Ask(this, title, message, action); }
+
+    /// <summary>
+    /// Brings the window back after the Windows repair runner hid it.
+    /// </summary>
+    private void ShowSuiteStatus()
+    {
+        Show();
+        WindowState = FormWindowState.Normal;
+        Activate();
+    }
+
+    private void ShowShopContact()
+    {
+        using (Bitmap qr = PrinterQueueManager.CustomerBranding.LoadEmbedded("ShopQr.png", "shop_qr"))
+        using (CareDialog dialog = CareDialog.Contact(theme, qr))
+            dialog.Present(this);
+    }
+
+    private void Toast(string text)
+    {
+        toast.Text = text;
+        toast.Location = new Point(sideLayout.Width + Math.Max(0, (mainHost.Width - toast.PreferredWidth) / 2), ClientSize.Height - toast.PreferredHeight - 24);
+        toast.Visible = true;
+        toast.BringToFront();
+        toastLife.Stop();
+        toastLife.Start();
+    }
+
+    /// <summary>
+    /// The preferences page: the theme modes and, per module, its licence state with an unlock
+    /// button. `licenses` opens it at the licence list.
+    /// </summary>
+    private void ShowPreferences(bool licenses)
+    {
+        LeavePages();
+        licensesPage = licenses;
+        if (preferences == null)
+        {
+            preferences = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
+            settingRows = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 3 };
+            settingRows.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
+            settingRows.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35));
+            settingRows.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 20));
+            Label Cell(string text, bool strong) => new Label { Text = text, AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(4, 12, 4, 12), UseMnemonic = false, Font = new Font("Leelawadee UI", strong ? 11f : 9.5f, strong ? FontStyle.Bold : FontStyle.Regular) };
+            settingRows.Controls.Add(Cell("การแสดงผล", true));
+            var modes = new FlowLayoutPanel { AutoSize = true, Anchor = AnchorStyles.Left, WrapContents = false };
+            var names = new[] { "system", "light", "dark" };
+            var captions = new[] { "ตามระบบ", "กลางวัน", "กลางคืน" };
+            modeButtons = new Button[names.Length];
+            for (int i = 0; i < names.Length; i++)
+            {
+                string mode = names[i];
+                modeButtons[i] = new Button { Text = captions[i], Tag = mode, AutoSize = true, FlatStyle = FlatStyle.Flat, MinimumSize = new Size(86, 36) };
+                modeButtons[i].Click += (_, _) => { SetThemeMode(mode); Toast("บันทึกการแสดงผลแล้ว"); };
+                modes.Controls.Add(modeButtons[i]);
+            }
+            settingRows.Controls.Add(modes);
+            settingRows.SetColumnSpan(modes, 2);
+            settingRows.Controls.Add(Cell("สิทธิ์การใช้งาน", true));
+            refreshKeys = new Button { Text = "ตรวจสิทธิ์อีกครั้ง", AutoSize = true, FlatStyle = FlatStyle.Flat, Anchor = AnchorStyles.Left };
+            refreshKeys.Click += (_, _) => RefreshLicenses();
+            settingRows.Controls.Add(refreshKeys);
+            settingRows.SetColumnSpan(refreshKeys, 2);
+            var entries = modules.Concat(new[] { startupTool, suite }).ToArray();
+            entitlements = new Button[entries.Length];
+            permissionStatus = new Label[entries.Length];
+            for (int i = 0; i < entries.Length; i++)
+            {
+                var module = entries[i];
+                settingRows.Controls.Add(Cell(module.Title, false));
+                permissionStatus[i] = Cell("", false);
+                settingRows.Controls.Add(permissionStatus[i]);
+                entitlements[i] = new Button { Text = "ปลดล็อกด้วยคีย์", AutoSize = true, FlatStyle = FlatStyle.Flat, Anchor = AnchorStyles.Left, AccessibleName = "ปลดล็อก " + module.Title };
+                entitlements[i].Click += (_, _) => Unlock(module);
+                settingRows.Controls.Add(entitlements[i]);
+            }
+            preferences.Controls.Add(settingRows);
+            mainHost.Controls.Add(preferences);
+            PaintPreferences();
+        }
+        preferences.Visible = true;
+        preferences.BringToFront();
+        if (licenses) entitlements[0].Focus();
+    }
+
+    private void PaintPreferences()
+    {
+        if (preferences == null) return;
+        var entries = modules.Concat(new[] { startupTool, suite }).ToArray();
+        for (int i = 0; i < entries.Length; i++)
+        {
+            permissionStatus[i].Text = entries[i].StatusText;
+            permissionStatus[i].ForeColor = entries[i].Unlocked ? theme.Green : theme.Muted;
+            entitlements[i].Text = entries[i].Unlocked ? "ใส่คีย์ใหม่" : "ปลดล็อกด้วยคีย์";
+        }
+        preferences.BackColor = settingRows.BackColor = theme.Canvas;
+        preferences.ForeColor = theme.Ink;
+        SuiteButtons.Attach(preferences, theme);
+        foreach (var b in modeButtons)
+        {
+            bool selected = (string)b.Tag == themeMode;
+            SuiteButtons.Selected(b, selected);
+            b.BackColor = selected ? theme.Blue : theme.CardSoft;
+            b.ForeColor = selected ? (theme.IsDark ? theme.Canvas : Color.White) : theme.Ink;
+        }
+    }
 
     private static int RunOperation(string[] args)
     {
@@ -276,3 +669,54 @@ internal sealed partial class SuiteHubForm : Form
     [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "SendMessage")]
     private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
 }
+
+/// <summary>
+/// Runs a request in an elevated copy of this program. The request travels with the caller's
+/// signed licence for the product as its last argument, and the elevated copy accepts it only when
+/// Check verifies that licence for this machine. Without a signed licence nothing is started.
+/// </summary>
+internal static class ElevatedAction
+{
+    internal static Process Start(string productId, string request)
+    {
+        string token = SuiteLicenseChecker.Bearer(productId);
+        if (token == null) throw new InvalidOperationException("ไม่พบสิทธิ์ใช้งานที่ลงนามของโปรแกรมนี้ · ปลดล็อกด้วยคีย์ก่อน");
+        return Process.Start(new ProcessStartInfo(Application.ExecutablePath, request + " " + token) { UseShellExecute = true, Verb = "runas" });
+    }
+
+    internal static bool Check(string productId, string token) { return SuiteLicenseChecker.VerifyBearer(productId, token); }
+
+    /// <summary>
+    /// The text for each exit code that RunOperation and the engines behind it return.
+    /// </summary>
+    internal static string Result(int exitCode, string command)
+    {
+        switch (exitCode)
+        {
+            case 0: return "ทำรายการเรียบร้อย";
+            case 2: return "ไม่รู้จักคำสั่งนี้";
+            case 3: return "ต้องใช้สิทธิ์ผู้ดูแลระบบ";
+            case 6: return "ตรวจสิทธิ์ใช้งานไม่ผ่าน";
+            case 8: return "ทำรายการแล้วบางส่วน · ตรวจผลอีกครั้ง";
+            default: return "ทำรายการไม่สำเร็จ (รหัส " + exitCode + ")";
+        }
+    }
+}
+
+/// <summary>
+/// The summary page's repair: the elevated force-clear that HostedLicense already builds.
+/// </summary>
+internal static class PrinterBackend
+{
+    internal static System.Threading.Tasks.Task RepairAsync()
+    {
+        return System.Threading.Tasks.Task.Run(() => { var result = HostedLicense.ForceClear(); if (!result.Success) throw new InvalidOperationException(result.Message); });
+    }
+}
+
+/// <summary>
+/// The sharing modules open inside the hub; starting one from the summary needs only its licence,
+/// after which the workspace's refresh opens the full view.
+/// </summary>
+internal static class PrinterSharingModule { internal static bool StartFromSuite() { return new ShareLicense().Allowed; } }
+internal static class FileShareModule { internal static bool StartFromSuite() { return new FileShareLicense().Allowed; } }

@@ -24,15 +24,15 @@ internal sealed partial class SuiteHubForm : Form {
             AccessibleName = "ภาพรวมคอมพิวเตอร์";
             scan = Add("ตรวจสุขภาพเครื่อง", delegate { hub.OpenCare(); });
             license = Add("สิทธิ์การใช้งาน", delegate { hub.ShowPreferences(true); });
-            details = Add("ดูรายละเอียด", delegate { hub.GoCare("PC Doctor"); });
+            details = Add("ดูรายละเอียด", delegate { hub.ShowCarePage("PC Doctor"); });
             // The order here must match the icons array below, because the loop pairs them by
             // index; Arrange also places the buttons by index, two per row.
             quick = new Button[] {
-                Add("ทำความสะอาด", delegate { hub.GoCare("Smart Cleaner"); }),
-                Add("ตรวจเครือข่าย", delegate { hub.GoCare("Network Doctor"); }),
+                Add("ทำความสะอาด", delegate { hub.ShowCarePage("Smart Cleaner"); }),
+                Add("ตรวจเครือข่าย", delegate { hub.ShowCarePage("Network Doctor"); }),
                 Add("จัดการคิวพิมพ์", delegate { hub.SelectModule(1); }),
                 Add("ป้องกัน USB", delegate { hub.SelectModule(4); }),
-                Add("ซ่อม Windows", delegate { hub.GoCare("Windows Repair"); }),
+                Add("ซ่อม Windows", delegate { hub.ShowCarePage("Windows Repair"); }),
                 Add("โหมดช่าง", delegate { hub.OpenTechnician(); })
             };
             var icons = new[] {
@@ -212,7 +212,7 @@ internal sealed partial class SuiteHubForm : Form {
                         r.Height - 3), 14))
             using (var brush = new LinearGradientBrush(r,
                         tint ? (T.IsDark ? Color.FromArgb(18, 61, 62) : Color.FromArgb(222, 248, 240)) : T.Card,
-                        T.Card, 0))
+                        T.Card, 0f))
             using (var pen = new Pen(T.Border)) {
                 g.FillPath(brush, path);
                 g.DrawPath(pen, path);

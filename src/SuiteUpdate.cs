@@ -7,6 +7,7 @@
  * counter makes stale background work give up. CareLog records failures without ever stopping the
  * caller on file errors.
  */
+using Microsoft.Win32;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -155,4 +156,9 @@ internal static class SuiteUpdate {
  /// The failure text is shown only when no staging run is reporting its own progress.
  /// </summary>
  internal static void CheckFailed(){if(busy==0)status="ตรวจไม่ได้ • ลองใหม่อัตโนมัติ";}
+ const string RunKey=@"Software\Microsoft\Windows\CurrentVersion\Run",RunValue="PC Care Tools";
+ static string StartCommand{get{return "\""+Application.ExecutablePath+"\" --background";}}
+ // Starting with Windows counts as confirmed only when the sign-in entry starts this very copy.
+ internal static bool ConfirmedStarting(){using(var key=Registry.CurrentUser.OpenSubKey(RunKey))return key!=null&&String.Equals(key.GetValue(RunValue) as string,StartCommand,StringComparison.OrdinalIgnoreCase);}
+ internal static void SetConfirmedStarting(bool on){using(var key=Registry.CurrentUser.CreateSubKey(RunKey)){if(on)key.SetValue(RunValue,StartCommand);else key.DeleteValue(RunValue,false);}}
 }

@@ -20,11 +20,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using ZaldeMex.Maintenance;
-using CareCore;
 
-namespace ZaldeMex
-{
 sealed partial class SuiteHubForm : Form
 {
     sealed partial class KeyUnlockDialog : Form
@@ -160,13 +156,12 @@ sealed partial class SuiteHubForm : Form
 
     sealed partial class OverviewPanel : Panel
     {
-        readonly SuiteHubForm hub; readonly System.Windows.Forms.Timer clock; readonly List<Pulse> history; readonly Button scan,license,details; readonly Button[] quick; readonly ProgressBar loading;
-        readonly Font title,heading,body,numeric,small; bool sampling,failed; int generation; Rectangle hero,advice,tools,metrics;
+        readonly SuiteHubForm hub; readonly System.Windows.Forms.Timer clock=new System.Windows.Forms.Timer{Interval=4000}; readonly List<Pulse> history=new List<Pulse>(); readonly Button scan,license,details; readonly Button[] quick; readonly ProgressBar loading=new ProgressBar{Style=ProgressBarStyle.Marquee,Visible=false};
+        readonly Font title=new Font("Leelawadee UI",18F,FontStyle.Bold),heading=new Font("Leelawadee UI",12F,FontStyle.Bold),body=new Font("Leelawadee UI",10F),numeric=new Font("Segoe UI",20F,FontStyle.Bold),small=new Font("Leelawadee UI",9F); bool sampling,failed; int generation; Rectangle hero,advice,tools,metrics;
         /// <summary>
         /// Reads the hub's theme on each access, so a theme change on the hub is seen on the next
         /// use.
         /// </summary>
         private HubTheme T { get { return hub.theme; } }
     }
-}
 }
