@@ -89,7 +89,7 @@ namespace PrinterQueueManager
                     break;
                 case Ui3Icon.Wrench:
                     g.DrawLine(pen, 4, 20, 12.5f, 11.5f);
-                    g.DrawArc(pen, 11, 3, 10, 10, 150, 270);
+                    g.DrawArc(pen, 11, 3, 10, 10, 0, 270);
                     break;
                 case Ui3Icon.Refresh:
                     g.DrawArc(pen, 4, 4, 16, 16, -60, 300);
