@@ -425,3 +425,32 @@ internal static class SuiteDiagnostics
         return list;
     }
 }
+
+/// <summary>
+/// The customer's consent to send history to the shop, held as the two files SuiteDiagnostics
+/// reads: Preference for sharing at all and network-diagnostics.enabled for the network details.
+/// With neither file nothing is sent.
+/// </summary>
+internal sealed class HistorySession : IDisposable
+{
+    internal static string Preference
+    {
+        get { return Path.Combine(SuiteLicenseChecker.DataFolder, "history-sharing.enabled"); }
+    }
+    private static string NetworkFile
+    {
+        get { return Path.Combine(SuiteLicenseChecker.DataFolder, "network-diagnostics.enabled"); }
+    }
+    internal bool Enabled { get { return SuiteDiagnostics.ShareEnabled; } }
+    internal bool NetworkEnabled { get { return SuiteDiagnostics.NetworkEnabled; } }
+    internal void Enable(bool on) { Set(Preference, on); }
+    internal void SetNetwork(bool on) { Set(NetworkFile, on); }
+    private static void Set(string path, bool on)
+    {
+        if (!on) { File.Delete(path); return; }
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, DateTime.UtcNow.ToString("o"));
+    }
+    /// <summary>Holds no resource; the hub disposes it with its other parts.</summary>
+    public void Dispose() { }
+}
