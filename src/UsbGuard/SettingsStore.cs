@@ -55,7 +55,7 @@ namespace UsbGuard
                 var s = Load();
                 foreach (var item in s.Allowlist)
                     if (item != null && string.Equals(item.Sha256, sha256, StringComparison.OrdinalIgnoreCase)) return;
-                s.Allowlist.Add(new AllowlistItem { Sha256 = sha256.Trim().ToLowerInvariant(), Note = note ?? "", AddedUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
+                s.Allowlist.Add(new AllowlistItem { Sha256 = sha256, Note = note ?? "", AddedUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
                 Save(s);
             }
         }
