@@ -389,7 +389,7 @@ internal static class SuiteDiagnostics
             DriverOriginInfo origin = DriverOriginInfo.For(p);
             // ชื่อชนิดพอร์ตแบบอ่านง่าย
             string portTH = p.PortKind == PortKind.Usb ? "USB"
-                : p.PortKind == PortKind.Local ? "LAN"
+                : p.PortKind == PortKind.TcpIp ? "LAN"
                 : p.PortKind == PortKind.Wsd ? "WSD"
                 : p.PortKind == PortKind.SharedNetwork ? "แชร์"
                 : "อื่น ๆ";

@@ -1,9 +1,11 @@
 /*
- * Three plain data holders with no behaviour of their own. PrinterInfo gathers everything known
+ * Plain data holders with no behaviour of their own. PrinterInfo gathers everything known
  * about one printer, PrinterPortInfo describes one port, and PrinterRow carries what a single list
- * row displays. Their constructors leave strings empty and lists allocated, so callers can read or
+ * row displays; the driver analysis, hardware, job, LAN, share and instance records follow.
+ * Their constructors leave strings empty and lists allocated, so callers can read or
  * append without first checking for null.
  */
+using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Windows.Forms;
@@ -109,5 +111,139 @@ namespace PrinterQueueManager {
         public IosTone BadgeTone;
         public string BrandKey;
         public PortKind PortKind;
+    }
+
+ // ===================== ข้อมูลฮาร์ดแวร์สำหรับ Diag =====================
+ public class DiskHardwareInfo
+ {
+    public string m; public string t; public long gb;
+ }
+ public class DriveHardwareInfo
+ {
+    public string d; public string l; public double tgb; public double fgb;
+ }
+
+ // ===================== ผลวิเคราะห์ Driver =====================
+ public class DriverAnalysis
+ {
+    /// <summary>
+    /// Strings start as "" (or "-" for version and date) so display code gets text even when a
+    /// field is never set.
+    /// </summary>
+    public string DriverName { get; set; } = "";
+    public string Manufacturer { get; set; } = "";
+    public string Provider { get; set; } = "";
+    public int MajorVersion { get; set; } = 0;
+    public ulong RawDriverVersion { get; set; } = 0;
+    public string VersionString { get; set; } = "-";
+    public string DriverDate { get; set; } = "-";
+    public string Environment { get; set; } = "";
+    public string InfPath { get; set; } = "";
+    public string InfProvider { get; set; } = "";
+    public string InfDriverVer { get; set; } = "";
+    public string InfCatalogFile { get; set; } = "";
+    public string DriverPath { get; set; } = "";
+    public string ConfigFile { get; set; } = "";
+    public string DataFile { get; set; } = "";
+    public string HardwareId { get; set; } = "";
+    public string OemUrl { get; set; } = "";
+    public bool IsPackageAware { get; set; } = false;
+
+    // PE Metadata
+    public string FileCompanyName { get; set; } = "";
+    public string FileDescription { get; set; } = "";
+
+    // Authenticode
+    public string DigitalSigner { get; set; } = "";
+    public bool IsWhqlSigned { get; set; } = false;
+
+    // Verdict
+    public DriverCategory Category { get; set; } = DriverCategory.UnknownOrCustom;
+    public string ShortBadge { get; set; } = "";
+    public string CategoryTitleThai { get; set; } = "";
+    public string SummaryThai { get; set; } = "";
+    public string DetectedBrand { get; set; } = "";
+    public string OfficialSupportUrl { get; set; } = "";
+    public int UsedByPrinterCount { get; set; } = 0;
+
+    /// <summary>
+    /// Both lists start empty rather than null, so callers can add items or loop over them
+    /// directly.
+    /// </summary>
+    public List<string> Reasons { get; set; } = new List<string>();
+    public List<string> Recommendations { get; set; } = new List<string>();
+    public string DriverTypeLabel
+    {
+        get
+        {
+            // For example, MajorVersion 4 gives "Type 4 (v4)", 5 gives "Type 5", and 0 or negative
+            // gives "-".
+            if (MajorVersion == 4) return "Type 4 (v4)";
+            if (MajorVersion == 3) return "Type 3 (v3)";
+            if (MajorVersion > 0) return string.Format("Type {0}", MajorVersion);
+            return "-";
+        }
+    }
+ }
+
+    /// <summary>
+    /// One print job as PrinterService reads it from Win32_PrintJob. StatusMask holds the raw
+    /// JOB_STATUS bits (NativeSpooler), and the three flags are read from those bits.
+    /// </summary>
+    public class PrintJobInfo {
+        public string PrinterName = "";
+        public string DocumentName = "";
+        public int JobId;
+        public uint StatusMask;
+        public bool IsError { get { return (StatusMask & (NativeSpooler.JOB_STATUS_ERROR | NativeSpooler.JOB_STATUS_OFFLINE | NativeSpooler.JOB_STATUS_PAPEROUT | NativeSpooler.JOB_STATUS_BLOCKED_DEVQ | NativeSpooler.JOB_STATUS_USER_INTERVENTION)) != 0; } }
+        public bool IsDeleting { get { return (StatusMask & (NativeSpooler.JOB_STATUS_DELETING | NativeSpooler.JOB_STATUS_DELETED)) != 0; } }
+        public bool IsPrinting { get { return (StatusMask & NativeSpooler.JOB_STATUS_PRINTING) != 0; } }
+    }
+
+    /// <summary>One device found by the LAN scan or a single-address probe.</summary>
+    public class LanPrinterResult {
+        public string IpAddress = "";
+        public bool HasPort9100;
+        public bool HasPort631;
+        public bool HasPort80;
+        public long LatencyMs;
+        public string OpenPorts = "";
+        public string ModelOrDesc = "";
+    }
+
+    /// <summary>A print queue shared by another computer.</summary>
+    public class RemoteSharedPrinter {
+        public string Host = "";
+        public string ShareName = "";
+        public string UncPath = "";
+        public string Comment = "";
+    }
+
+    /// <summary>A local print queue that can be shared; UncPath is set by whoever lists it for the hub.</summary>
+    public class ShareablePrinterInfo {
+        public string Name = "";
+        public string DriverName = "";
+        public string PortName = "";
+        public bool Shared;
+        public string ShareName = "";
+        public string UncPath = "";
+    }
+
+    /// <summary>Which shared-printer registry fixes are in place; all false until read.</summary>
+    public class SharedPrinterFixStatus {
+        public bool Fix011bApplied;
+        public bool Fix0709Applied;
+        public bool Fix0bcbApplied;
+        public bool WindowsManageDefaultDisabled;
+    }
+
+    /// <summary>Another running copy of the program, as SingleInstanceHandover discovers it.</summary>
+    public class RunningInstanceInfo {
+        public int Pid;
+        public int SessionId;
+        public Version Version;
+        public string ProductName;
+        public string CompanyName;
+        public string ExePath;
     }
 }

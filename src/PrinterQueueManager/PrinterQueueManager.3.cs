@@ -48,14 +48,15 @@ namespace PrinterQueueManager
         public static string NormalizeKey(string text)
         {
             // Null or empty input yields null, as does anything not reducing to exactly twelve
-            // alphabet symbols; separators and other punctuation are simply dropped, so
-            // abcd-efgh-jkmn becomes ABCDEFGHJKMN.
+            // alphabet symbols; separators and other punctuation are simply dropped, and the
+            // eight-letter DRARILIO prefix is cut whole, so abcd-efgh-jkmn and
+            // DRARILIO-ABCD-EFGH-JKMN both become ABCDEFGHJKMN.
             if (string.IsNullOrEmpty(text)) return null;
             var raw = new StringBuilder();
             foreach (char c in text.ToUpperInvariant())
                 if ((c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9')) raw.Append(c);
             string s = raw.ToString();
-            if (s.StartsWith("DRARILIO")) s = s.Substring(4);
+            if (s.StartsWith("DRARILIO")) s = s.Substring(8);
             if (s.Length != 12) return null;
             foreach (char c in s) if (IndexOf(c) < 0) return null;
             return s;
@@ -313,7 +314,6 @@ namespace PrinterQueueManager
         ThirdPartyVirtual,
         UnknownOrCustom
     }
-    public enum DriverOriginKind { None, Manufacturer, Microsoft, Mismatch, Unknown, Virtual }
     public enum HandoverAction { ActivateExisting, ReplaceOlder }
     public enum HealthSeverity { Good, Info, Warning, Critical }
     public interface IMeasure

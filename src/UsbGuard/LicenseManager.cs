@@ -577,7 +577,7 @@ namespace UsbGuard
             foreach (char c in text.ToUpperInvariant())
                 if ((c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9')) sb.Append(c);
             string s = sb.ToString();
-            if (s.StartsWith("DRARILIO")) s = s.Substring(4);
+            if (s.StartsWith("DRARILIO")) s = s.Substring(8);
             if (s.Length != 12) return null;
             foreach (char c in s) if (IndexOf(c) < 0) return null;
             return s;

@@ -1,0 +1,206 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using PrinterQueueManager;
+using Xunit;
+
+public class PrinterBackendTests
+{
+    // Job 1: a key in the shown format, bare or spaced, normalises and passes its checksum.
+    [Fact]
+    public void KeyInShownFormatWithOrWithoutPrefixIsAccepted()
+    {
+        string key = LicenseFormat.NewKey();
+        string body = key.Substring(9).Replace("-", "");
+        Assert.Equal(key, LicenseFormat.Canonical(key));
+        Assert.Equal(key, LicenseFormat.Canonical(body.ToLowerInvariant()));
+        Assert.Equal(key, LicenseFormat.Canonical(" drarilio " + body.Substring(0, 4) + " " + body.Substring(4, 4) + " " + body.Substring(8)));
+    }
+
+    [Fact]
+    public void MistypedOrForeignKeysAreRefused()
+    {
+        string key = LicenseFormat.NewKey();
+        string body = key.Substring(9).Replace("-", "");
+        char next = LicenseFormat.Alphabet[(LicenseFormat.Alphabet.IndexOf(body[0]) + 1) % 32];
+        Assert.Null(LicenseFormat.Canonical(next + body.Substring(1)));
+        Assert.Null(LicenseFormat.NormalizeKey("DRARILIO-ABCD-EFGH-JKM"));
+        Assert.Null(LicenseFormat.NormalizeKey("ABCD-EFGH-JKM0"));
+        Assert.False(LicenseFormat.IsValidBody("ABCDEFGHJK"));
+    }
+
+    // Job 2: the net view fallback keeps each print share once, after the dashed line.
+    [Fact]
+    public void NetViewOutputGivesPrintSharesWithUncPaths()
+    {
+        string output = string.Join("\r\n", new[] {
+            "Shared resources at \\\\OFFICE-PC", "", "Decoy  Print  before the header", "",
+            "Share name   Type   Used as  Comment", "-------------------------------------------",
+            "HP1020       Print           HP LaserJet 1020", "Users        Disk", "ใบเสร็จ      เครื่องพิมพ์",
+            "hp1020       Print           again", "The command completed successfully." });
+        List<RemoteSharedPrinter> shares = PrinterSharingService.ParseNetViewOutput("OFFICE-PC", output);
+        Assert.Equal(new[] { "HP1020", "ใบเสร็จ" }, shares.Select(s => s.ShareName).ToArray());
+        Assert.Equal(@"\\OFFICE-PC\HP1020", shares[0].UncPath);
+        Assert.Equal("HP LaserJet 1020", shares[0].Comment);
+        Assert.Empty(PrinterSharingService.ParseNetViewOutput(" ", output));
+        Assert.Equal(@"\\192.168.1.5\Office", PrinterSharingService.BuildUncPath("192.168.1.5", "Office"));
+    }
+
+    // Job 3: the LAN scan finds a printer port that answers on this machine. The single-address
+    // probe refuses loopback, so the scan runs over 127.0.0.x, which never leaves the machine; its
+    // cancel hook lets one worker probe every host in turn (48 parallel connects starve Mono's pool).
+    [Fact]
+    public void ScanFindsTheRawPortOfALocalListener()
+    {
+        TcpListener listener = null;
+        int port = 0;
+        foreach (int candidate in new[] { 9100, 631 })
+        {
+            try { listener = new TcpListener(IPAddress.Loopback, candidate); listener.Start(); port = candidate; break; }
+            catch (SocketException) { listener = null; }
+        }
+        Assert.NotNull(listener);
+        try
+        {
+            int owner = 0, last = 0;
+            Func<bool> otherWorkers = () =>
+            {
+                int id = Thread.CurrentThread.ManagedThreadId;
+                Interlocked.CompareExchange(ref owner, id, 0);
+                return Volatile.Read(ref owner) != id;
+            };
+            List<LanPrinterResult> found = NetworkAndFixService.ScanLanForPrinters("127.0.0.", (done, total) => last = done, otherWorkers);
+            LanPrinterResult r = found.Single(x => x.IpAddress == "127.0.0.1");
+            Assert.True(port == 9100 ? r.HasPort9100 : r.HasPort631);
+            Assert.Contains(port.ToString(), r.OpenPorts);
+            Assert.False(string.IsNullOrEmpty(r.ModelOrDesc));
+            Assert.Equal(254, last);
+        }
+        finally { listener.Stop(); }
+        Assert.Throws<ArgumentException>(() => NetworkAndFixService.ProbePrinterAddress("127.0.0.1"));
+        Assert.Empty(NetworkAndFixService.ScanLanForPrinters("10.0", null, null));
+    }
+
+    [Fact]
+    public void ScanPrefixParsingTakesThreeOctets()
+    {
+        string prefix;
+        Assert.True(NetworkAndFixService.TryParseSubnetPrefix(" 192.168.1. ", out prefix));
+        Assert.Equal("192.168.1", prefix);
+        Assert.True(NetworkAndFixService.TryParseSubnetPrefix("10.0.7.25", out prefix));
+        Assert.Equal("10.0.7", prefix);
+        Assert.False(NetworkAndFixService.TryParseSubnetPrefix("10.0.256", out prefix));
+        Assert.False(NetworkAndFixService.TryParseSubnetPrefix("10.0", out prefix));
+        Assert.False(NetworkAndFixService.TryParseSubnetPrefix("10.0.+7", out prefix));
+    }
+
+    // Job 4: drivers are classified from their names, makers and the printer they serve.
+    [Fact]
+    public void DriverAnalyzerSortsDriversIntoTheirCategories()
+    {
+        var all = new List<DriverAnalysis> {
+            new DriverAnalysis { DriverName = "Microsoft Print To PDF", Provider = "Microsoft", Environment = "Windows x64" },
+            new DriverAnalysis { DriverName = "Microsoft IPP Class Driver", Provider = "Microsoft", Environment = "Windows x64" },
+            new DriverAnalysis { DriverName = "Canon G2010 series", Environment = "Windows NT x86" },
+            new DriverAnalysis { DriverName = "Canon G2010 series", Manufacturer = "Canon", Environment = "Windows x64" },
+            new DriverAnalysis { DriverName = "POS-80 Thermal", Environment = "Windows x64" } };
+        Assert.Equal(DriverCategory.MicrosoftVirtual, DriverAnalyzer.FindDriverForPrinter(all, "Microsoft Print To PDF", "Microsoft Print to PDF", "PORTPROMPT:").Category);
+        Assert.Equal(DriverCategory.MicrosoftClassGeneric, DriverAnalyzer.FindDriverForPrinter(all, "Microsoft IPP Class Driver", "Office", "WSD-1").Category);
+        DriverAnalysis canon = DriverAnalyzer.FindDriverForPrinter(all, "canon g2010 series", "Canon G2010", "USB001");
+        Assert.Equal(DriverCategory.OfficialManufacturer, canon.Category);
+        Assert.Equal("Windows x64", canon.Environment);
+        Assert.Equal("Canon", canon.DetectedBrand);
+        Assert.Equal(DriverCategory.UnknownOrCustom, DriverAnalyzer.FindDriverForPrinter(all, "POS-80 Thermal", "Receipt", "USB002").Category);
+        Assert.Equal(DriverCategory.UnknownOrCustom, new DriverAnalysis().Category);
+    }
+}
+
+// Job 6: every PrinterService operation reaches its Windows call; here each answers "failed".
+public class PrinterServiceTests
+{
+    [Fact]
+    public void PerPrinterCommandsFailWithoutASpooler()
+    {
+        var commands = new Func<string, ActionResult>[] {
+            PrinterService.PurgePrinterQueue, PrinterService.PausePrinter, PrinterService.ResumePrinter,
+            PrinterService.SetPrinterOnline, PrinterService.SetDefaultPrinter, PrinterService.PrintTestPage };
+        foreach (var command in commands)
+        {
+            ActionResult r = command("Office Laser");
+            Assert.False(r.Success);
+            Assert.False(string.IsNullOrEmpty(r.Message));
+        }
+    }
+
+    [Fact]
+    public void ReadersGiveEmptyResultsAndStrictJobsThrow()
+    {
+        List<DriverAnalysis> drivers;
+        Assert.Empty(PrinterService.GetPrinters(out drivers));
+        Assert.NotNull(drivers);
+        Assert.Empty(PrinterService.GetPrintJobs(null));
+        Assert.ThrowsAny<Exception>(() => PrinterService.GetPrintJobsStrict(null));
+        SpoolerStatusInfo s = PrinterService.GetSpoolerStatus();
+        Assert.False(s.IsRunning);
+        Assert.False(s.SpoolAccessible);
+        Assert.NotEqual("", s.ErrorMessage);
+    }
+
+    [Fact]
+    public void SpoolerRepairsFailAndReleaseTheGuard()
+    {
+        var steps = new List<int>();
+        Assert.False(PrinterService.ForceClearSpoolerDirect(steps.Add).Success);
+        Assert.False(PrinterService.IsSpoolerOperationInProgress);
+        Assert.False(PrinterService.RestartSpoolerDirect().Success);
+        Assert.False(PrinterService.RepairAutomatically(new List<PrintJobInfo> { new PrintJobInfo { PrinterName = "Office", JobId = 12 } }).Success);
+        Assert.False(PrinterService.IsSpoolerOperationInProgress);
+
+        PrinterService.MarkSpoolerOperationStart();
+        try
+        {
+            steps.Clear();
+            Assert.True(PrinterService.IsSpoolerOperationInProgress);
+            Assert.False(PrinterService.ForceClearSpoolerDirect(steps.Add).Success);
+            Assert.Empty(steps);
+        }
+        finally { PrinterService.MarkSpoolerOperationEnd(); }
+        Assert.False(PrinterService.IsSpoolerOperationInProgress);
+    }
+
+    [Fact]
+    public void RepairRemovesOnlyTheTargetJobsSpoolFiles()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "spool-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            foreach (string f in new[] { "00012.SPL", "00012.SHD", "FP00012.SPL", "00013.SPL", "notes.txt" })
+                File.WriteAllText(Path.Combine(dir, f), "x");
+            int failed;
+            Assert.Equal(3, PrinterService.ClearSpoolFiles(dir, new[] { 12 }, out failed));
+            Assert.Equal(new[] { "00013.SPL", "notes.txt" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n).ToArray());
+            Assert.Equal(2, PrinterService.ClearSpoolFiles(dir, null, out failed));
+            Assert.Equal(0, failed);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void DiagnosticReportNamesPrintersJobsAndDrivers()
+    {
+        var driver = new DriverAnalysis { DriverName = "Canon G2010 series", CategoryTitleThai = "ไดร์เวอร์ผู้ผลิต" };
+        var printers = new List<PrinterInfo> { new PrinterInfo { Name = "Office Laser", IsDefault = true, Driver = driver }, null };
+        var jobs = new List<PrintJobInfo> { new PrintJobInfo { PrinterName = "Office Laser", DocumentName = "invoice.pdf", JobId = 7, StatusMask = NativeSpooler.JOB_STATUS_DELETING } };
+        string report = PrinterService.BuildDiagnosticReport(printers, jobs, new List<DriverAnalysis> { driver }, new SpoolerStatusInfo());
+        Assert.Contains("Office Laser [เครื่องหลัก]", report);
+        Assert.Contains("invoice.pdf · กำลังลบ (ค้าง)", report);
+        Assert.Contains("Canon G2010 series", report);
+        Assert.Contains("ไม่ทราบสถานะ", report);
+        Assert.Contains("เครื่องพิมพ์ 0 เครื่อง", PrinterService.BuildDiagnosticReport(null, null, null, null));
+    }
+}
