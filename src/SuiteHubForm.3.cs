@@ -322,7 +322,7 @@ internal sealed partial class SuiteHubForm : Form
                         lock (usbGate) { before = lastUsb; first = !watching; watching = true; }
                         // Drive enumeration runs off the UI thread. The snapshot is replaced
                         // afterwards under the same lock.
-                        List<UsbDriveInfo> now = await Task.Factory.StartNew(() => UsbMonitorAndRepair.FindUsbDrives());
+                        List<UsbDriveInfo> now = await Task.Factory.StartNew(() => UsbMonitorAndRepair.GetConnectedUsbDrives());
                         List<UsbDriveInfo> pending = PendingUsb(before, now);
                         lock (usbGate) lastUsb = now;
                         // Conditions are re-checked after the await because disposal, a stop
@@ -330,7 +330,7 @@ internal sealed partial class SuiteHubForm : Form
                         if (stopScan || IsDisposed || pending.Count == 0 || scanning || list.IsDisposed) return;
                         // Only the last untrusted newly arrived drive is scanned per tick; any
                         // others must wait for later arrivals.
-                        await ScanDrive(pending[pending.Count - 1], first ? ScanMode.Full : ScanMode.Fast);
+                        await ScanDrive(pending[pending.Count - 1], first ? ScanMode.UsbAutoFull : ScanMode.UsbFastGuard);
                         if (!IsDisposed && !list.IsDisposed) RefreshState();
                     }
                     else if (current is SharingModuleInfo sharing && current.Unlocked && details == null && hosted == null)
@@ -513,11 +513,11 @@ internal sealed partial class SuiteHubForm : Form
             if (current.ProductId != "usb-guard") return;
             // Untrusted drives are preferred; when every drive is trusted, the first one is
             // scanned anyway.
-            List<UsbDriveInfo> usbDrives = UsbMonitorAndRepair.FindUsbDrives();
+            List<UsbDriveInfo> usbDrives = UsbMonitorAndRepair.GetConnectedUsbDrives();
             if (usbDrives.Count == 0) { state.Text = "ยังไม่พบไดรฟ์ USB"; action.Enabled = refresh.Enabled = key.Enabled = true; return; }
             UsbDriveInfo drive = usbDrives[0];
             foreach (UsbDriveInfo candidate in usbDrives) if (!candidate.IsTrusted) { drive = candidate; break; }
-            await ScanDrive(drive, ScanMode.Fast);
+            await ScanDrive(drive, ScanMode.UsbFastGuard);
         }
 
         private async Task ScanDrive(UsbDriveInfo drive, ScanMode mode)
@@ -528,7 +528,7 @@ internal sealed partial class SuiteHubForm : Form
             extra.Enabled = restore.Enabled = delete.Enabled = false;
             key.Enabled = false;
             list.Items.Clear();
-            foreach (String value in new[] { "ไดรฟ์", drive.DriveRoot, "สถานะ", "กำลังสแกน", "สแกนทันที", "เริ่มแล้ว", "การตรวจ", mode == ScanMode.Fast ? "สแกนเร็ว เฉพาะรายการที่เสี่ยงสูง" : "สแกนลึก ข้ามไฟล์มีเดียขนาดใหญ่" }) list.Items.Add(Row(value));
+            foreach (String value in new[] { "ไดรฟ์", drive.DriveRoot, "สถานะ", "กำลังสแกน", "สแกนทันที", "เริ่มแล้ว", "การตรวจ", mode == ScanMode.UsbFastGuard ? "สแกนเร็ว เฉพาะรายการที่เสี่ยงสูง" : "สแกนลึก ข้ามไฟล์มีเดียขนาดใหญ่" }) list.Items.Add(Row(value));
             // Background loop that polls `ScanOrchestrator.LastProgress` every second after an
             // initial 0.5 s. It posts stage and file counts into rows 3 and 4 through BeginInvoke,
             // and exits on `stopScan`, disposal or a failed invoke.
@@ -605,7 +605,7 @@ internal sealed partial class SuiteHubForm : Form
                 // Drive removal asks for confirmation first. A No answer throws
                 // OperationCanceledException, which the catch below reports as cancelled;
                 // otherwise every drive flagged dangerous is removed.
-                await Task.Factory.StartNew(delegate { if (command == "dangerous-usb") { if (MessageBox.Show("ยืนยันลบไดรฟ์ USB เสี่ยงสูงที่ lab ตั้งใจทดสอบ?", CustomerText.AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) throw new OperationCanceledException(); foreach (UsbDriveInfo d in UsbMonitorAndRepair.FindUsbDrives()) if (UsbMonitorAndRepair.IsDangerousUsb(d)) UsbMonitorAndRepair.RemoveLogicalDrive(d); } else UsbMonitorAndRepair.RepairUsbPorts(); });
+                await Task.Factory.StartNew(delegate { if (command == "dangerous-usb") { if (MessageBox.Show("ยืนยันลบไดรฟ์ USB เสี่ยงสูงที่ lab ตั้งใจทดสอบ?", CustomerText.AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) throw new OperationCanceledException(); foreach (UsbDriveInfo d in UsbMonitorAndRepair.GetConnectedUsbDrives()) if (UsbMonitorAndRepair.IsDangerousUsb(d)) UsbMonitorAndRepair.RemoveLogicalDrive(d); } else UsbMonitorAndRepair.RepairUsbPorts(); });
                 list.Items.Add(Row("สถานะ", command == "dangerous-usb" ? "ลบไดรฟ์เสี่ยงสูงตามที่ยืนยันแล้ว" : "ซ่อม USB Port เรียบร้อย"));
             }
             catch (Exception error) { list.Items.Add(Row("ข้อผิดพลาด", error is OperationCanceledException ? "ยกเลิกแล้ว" : error.Message)); }

@@ -221,7 +221,7 @@ namespace UsbGuard
         /// preview off.
         /// </summary>
         public MainForm(ThreatDatabase db, QuarantineVault vault, ScanOrchestrator orch,
-            UsbMonitorAndRepair usbMon, ThreatDbUpdater dbUpd, SingleInstanceIpc ipc, bool testMode)
+            UsbMonitorAndRepair usbMon, ThreatDbUpdater dbUpd, SingleInstanceIpc ipc = null, bool testMode = false)
             : this(db, vault, orch, usbMon, dbUpd, ipc, testMode, false)
         {
         }

@@ -358,6 +358,45 @@ namespace UsbGuard
             }
             return repaired;
         }
+
+        /// <summary>
+        /// An untrusted drive that carries the marks of a USB worm: an autorun.inf at its root, or a
+        /// hidden folder with a decoy shortcut of the same name.
+        /// </summary>
+        public static bool IsDangerousUsb(UsbDriveInfo drive)
+        {
+            if (drive == null || drive.IsTrusted || string.IsNullOrEmpty(drive.DriveRoot)) return false;
+            return File.Exists(Path.Combine(drive.DriveRoot, "autorun.inf")) ||
+                FindHiddenUsbFolders(drive.DriveRoot).Any(h => !string.IsNullOrEmpty(h.PairedLnkPath));
+        }
+
+        /// <summary>Removes the drive's letter (mountvol X: /D), so Windows no longer mounts the volume.</summary>
+        public static void RemoveLogicalDrive(UsbDriveInfo drive)
+        {
+            RunWindowsTool("mountvol.exe", drive.DriveRoot.TrimEnd('\\') + " /D");
+        }
+
+        /// <summary>
+        /// Lets USB storage load again (USBSTOR start type 3, on demand) and has Plug and Play scan
+        /// for devices, so ports whose drives were blocked or dropped come back.
+        /// </summary>
+        public static void RepairUsbPorts()
+        {
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\USBSTOR", true))
+                if (key != null) key.SetValue("Start", 3, Microsoft.Win32.RegistryValueKind.DWord);
+            RunWindowsTool("pnputil.exe", "/scan-devices");
+        }
+
+        /// <summary>Runs a Windows tool hidden and throws when it cannot start or reports failure.</summary>
+        private static void RunWindowsTool(string exe, string arguments)
+        {
+            var psi = new System.Diagnostics.ProcessStartInfo(exe, arguments) { UseShellExecute = false, CreateNoWindow = true };
+            using (var proc = System.Diagnostics.Process.Start(psi))
+            {
+                proc.WaitForExit();
+                if (proc.ExitCode != 0) throw new InvalidOperationException(exe + " " + arguments + ": exit code " + proc.ExitCode);
+            }
+        }
     }
 
     /// <summary>
