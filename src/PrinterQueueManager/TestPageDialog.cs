@@ -364,7 +364,7 @@ namespace PrinterQueueManager
                         // document-name prefix, and records whether any is in error; if the lookup
                         // throws, both keep their starting values.
                         foreach (PrintJobInfo j in PrinterService.GetPrintJobs(printer))
-                            if (j.DocumentName != null && j.DocumentName.StartsWith("Print Queue Fix ทดสอบคิว"))
+                            if (j.DocumentName != null && j.DocumentName.StartsWith(TestPagePrinter.QueueDocPrefix))
                             {
                                 left++;
                                 if (j.IsError) error = true;

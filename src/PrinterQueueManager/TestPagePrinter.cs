@@ -88,18 +88,8 @@ namespace PrinterQueueManager
                     int page = 0;
                     pd.PrintPage += (sender, e) =>
                     {
-                        var g = e.Graphics;
-                        g.PageUnit = GraphicsUnit.Millimeter;
-                        // Hard margins are also in hundredths of an inch, and shifting by them
-                        // moves the origin from the corner of the printable area to the corner of
-                        // the paper, which matches PageBounds.
-                        g.TranslateTransform(-e.PageSettings.HardMarginX * 0.254f,
-                                             -e.PageSettings.HardMarginY * 0.254f);
                         var ctx = new TestDrawContext
                         {
-                            G = g,
-                            W = e.PageBounds.Width * 0.254f,
-                            H = e.PageBounds.Height * 0.254f,
                             PrinterName = printerName,
                             Color = color,
                             PageIndex = queueIndex >= 0 ? queueIndex : firstPage + page,
@@ -108,7 +98,7 @@ namespace PrinterQueueManager
                             Qr = qr,
                             SetTitle = set.Title
                         };
-                        TestPageRenderer.Draw(ctx, set.Kind);
+                        DrawPage(e, ctx, set.Kind);
                         // page is declared outside the handler, so it keeps counting pages across
                         // the PrintPage calls of this document.
                         page++;
@@ -127,6 +117,24 @@ namespace PrinterQueueManager
                 // message, so callers never receive it as a thrown exception.
                 return ActionResult.Fail("พิมพ์ไม่สำเร็จ: " + ex.Message, false);
             }
+        }
+
+        /// <summary>
+        /// Draws one page of a PrintPage event in millimetres, with the origin at the paper corner.
+        /// </summary>
+        internal static void DrawPage(PrintPageEventArgs e, TestDrawContext ctx, TestKind kind)
+        {
+            var g = e.Graphics;
+            g.PageUnit = GraphicsUnit.Millimeter;
+            // Hard margins are also in hundredths of an inch, and shifting by them
+            // moves the origin from the corner of the printable area to the corner of
+            // the paper, which matches PageBounds.
+            g.TranslateTransform(-e.PageSettings.HardMarginX * 0.254f,
+                                 -e.PageSettings.HardMarginY * 0.254f);
+            ctx.G = g;
+            ctx.W = e.PageBounds.Width * 0.254f;
+            ctx.H = e.PageBounds.Height * 0.254f;
+            TestPageRenderer.Draw(ctx, kind);
         }
     }
 }
