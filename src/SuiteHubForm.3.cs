@@ -521,53 +521,6 @@ internal sealed partial class SuiteHubForm : Form
             UsbDriveInfo drive = usbDrives[0];
             foreach (UsbDriveInfo candidate in usbDrives) if (!candidate.IsTrusted) { drive = candidate; break; }
             await ScanDrive(drive, ScanMode.UsbFastGuard);
-<<<<<<< HEAD
-        }
-
-        private async Task ScanDrive(UsbDriveInfo drive, ScanMode mode)
-        {
-            // `scanning` blocks the watcher, full view and vault actions; `stopScan` is reset so
-            // the progress loop and cancellation callback run.
-            scanning = true; stopScan = false;
-            extra.Enabled = restore.Enabled = delete.Enabled = false;
-            key.Enabled = false;
-            list.Items.Clear();
-            foreach (String value in new[] { "ไดรฟ์", drive.DriveRoot, "สถานะ", "กำลังสแกน", "สแกนทันที", "เริ่มแล้ว", "การตรวจ", mode == ScanMode.UsbFastGuard ? "สแกนเร็ว เฉพาะรายการที่เสี่ยงสูง" : "สแกนลึก ข้ามไฟล์มีเดียขนาดใหญ่" }) list.Items.Add(Row(value));
-            // Background loop that polls `ScanOrchestrator.LastProgress` every second after an
-            // initial 0.5 s. It posts stage and file counts into rows 3 and 4 through BeginInvoke,
-            // and exits on `stopScan`, disposal or a failed invoke.
-            Task job = Task.Factory.StartNew(delegate { Thread.Sleep(500); while (!stopScan && !IsDisposed && list.IsHandleCreated) { ScanProgress progress = ScanOrchestrator.LastProgress; String raw = progress.Stage + "\r\n" + progress.CompletedFiles + "\r\n" + progress.TotalFiles; if (!stopScan && !IsDisposed && list.IsHandleCreated) try { list.BeginInvoke(new Action(delegate { if (!stopScan && !IsDisposed && list.Items.Count >= 6 && scanning) { list.Items[3] = Row(progress.Stage); list.Items[4] = Row("ความคืบหน้า " + progress.CompletedFiles + "/" + progress.TotalFiles); } })); } catch { break; } Thread.Sleep(1000); } });
-            try
-            {
-                ScanSummary summary = await Task.Factory.StartNew(() => ScanReal(drive, mode, delegate { return stopScan; }));
-                // Row 3 shows a limitation notice when the summary carries a user message;
-                // otherwise it shows a safe result or the threat count.
-                list.Items[3] = Row(String.IsNullOrEmpty(summary.UserMessage) ? (summary.TotalThreatsFound == 0 ? "ปลอดภัย" : summary.TotalThreatsFound + " รายการ") : "เสร็จสิ้นพร้อมข้อจำกัด");
-                AddResult(summary);
-                condition.QuickComplete = true;
-            }
-            catch (Exception error)
-            {
-                // A busy vault is recognised by the message text that `ScanReal` throws when
-                // another instance holds the mutex.
-                Boolean busy = error.Message.Contains("คลังกักกันกำลังใช้งาน");
-                list.Items[3] = Row(busy ? "รอคิวก่อน" : "สแกนไม่สำเร็จ");
-                if (busy) { action.Visible = refresh.Visible = key.Visible = full.Visible = false; state.Text = error.Message; stopScan = true; await job.ContinueWith(delegate { }); return; }
-                list.Items.Add(Row("ข้อผิดพลาด", error.Message));
-            }
-            finally
-            {
-                if (!IsDisposed && !list.IsDisposed)
-                {
-                    // Setting `stopScan` ends the progress loop, and awaiting it ensures no late
-                    // progress update lands after `scanning` is cleared. `ContinueWith` makes the
-                    // await complete even if the loop faulted.
-                    stopScan = true; state.Text = "ผลสแกนรอบล่าสุด"; await job.ContinueWith(delegate { });
-                    scanning = false; extra.Enabled = delete.Enabled = true; restore.Enabled = current.Unlocked; key.Enabled = !current.Unlocked;
-                }
-            }
-=======
->>>>>>> main
         }
 
         private static ScanSummary ScanReal(UsbDriveInfo drive, ScanMode mode, Func<bool> cancelled)
@@ -611,11 +564,7 @@ internal sealed partial class SuiteHubForm : Form
                 // Drive removal asks for confirmation first. A No answer throws
                 // OperationCanceledException, which the catch below reports as cancelled;
                 // otherwise every drive flagged dangerous is removed.
-<<<<<<< HEAD
-                await Task.Factory.StartNew(delegate { if (command == "dangerous-usb") { if (MessageBox.Show("ยืนยันลบไดรฟ์ USB เสี่ยงสูงที่ lab ตั้งใจทดสอบ?", CustomerText.AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) throw new OperationCanceledException(); foreach (UsbDriveInfo d in UsbMonitorAndRepair.GetConnectedUsbDrives()) if (UsbMonitorAndRepair.IsDangerousUsb(d)) UsbMonitorAndRepair.RemoveLogicalDrive(d); } else UsbMonitorAndRepair.RepairUsbPorts(); });
-=======
                 await Task.Factory.StartNew(delegate { if (command == "dangerous-usb") { if (MessageBox.Show("ยืนยันลบไดรฟ์ USB เสี่ยงสูงที่ lab ตั้งใจทดสอบ?", AppCpuHistory.Own, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) throw new OperationCanceledException(); foreach (UsbDriveInfo d in UsbMonitorAndRepair.GetConnectedUsbDrives()) if (UsbMonitorAndRepair.IsDangerousUsb(d)) UsbMonitorAndRepair.RemoveLogicalDrive(d); } else UsbMonitorAndRepair.RepairUsbPorts(); });
->>>>>>> main
                 list.Items.Add(Row("สถานะ", command == "dangerous-usb" ? "ลบไดรฟ์เสี่ยงสูงตามที่ยืนยันแล้ว" : "ซ่อม USB Port เรียบร้อย"));
             }
             catch (Exception error) { list.Items.Add(Row("ข้อผิดพลาด", error is OperationCanceledException ? "ยกเลิกแล้ว" : error.Message)); }
