@@ -50,9 +50,38 @@ public class PrinterBackendTests
         Assert.Equal(@"\\192.168.1.5\Office", PrinterSharingService.BuildUncPath("192.168.1.5", "Office"));
     }
 
-    // Job 3: the LAN scan finds a printer port that answers on this machine. The single-address
-    // probe refuses loopback, so the scan runs over 127.0.0.x, which never leaves the machine; its
-    // cancel hook lets one worker probe every host in turn (48 parallel connects starve Mono's pool).
+
+    // Job 4: drivers are classified from their names, makers and the printer they serve.
+    [Fact]
+    public void DriverAnalyzerSortsDriversIntoTheirCategories()
+    {
+        var all = new List<DriverAnalysis> {
+            new DriverAnalysis { DriverName = "Microsoft Print To PDF", Provider = "Microsoft", Environment = "Windows x64" },
+            new DriverAnalysis { DriverName = "Microsoft IPP Class Driver", Provider = "Microsoft", Environment = "Windows x64" },
+            new DriverAnalysis { DriverName = "Canon G2010 series", Environment = "Windows NT x86" },
+            new DriverAnalysis { DriverName = "Canon G2010 series", Manufacturer = "Canon", Environment = "Windows x64" },
+            new DriverAnalysis { DriverName = "POS-80 Thermal", Environment = "Windows x64" } };
+        Assert.Equal(DriverCategory.MicrosoftVirtual, DriverAnalyzer.FindDriverForPrinter(all, "Microsoft Print To PDF", "Microsoft Print to PDF", "PORTPROMPT:").Category);
+        Assert.Equal(DriverCategory.MicrosoftClassGeneric, DriverAnalyzer.FindDriverForPrinter(all, "Microsoft IPP Class Driver", "Office", "WSD-1").Category);
+        DriverAnalysis canon = DriverAnalyzer.FindDriverForPrinter(all, "canon g2010 series", "Canon G2010", "USB001");
+        Assert.Equal(DriverCategory.OfficialManufacturer, canon.Category);
+        Assert.Equal("Windows x64", canon.Environment);
+        Assert.Equal("Canon", canon.DetectedBrand);
+        Assert.Equal(DriverCategory.UnknownOrCustom, DriverAnalyzer.FindDriverForPrinter(all, "POS-80 Thermal", "Receipt", "USB002").Category);
+        Assert.Equal(DriverCategory.UnknownOrCustom, new DriverAnalysis().Category);
+    }
+}
+
+// Job 3: the LAN scan finds a printer port that answers on this machine. The single-address probe
+// refuses loopback, so the scan runs over 127.0.0.x, which never leaves the machine; its cancel hook
+// lets one worker probe every host in turn, and the test runs alone, because connects that wait on
+// a busy Mono thread pool miss the scan's 320 ms limit.
+[CollectionDefinition("LanScan", DisableParallelization = true)]
+public class LanScanCollection { }
+
+[Collection("LanScan")]
+public class LanScanTests
+{
     [Fact]
     public void ScanFindsTheRawPortOfALocalListener()
     {
@@ -96,26 +125,6 @@ public class PrinterBackendTests
         Assert.False(NetworkAndFixService.TryParseSubnetPrefix("10.0.256", out prefix));
         Assert.False(NetworkAndFixService.TryParseSubnetPrefix("10.0", out prefix));
         Assert.False(NetworkAndFixService.TryParseSubnetPrefix("10.0.+7", out prefix));
-    }
-
-    // Job 4: drivers are classified from their names, makers and the printer they serve.
-    [Fact]
-    public void DriverAnalyzerSortsDriversIntoTheirCategories()
-    {
-        var all = new List<DriverAnalysis> {
-            new DriverAnalysis { DriverName = "Microsoft Print To PDF", Provider = "Microsoft", Environment = "Windows x64" },
-            new DriverAnalysis { DriverName = "Microsoft IPP Class Driver", Provider = "Microsoft", Environment = "Windows x64" },
-            new DriverAnalysis { DriverName = "Canon G2010 series", Environment = "Windows NT x86" },
-            new DriverAnalysis { DriverName = "Canon G2010 series", Manufacturer = "Canon", Environment = "Windows x64" },
-            new DriverAnalysis { DriverName = "POS-80 Thermal", Environment = "Windows x64" } };
-        Assert.Equal(DriverCategory.MicrosoftVirtual, DriverAnalyzer.FindDriverForPrinter(all, "Microsoft Print To PDF", "Microsoft Print to PDF", "PORTPROMPT:").Category);
-        Assert.Equal(DriverCategory.MicrosoftClassGeneric, DriverAnalyzer.FindDriverForPrinter(all, "Microsoft IPP Class Driver", "Office", "WSD-1").Category);
-        DriverAnalysis canon = DriverAnalyzer.FindDriverForPrinter(all, "canon g2010 series", "Canon G2010", "USB001");
-        Assert.Equal(DriverCategory.OfficialManufacturer, canon.Category);
-        Assert.Equal("Windows x64", canon.Environment);
-        Assert.Equal("Canon", canon.DetectedBrand);
-        Assert.Equal(DriverCategory.UnknownOrCustom, DriverAnalyzer.FindDriverForPrinter(all, "POS-80 Thermal", "Receipt", "USB002").Category);
-        Assert.Equal(DriverCategory.UnknownOrCustom, new DriverAnalysis().Category);
     }
 }
 
