@@ -44,14 +44,17 @@ public class UsbMainFormTests : IDisposable
 
     // ---- harness ----
 
-    /// <summary>Runs the body on its own STA thread, where its forms live and die.</summary>
+    /// <summary>
+    /// Runs the body on its own STA thread, where its forms live and die. A dialog nobody answers
+    /// fails the test after a minute instead of hanging the run.
+    /// </summary>
     static void Ui(Action body)
     {
         Exception error = null;
-        var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
+        var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        thread.Join();
+        Assert.True(thread.Join(TimeSpan.FromMinutes(1)), "a modal prompt was left unanswered");
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 
@@ -191,6 +194,25 @@ public class UsbMainFormTests : IDisposable
                 // The USB list comes from WMI, which this machine lacks: the dashboard shows its placeholder.
                 Assert.Equal(I18n.T("dash.no_usb"), w.Get<ListBox>("_lstDashUsb").Items[0]);
                 Assert.Empty(w.List("_lvUsbDrives").Items);
+            }
+        });
+    }
+
+    [Fact]
+    public void LockedWindowAnswersDropAndQuickScanWithTheLicenceInfo()
+    {
+        Ui(() =>
+        {
+            using (var w = new Window())
+            {
+                var data = new DataObject(DataFormats.FileDrop, new[] { drive });
+                var shown = Answer(Ok, Ok);
+                w.Call("OnFormDragDrop", w.Form, new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+                w.Call("OnQuickScanClick");
+                Assert.Equal(2, shown.Count);
+                Assert.Empty(w.List("_lvScanResults").Items);
+                Assert.True(File.Exists(Path.Combine(drive, "autorun.inf")));
+                Assert.Empty(new ScanOrchestrator(null, null, null).LoadLogs());
             }
         });
     }
