@@ -4,7 +4,8 @@
  * command and target as UTF-8 Base64 and launches the product's helper through
  * ElevatedAction.Start. It then waits for the helper to exit and turns the exit code, or any
  * exception, into a message for the user. HostedModuleLicense subclasses bind a fixed product id.
- * Nothing is cached, so every call rereads the licence.
+ * Nothing is cached, so every call rereads the licence. ShareEngine is what the elevated helper runs
+ * for printer sharing, and PrinterService.RunElevatedSelfAction hands a printer command to it.
  */
 using System;
 
@@ -92,4 +93,56 @@ static class HostedSharingActions {
 }
 static class MachineIdentity {
     internal static string Code { get { return SuiteLicenseChecker.GetMachineCode(); } }
+}
+/// <summary>
+/// Printer sharing as the elevated helper (RunTool) runs it and the hub's sharing page lists it,
+/// through PrinterSharingService; success texts start the way RunTool checks.
+/// </summary>
+internal static class ShareEngine
+{
+    /// <summary>
+    /// Local print queues that can be shared; a shared one carries the UNC path built from this
+    /// machine's first IPv4 address (or its name when it has none).
+    /// </summary>
+    public static System.Collections.Generic.List<PrinterQueueManager.ShareablePrinterInfo> ListPrinters()
+    {
+        System.Collections.Generic.List<PrinterQueueManager.ShareablePrinterInfo> list = PrinterQueueManager.PrinterSharingService.GetLocalShareablePrinters();
+        System.Collections.Generic.List<string> hosts = PrinterQueueManager.PrinterSharingService.GetHostAddresses();
+        string host = hosts.Count > 0 ? hosts[0] : Environment.MachineName;
+        foreach (PrinterQueueManager.ShareablePrinterInfo p in list)
+            if (p.Shared && !string.IsNullOrEmpty(p.ShareName)) p.UncPath = PrinterQueueManager.PrinterSharingService.BuildUncPath(host, p.ShareName);
+        return list;
+    }
+
+    /// <summary>
+    /// Shares the printer under alias (a suggested name when blank) or stops sharing it. Success
+    /// texts start "แชร์เครื่องพิมพ์แล้ว" or "ยกเลิกการแชร์เครื่องพิมพ์แล้ว"; anything else is the
+    /// failure text.
+    /// </summary>
+    public static string SetPrinterShare(string name, bool share, string alias)
+    {
+        PrinterQueueManager.ActionResult r = PrinterQueueManager.PrinterSharingService.SetPrinterShared(name, share, alias, SuiteLicenseChecker.HasSignedLicense("printer-doctor-share"));
+        if (!r.Success) return r.Message;
+        return (share ? "แชร์เครื่องพิมพ์แล้ว · " : "ยกเลิกการแชร์เครื่องพิมพ์แล้ว · ") + r.Message;
+    }
+}
+namespace PrinterQueueManager {
+    public static partial class PrinterService {
+        /// <summary>
+        /// Runs one printer-doctor command (repair, force-clear, restart, purge…) with its printer
+        /// name in the elevated copy of this program, as the hub's tools do, and waits up to waitMs
+        /// (0: until it exits). Exit code 0 is success.
+        /// </summary>
+        public static ActionResult RunElevatedSelfAction(string action, string arg, int waitMs) {
+            try {
+                var request = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(action + "\n" + arg));
+                using (var p = ElevatedAction.Start("printer-doctor", "--tool printer-doctor " + request)) {
+                    if (p == null) return ActionResult.Fail("เปิดตัวช่วยสิทธิ์ผู้ดูแลระบบไม่สำเร็จ", true);
+                    if (waitMs > 0 && !p.WaitForExit(waitMs)) return ActionResult.Fail("ตัวช่วยสิทธิ์ผู้ดูแลระบบยังทำงานไม่เสร็จ", false);
+                    p.WaitForExit();
+                    return p.ExitCode == 0 ? ActionResult.Ok(ElevatedAction.Result(0, action)) : ActionResult.Fail(ElevatedAction.Result(p.ExitCode, action), p.ExitCode == 3);
+                }
+            } catch (Exception e) { return ActionResult.Fail(e.Message, false); }
+        }
+    }
 }

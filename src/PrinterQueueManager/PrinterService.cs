@@ -17,7 +17,7 @@ using System.Threading;
 
 namespace PrinterQueueManager
 {
-    public static class PrinterService
+    public static partial class PrinterService
     {
         const string SpoolerService = "Spooler";
         static readonly TimeSpan ServiceWait = TimeSpan.FromSeconds(30);
