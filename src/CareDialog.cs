@@ -34,6 +34,7 @@ internal sealed class CareDialog : Form {
     readonly ActionButton primary, secondary;
     readonly Color accent;
     Option first, second;
+    PrinterQueueManager.Ui3Icon glyph;
     /// <summary>
     /// cursor is the y position for the next row. The constructor sets it below the header, each
     /// row adds its height plus a gap, and Finish reads it to place the buttons.
@@ -245,7 +246,7 @@ internal sealed class CareDialog : Form {
     /// button is hidden and Escape maps to the X button.
     /// </summary>
     CareDialog(SuiteHubForm.HubTheme t, PrinterQueueManager.Ui3Icon glyph, string title, string intro, string action, string cancel) {
-        palette = t;
+        palette = t; this.glyph = glyph;
         accent = t.IsDark ? Color.FromArgb(81, 226, 199) : Color.FromArgb(0, 113, 100);
         Text = AccessibleName = title; AutoScaleMode = AutoScaleMode.None; Font = BodyFont; FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterParent; ShowInTaskbar = false; MaximizeBox = MinimizeBox = false; BackColor = t.Card; ForeColor = t.Ink; DoubleBuffered = true;
@@ -262,7 +263,7 @@ internal sealed class CareDialog : Form {
             Shape(g, new Rectangle(1, 1, surface.Width - 3, surface.Height - 3), 18, t.Card, t.Border);
             Color icon = CareDialog.Mix(t.Card, accent, t.IsDark ? 15 : 10);
             Shape(g, new Rectangle(Side, 26, 48, 48), 15, icon, icon);
-            PrinterQueueManager.Ui3IconPainter.DrawIcon(g, glyph, new RectangleF(38, 36, 28, 28), accent);
+            PrinterQueueManager.Ui3IconPainter.DrawIcon(g, this.glyph, new RectangleF(38, 36, 28, 28), accent);
             // Divider 88 pixels above the bottom. Finish sets the height to cursor + 108, so the
             // divider lands at cursor + 20 and the buttons start at cursor + 39.
             using (Pen pen = new Pen(t.Border)) g.DrawLine(pen, Side, surface.Height - 88, Wide - Side, surface.Height - 88);
@@ -378,19 +379,33 @@ internal sealed class CareDialog : Form {
     internal static bool Ask(IWin32Window owner, string title, string message, string action, string cancel = "ยกเลิก") {
         SuiteHubForm.HubTheme t = SuiteHubForm.DialogTheme(owner);
         using (CareDialog d = new CareDialog(t, cancel == null ? PrinterQueueManager.Ui3Icon.Info : PrinterQueueManager.Ui3Icon.ShieldAlert, title, null, action, cancel)) {
-            int paragraphHeight = Measure(message, BodyFont, Inner - 24);
-            // The message area is at most 225 pixels tall and scrolls beyond that. It starts 6
-            // pixels above the cursor, and the cursor then moves to its bottom edge.
-            Panel body = new Panel { AutoScroll = true, Bounds = new Rectangle(Side, d.cursor - 6, Inner, Math.Min(225, paragraphHeight + 4)) };
-            // The label wraps 24 pixels short of the panel width, leaving room for a vertical
-            // scrollbar.
-            Label paragraph = new Label { Text = message, UseMnemonic = false, AutoSize = true, MaximumSize = new Size(Inner - 24, 0), ForeColor = t.Ink };
-            body.Controls.Add(paragraph);
-            d.surface.Controls.Add(body);
-            d.cursor += body.Height - 6;
+            d.Paragraph(message);
             d.Finish(cancel == null ? d.primary : d.secondary);
             return d.Present(owner) == DialogResult.OK;
         }
+    }
+    void Paragraph(string message) {
+        int paragraphHeight = Measure(message, BodyFont, Inner - 24);
+        // The message area is at most 225 pixels tall and scrolls beyond that. It starts 6
+        // pixels above the cursor, and the cursor then moves to its bottom edge.
+        Panel body = new Panel { AutoScroll = true, Bounds = new Rectangle(Side, cursor - 6, Inner, Math.Min(225, paragraphHeight + 4)) };
+        // The label wraps 24 pixels short of the panel width, leaving room for a vertical
+        // scrollbar.
+        Label paragraph = new Label { Text = message, UseMnemonic = false, AutoSize = true, MaximumSize = new Size(Inner - 24, 0), ForeColor = palette.Ink };
+        body.Controls.Add(paragraph);
+        surface.Controls.Add(body);
+        cursor += body.Height - 6;
+    }
+    /// <summary>
+    /// A question whose body comes later: Display sets the window caption, the message and the
+    /// header icon, and focuses the cancel button like Ask, so Enter does not confirm.
+    /// </summary>
+    internal CareDialog(SuiteHubForm.HubTheme t, string title, string action, string cancel)
+        : this(t, PrinterQueueManager.Ui3Icon.ShieldAlert, title, null, action, cancel) { }
+    internal void Display(string caption, string message, PrinterQueueManager.Ui3Icon icon) {
+        Text = caption; glyph = icon;
+        Paragraph(message);
+        Finish(CancelButton == secondary ? (Control)secondary : primary);
     }
     /// <summary>
     /// When the source form is hidden, minimized or not found, the dialog is shown plainly.

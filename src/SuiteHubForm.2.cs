@@ -413,6 +413,7 @@ internal sealed partial class SuiteHubForm : Form
             });
             if (IsDisposed || care!.IsDisposed || !ReferenceEquals(source, stopCare)) return;
             // With one repaint for the whole batch, even a large result list appears at once.
+            results.CheckBoxes = name is not ("PC Doctor" or "Network Doctor" or "Windows Repair");
             results.BeginUpdate();   // one repaint for the batch, not one per row
             try { foreach (var e in entries) results.Items.Add(e); }
             finally { results.EndUpdate(); }

@@ -24,6 +24,7 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 using System.Net.NetworkInformation;
@@ -36,9 +37,15 @@ sealed class CareChecks
   /// </summary>
   internal readonly List<string[]> Rows = new List<string[]>();
   internal readonly List<string> Alerts = new List<string>();
+  /// <summary>
+  /// The same rows as list entries for the care page; a warning row is "Attention" with its advice
+  /// as the remedy.
+  /// </summary>
+  internal readonly List<CareFiles.Entry> Entries = new List<CareFiles.Entry>();
   internal void Add(string name, string value, string advice = "", bool warn = false)
   {
     Rows.Add(new[] { name, value, advice });
+    Entries.Add(new CareFiles.Entry(name, value, advice, warn ? "Attention" : "OK"));
     // The alert text joins the same three cells, so an empty advice leaves a trailing space.
     if (warn) Alerts.Add(name + ": " + value + " " + advice);
   }
@@ -73,6 +80,56 @@ sealed class CareChecks
     return role == true && SuiteLicenseChecker.HasSignedLicense("pc-care-tools");
   }
   internal static string Warranty => Path.Combine(SuiteLicenseChecker.DataFolder, "warranty.date");
+  /// <summary>
+  /// Tag of the row that reports a failed check; an entry, so the file-selection summary can
+  /// count it like any row.
+  /// </summary>
+  internal static readonly CareFiles.Entry Blocked = new CareFiles.Entry { Status = "Risk", Remedy = "ตรวจซ้ำ หรือส่ง PermissionDenied52 ให้ช่าง" };
+  /// <summary>
+  /// One line of the three cells, joined as the saved report joins them.
+  /// </summary>
+  internal static string Row(string name, string value, string advice) => name + " | " + value + " | " + advice;
+  internal static List<CareFiles.Entry> PcDoctor() { var c = new CareChecks(); c.Health(Technician()); return c.Entries; }
+  internal static List<CareFiles.Entry> NetworkDoctor() { var c = new CareChecks(); c.Network(); return c.Entries; }
+  /// <summary>
+  /// What a repair leaves behind: the verdict of the last SFC run in CBS.log and whether Windows
+  /// waits for a restart to finish servicing.
+  /// </summary>
+  internal static List<CareFiles.Entry> WindowsRepair()
+  {
+    var c = new CareChecks();
+    c.Try("SFC", delegate {
+      string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), @"Logs\CBS\CBS.log");
+      if (!File.Exists(log)) { c.Add("SFC", "ไม่พบ CBS.log", "กด “ตรวจ SFC” เพื่อเริ่มตรวจ"); return; }
+      string text;
+      // Only the last 4 MB are read; CBS.log is shared with the servicing stack while it writes.
+      using (var stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+      using (var reader = new StreamReader(stream)) { stream.Seek(Math.Max(0, stream.Length - 4194304), SeekOrigin.Begin); text = reader.ReadToEnd(); }
+      int start = text.LastIndexOf("[SR] Beginning", StringComparison.Ordinal);
+      string when = File.GetLastWriteTime(log).ToString("g");
+      if (start < 0) { c.Add("SFC", "ยังไม่มีผลตรวจ", "CBS.log " + when); return; }
+      string run = text.Substring(start);
+      int failed = Regex.Matches(run, @"\[SR\] Cannot repair member file").Count, repaired = Regex.Matches(run, @"\[SR\] Repair(ed|ing corrupted) file").Count;
+      c.Add("SFC", failed > 0 ? "ซ่อมไม่ได้ " + failed + " ไฟล์" : repaired > 0 ? "ซ่อมแล้ว " + repaired + " ไฟล์" : "ไม่พบไฟล์เสียหาย",
+        failed > 0 ? "ซ่อม DISM + SFC หรือส่ง CBS.log ให้ช่าง" : repaired > 0 ? "เริ่มเครื่องใหม่ให้การซ่อมมีผล" : "CBS.log " + when, failed + repaired > 0);
+    });
+    c.Try("รอเริ่มใหม่", delegate {
+      using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending"))
+        c.Add("รอเริ่มใหม่", key != null ? "มีงานซ่อมรอเริ่มเครื่องใหม่" : "ไม่มีงานค้าง", key != null ? "เริ่มเครื่องใหม่ก่อนตรวจซ้ำ" : "Component Based Servicing", key != null);
+    });
+    return c.Entries;
+  }
+  /// <summary>
+  /// The warranty days left (negative once expired) as plain digits while daily alerts are on and
+  /// a date is saved; otherwise null. The tray reminder speaks up at 1 day or less.
+  /// </summary>
+  internal static string WarrantyNotice()
+  {
+    DateTime expiry;
+    if (!File.Exists(Path.Combine(SuiteLicenseChecker.DataFolder, "care-alerts.enabled")) || !File.Exists(Warranty) ||
+      !DateTime.TryParseExact(File.ReadAllText(Warranty), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out expiry)) return null;
+    return (expiry.Date - DateTime.Today).Days.ToString(CultureInfo.InvariantCulture);
+  }
   internal void Reminders()
   {
     Try("อุณหภูมิระบบ", delegate {
@@ -267,7 +324,52 @@ sealed class CareChecks
 }
 sealed class CareFiles
 {
-  internal sealed class Entry { internal string Path; internal long Size; internal DateTime Written; internal string Kind; }
+  /// <summary>
+  /// A result row of the care page: the list item itself, tagged with itself, with the status and
+  /// remedy the page reads. A file entry gets its cells from Inspect.
+  /// </summary>
+  internal sealed class Entry : System.Windows.Forms.ListViewItem {
+    internal string Path; internal long Size; internal DateTime Written; internal string Kind;
+    internal string Status, Remedy;
+    internal Entry() { Tag = this; }
+    internal Entry(string name, string value, string advice, string status) : base(new[] { name, value, advice }) {
+      Tag = this; Status = status; Remedy = advice;
+      // The raw value tags the status cell, so "Running" and "Stopped" services get their colours.
+      SubItems[1].Tag = value;
+    }
+  }
+  /// <summary>
+  /// Runs the instance scan on a new CareFiles; progress hears where it searches and what it found.
+  /// </summary>
+  internal static CareFiles Scan(CancellationToken stop, string folder, IProgress<string> progress)
+  {
+    var files = new CareFiles();
+    if (progress != null) progress.Report("กำลังค้นหาไฟล์ใน " + (folder ?? Temp) + " • อ่านอย่างเดียว");
+    files.Scan(folder, stop);
+    if (progress != null) progress.Report("พบ " + files.Items.Count + " ไฟล์ • กำลังจัดรายการ");
+    return files;
+  }
+  /// <summary>
+  /// Gives each found file its cells, status and remedy from its kind, and adds one note row when
+  /// the scan was cut short or skipped folders.
+  /// </summary>
+  internal static List<Entry> Inspect(CareFiles files, CancellationToken stop)
+  {
+    var rows = new List<Entry>();
+    foreach (Entry e in files.Items) {
+      stop.ThrowIfCancellationRequested();
+      bool temp = e.Kind == "ไฟล์ชั่วคราว";
+      e.Text = System.IO.Path.GetFileName(e.Path);
+      e.SubItems.Add(string.Format("{0:N1} MB • {1}", e.Size / 1048576.0, e.Kind));
+      e.SubItems.Add(e.Path + " • " + e.Written.ToLocalTime().ToString("g"));
+      e.Status = temp ? "Action" : "Attention";
+      e.Remedy = temp ? "ย้ายไปถังรีไซเคิลได้ • .tmp เกิน 7 วัน" : e.Kind == "ไฟล์ใหญ่" ? "ไฟล์ขนาดใหญ่ • ตรวจว่ายังใช้อยู่ก่อนลบเอง" : "ไฟล์ซ้ำ • เก็บไว้ชุดเดียว ตรวจก่อนลบเอง";
+      rows.Add(e);
+    }
+    if (files.Limited || files.Skipped > 0)
+      rows.Add(new Entry("ค้นหาไม่ครบ", "ข้าม " + files.Skipped + " โฟลเดอร์", files.Limited ? "รายการเกินขีดจำกัด • เลือกโฟลเดอร์ที่เล็กลง" : "ไม่มีสิทธิ์อ่านบางโฟลเดอร์", "Attention"));
+    return rows;
+  }
   internal readonly List<Entry> Items = new List<Entry>();
   internal int Skipped;
   internal bool Limited;
@@ -378,6 +480,12 @@ try {
 if($LASTEXITCODE -ne 0){exit $LASTEXITCODE}
 & ""$env:SystemRoot\System32\sfc.exe"" /scannow
 exit $LASTEXITCODE":@"& ""$env:SystemRoot\System32\sfc.exe"" /verifyonly; exit $LASTEXITCODE";
+    return Elevated(script);
+  }
+  /// <summary>
+  /// Runs the script in a visible elevated PowerShell and waits for its exit code.
+  /// </summary>
+  internal static int Elevated(string script) {
     string powershell=Path.Combine(Environment.SystemDirectory,@"WindowsPowerShell\v1.0\powershell.exe");
     // EncodedCommand expects Base64 of UTF-16LE text, which Encoding.Unicode produces, so the
     // quotes in the script need no escaping.
@@ -387,5 +495,53 @@ exit $LASTEXITCODE":@"& ""$env:SystemRoot\System32\sfc.exe"" /verifyonly; exit $
         UseShellExecute=true,Verb="runas"};
     // Blocks until PowerShell ends, which for DISM and sfc can take a long time.
     using(Process process=Process.Start(info)){process.WaitForExit();return process.ExitCode;}
+  }
+}
+/// <summary>
+/// Starts the Windows repair for the care page. Machines the normal run does not suit (a virtual
+/// machine, BitLocker on the system drive, or a legacy BIOS start on UEFI firmware) get Safe Mode
+/// prepared instead: the repair runs at the next start and the normal start comes back after it.
+/// </summary>
+static class WindowsRepairRunner {
+  internal static bool WillPrepareSafeMode() {
+    try {
+      using (var search = new ManagementObjectSearcher("SELECT Manufacturer,Model FROM Win32_ComputerSystem"))
+      using (var rows = search.Get())
+        foreach (ManagementBaseObject row in rows) using (row) {
+          string machine = (row["Manufacturer"] + " " + row["Model"]).ToLowerInvariant();
+          if (new[] { "virtual", "vmware", "qemu", "kvm", "xen", "innotek" }.Any(machine.Contains)) return true;
+        }
+      var scope = new ManagementScope(@"\\.\root\CIMV2\Security\MicrosoftVolumeEncryption");
+      string system = Path.GetPathRoot(Environment.SystemDirectory).TrimEnd('\\');
+      using (var search = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT DriveLetter,ProtectionStatus FROM Win32_EncryptableVolume")))
+      using (var rows = search.Get())
+        foreach (ManagementBaseObject row in rows) using (row)
+          if (string.Equals(Convert.ToString(row["DriveLetter"]), system, StringComparison.OrdinalIgnoreCase) && Convert.ToInt32(row["ProtectionStatus"]) == 1) return true;
+    } catch (Exception ex) { CareLog.Record("repair-mode", ex); }
+    try {
+      using (var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control"))
+      using (var secure = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\SecureBoot\State"))
+        // PEFirmwareType 1 is a BIOS start; a SecureBoot state key exists only on UEFI firmware.
+        return key != null && Convert.ToInt32(key.GetValue("PEFirmwareType", 0)) == 1 && secure != null;
+    } catch (Exception ex) { CareLog.Record("repair-mode", ex); return false; }
+  }
+  /// <summary>
+  /// true once the repair has run in the elevated window (a missing restore point, exit code 81,
+  /// means it did not). With safe, Safe Mode is prepared and false is returned: nothing has been
+  /// repaired yet. UAC refusal and a failed technician check throw.
+  /// </summary>
+  internal static bool Prepare(System.Windows.Forms.Form owner, bool repair, bool safe) {
+    if (!safe) return CareRepair.Run(repair) != 81;
+    if (!CareChecks.Technician()) throw new UnauthorizedAccessException();
+    string sfc = repair ? "DISM.exe /Online /Cleanup-Image /RestoreHealth & sfc.exe /scannow" : "sfc.exe /verifyonly";
+    int code = CareRepair.Elevated(@"
+$ErrorActionPreference='Stop'
+& bcdedit.exe /set '{current}' safeboot " + (repair ? "network" : "minimal") + @"
+if($LASTEXITCODE -ne 0){exit $LASTEXITCODE}
+Set-ItemProperty 'HKLM:\SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce' '*PCCareRepair' ('cmd.exe /k ""cd /d %SystemRoot%\System32 & " + sfc + @" & bcdedit.exe /deletevalue {current} safeboot""')
+exit 0");
+    if (code != 0) throw new InvalidOperationException("Safe Mode: exit " + code);
+    // Nothing is repaired before the restart, so the page reports that the repair has not started.
+    return false;
   }
 }
