@@ -168,6 +168,23 @@ internal static class FileShareEngine
         return new string(chars).Trim();
     }
 
+    /// <summary>
+    /// Shares a folder for everyone on the LAN, read-only or read/write, through net.exe (admin).
+    /// The name is cleaned first; the account is Everyone under its name in this Windows language.
+    /// </summary>
+    internal static string ShareFolder(string name, string path, bool write)
+    {
+        name = CleanName(name);
+        if (name.Length == 0) return "ตั้งชื่อแชร์ก่อน";
+        if (string.IsNullOrWhiteSpace(path) || path.Contains("\"") || !Directory.Exists(path)) return "เลือกโฟลเดอร์ที่มีอยู่ในเครื่องนี้ก่อน";
+        string everyone = "Everyone";
+        try { everyone = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null).Translate(typeof(System.Security.Principal.NTAccount)).Value; }
+        catch (Exception) { }
+        // A closing backslash is doubled so it does not escape the quote after it (C:\ stays C:\).
+        return RunNet("share \"" + name + "=" + (path.EndsWith("\\") ? path + "\\" : path) + "\" /GRANT:\"" + everyone + "\"," + (write ? "CHANGE" : "READ"),
+            "แชร์โฟลเดอร์ " + name + (write ? " แบบอ่าน/เขียนแล้ว" : " แบบอ่านอย่างเดียวแล้ว"));
+    }
+
     private static string RunNet(string args, string okMsg)
     {
         try

@@ -73,6 +73,7 @@ public class FileShareTests
         Assert.Equal("เปิดโปรไฟล์แชร์ไม่สำเร็จ", FileShareEngine.OpenProfiles());
         Assert.Equal(4, FileShareEngine.StopProfile("Docs"));
         Assert.Empty(FileShareEngine.ListShares());
+        Assert.StartsWith("เรียก net.exe ไม่สำเร็จ: ", FileShareEngine.ShareFolder("Docs", Path.GetTempPath(), false));
     }
 
     // ---- rules ----
@@ -107,6 +108,14 @@ public class FileShareTests
         Assert.Equal(0, RunPwsh("function Remove-SmbShare { param($Name, [switch]$Force, $ErrorAction) Write-Output ('removed ' + $Name) }\n" + script, out output));
         Assert.Equal("removed เอกสาร ร้าน", output.Trim());
         Assert.Equal(1, RunPwsh("function Remove-SmbShare { param($Name, [switch]$Force, $ErrorAction) throw 'no such share' }\n" + script, out output));
+    }
+
+    [Fact]
+    public void ShareFolderNeedsANameAndAnExistingFolderBeforeNet()
+    {
+        Assert.Equal("ตั้งชื่อแชร์ก่อน", FileShareEngine.ShareFolder(" !!? ", Path.GetTempPath(), true));
+        Assert.Equal("เลือกโฟลเดอร์ที่มีอยู่ในเครื่องนี้ก่อน", FileShareEngine.ShareFolder("Docs", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), true));
+        Assert.Equal("เลือกโฟลเดอร์ที่มีอยู่ในเครื่องนี้ก่อน", FileShareEngine.ShareFolder("Docs", "C:\\a\"b", true));
     }
 
     [Fact]
