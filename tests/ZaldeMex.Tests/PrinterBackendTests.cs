@@ -213,3 +213,62 @@ public class PrinterServiceTests
         Assert.Contains("เครื่องพิมพ์ 0 เครื่อง", PrinterService.BuildDiagnosticReport(null, null, null, null));
     }
 }
+
+// Job 5: a new copy replaces only older verified copies of itself in its own session; a queue
+// counts as busy while any job is active or a printer reports printing.
+public class PrinterHandoverTests
+{
+    static RunningInstanceInfo Copy(int pid, int session, string version, string product = "Printer Doctor")
+    {
+        return new RunningInstanceInfo { Pid = pid, SessionId = session, Version = new Version(version), ProductName = product, CompanyName = " Evvorix and Network " };
+    }
+
+    [Fact]
+    public void DecideReplacesOnlyOlderVerifiedCopiesInThisSession()
+    {
+        var current = new Version(1, 4, 9);
+        HandoverDecision d = SingleInstanceHandover.Decide(current, 10, 1, new[] {
+            Copy(10, 1, "1.4.0"), Copy(11, 1, "1.4.7"), Copy(12, 2, "1.3.0"), Copy(13, 1, "1.2.0", "Other Tool") });
+        Assert.Equal(HandoverAction.ReplaceOlder, d.Action);
+        Assert.Equal(new[] { 11 }, d.OlderInstances.Select(c => c.Pid).ToArray());
+
+        d = SingleInstanceHandover.Decide(current, 10, 1, new[] { Copy(11, 1, "1.4.7"), Copy(14, 1, "1.4.9") });
+        Assert.Equal(HandoverAction.ActivateExisting, d.Action);
+        Assert.Empty(d.OlderInstances);
+        Assert.Equal(HandoverAction.ActivateExisting, SingleInstanceHandover.Decide(null, 10, 1, new[] { Copy(11, 1, "1.0") }).Action);
+    }
+
+    [Fact]
+    public void ActivePrintingFollowsJobsBeforePrinterCounts()
+    {
+        var office = new PrinterInfo { Name = "Office", JobCount = 1 };
+        var printed = new PrintJobInfo { PrinterName = "office", StatusMask = NativeSpooler.JOB_STATUS_PRINTED };
+        Assert.False(Updater.HasActivePrinting(new[] { office }, new[] { printed }));
+        Assert.True(Updater.HasActivePrinting(new[] { office }, null));
+        Assert.True(Updater.HasActivePrinting(null, new[] { printed, new PrintJobInfo { PrinterName = "Office", StatusMask = NativeSpooler.JOB_STATUS_PRINTED | NativeSpooler.JOB_STATUS_DELETING } }));
+        Assert.True(Updater.HasActivePrinting(null, new[] { new PrintJobInfo { PrinterName = "Office" } }));
+        Assert.True(Updater.HasActivePrinting(new[] { new PrinterInfo { Name = "Label", ExtendedPrinterStatus = 4 } }, new PrintJobInfo[0]));
+    }
+}
+
+// Job 1, the licence side: the embedded key is a public key only, and with no server and no token
+// every module stays locked.
+public class PrinterLicenceTests
+{
+    [Fact]
+    public void LicenceStaysLockedWithTheEmbeddedPublicKey()
+    {
+        using (var rsa = new System.Security.Cryptography.RSACryptoServiceProvider())
+        {
+            rsa.PersistKeyInCsp = false;
+            rsa.FromXmlString(SuiteLicenseChecker.PublicKey());
+            Assert.True(rsa.PublicOnly);
+            Assert.Equal(2048, rsa.KeySize);
+        }
+        Assert.False(SuiteLicenseChecker.HasSignedLicense("printer-doctor"));
+        Assert.Null(SuiteLicenseChecker.Bearer("printer-doctor-share"));
+        Assert.False(SuiteLicenseChecker.VerifyBearer("printer-doctor", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"p\":\"e30=\",\"s\":\"AAAA\"}"))));
+        Assert.Equal(LicState.Locked, HostedLicense.Printer("printer-doctor").State);
+        Assert.False(LicenseManager.Allowed);
+    }
+}
