@@ -141,7 +141,10 @@ internal sealed class FileShareForm : Form
         return address == "—" ? item.UncPath : "\\\\" + address + "\\" + item.ShareName;
     }
 
-    void LoadShares()
+    /// <summary>
+    /// Re-reads the list; after an action its answer stays in the status line instead of the count.
+    /// </summary>
+    void LoadShares(string result = null)
     {
         refresh.Enabled = copy.Enabled = stop.Enabled = false;
         ThreadPool.QueueUserWorkItem(delegate
@@ -154,7 +157,7 @@ internal sealed class FileShareForm : Form
                 foreach (LanFolderItem item in found)
                     shares.Items.Add(new ListViewItem(new[] { item.ShareName, item.LocalPath, AddressFor(item, address) }) { Tag = item });
                 refresh.Enabled = true;
-                state.Text = found.Count == 0 ? "ยังไม่พบโฟลเดอร์ที่แชร์ในเครื่องนี้" : "พบโฟลเดอร์ที่แชร์ " + found.Count + " รายการ · เลือกเพื่อคัดลอกพาธหรือหยุดแชร์";
+                state.Text = result ?? (found.Count == 0 ? "ยังไม่พบโฟลเดอร์ที่แชร์ในเครื่องนี้" : "พบโฟลเดอร์ที่แชร์ " + found.Count + " รายการ · เลือกเพื่อคัดลอกพาธหรือหยุดแชร์");
             });
         });
     }
@@ -172,9 +175,7 @@ internal sealed class FileShareForm : Form
         LanFolderItem item = Selected();
         if (item == null) return;
         // RemoveShare asks first, then checks the licence and runs the elevated helper.
-        string result = HostedSharingActions.RemoveShare(item.ShareName);
-        state.Text = result;
-        LoadShares();
+        LoadShares(HostedSharingActions.RemoveShare(item.ShareName));
     }
 
     void PickFolder()
@@ -196,7 +197,7 @@ internal sealed class FileShareForm : Form
         ThreadPool.QueueUserWorkItem(delegate
         {
             string result = FileShareEngine.ShareFolder(name, path, write);
-            Post(delegate { shareRead.Enabled = shareWrite.Enabled = true; state.Text = result; LoadShares(); });
+            Post(delegate { shareRead.Enabled = shareWrite.Enabled = true; LoadShares(result); });
         });
     }
 
@@ -210,7 +211,7 @@ internal sealed class FileShareForm : Form
         ThreadPool.QueueUserWorkItem(delegate
         {
             string result = action();
-            Post(delegate { button.Enabled = true; state.Text = result; LoadShares(); });
+            Post(delegate { button.Enabled = true; LoadShares(result); });
         });
     }
 
