@@ -163,7 +163,8 @@ function Update-Lists {
     foreach ($user in @(Get-LocalUser -ErrorAction SilentlyContinue | Where-Object { $_.Enabled })) {
         [void]$account.Items.Add($env:COMPUTERNAME + '\' + $user.Name)
     }
-    $account.Text = if ($text) { $text } else { 'Everyone' }
+    if (-not $text) { $text = 'Everyone' }
+    $account.Text = $text
     Update-Access
 }
 
