@@ -12,7 +12,7 @@ namespace PrinterQueueManager
 {
     public class KvGrid : Control, IMeasure
     {
-        readonly List<KeyValuePair<string, string>> _rows = new List<KeyValuePair<string, string>>();
+        internal readonly List<KeyValuePair<string, string>> Rows = new List<KeyValuePair<string, string>>();
         const TextFormatFlags Wrap = TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl;
 
         public KvGrid()
@@ -25,7 +25,7 @@ namespace PrinterQueueManager
         /// <summary>A null value shows as "-".</summary>
         public void Add(string label, string value)
         {
-            _rows.Add(new KeyValuePair<string, string>(label ?? "", string.IsNullOrEmpty(value) ? "-" : value));
+            Rows.Add(new KeyValuePair<string, string>(label ?? "", string.IsNullOrEmpty(value) ? "-" : value));
             Invalidate();
         }
 
@@ -35,7 +35,7 @@ namespace PrinterQueueManager
         int LabelWidth(int width)
         {
             int w = 0;
-            foreach (var r in _rows) w = Math.Max(w, TextRenderer.MeasureText(r.Key, LabelFont, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Width);
+            foreach (var r in Rows) w = Math.Max(w, TextRenderer.MeasureText(r.Key, LabelFont, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Width);
             return Math.Min(w + IosTheme.Px(12), width * 2 / 5);
         }
 
@@ -49,7 +49,7 @@ namespace PrinterQueueManager
         public int MeasureHeight(int width)
         {
             int labelW = LabelWidth(width), h = 0;
-            foreach (var r in _rows) h += RowHeight(r, labelW, width - labelW);
+            foreach (var r in Rows) h += RowHeight(r, labelW, width - labelW);
             return h;
         }
 
@@ -58,9 +58,9 @@ namespace PrinterQueueManager
             Graphics g = e.Graphics;
             g.Clear(BackColor);
             int labelW = LabelWidth(Width), valueW = Width - labelW, y = 0;
-            for (int i = 0; i < _rows.Count; i++)
+            for (int i = 0; i < Rows.Count; i++)
             {
-                var r = _rows[i];
+                var r = Rows[i];
                 int h = RowHeight(r, labelW, valueW);
                 if (i > 0) using (var sep = new Pen(IosTheme.Separator)) g.DrawLine(sep, 0, y, Width, y);
                 int pad = IosTheme.Px(6);

@@ -7,9 +7,13 @@ using PrinterQueueManager;
 using Xunit;
 
 /// <summary>
-/// The rules the printer screens' painting rests on. IosTheme and Ui3Theme are static, so every
-/// class that switches them shares this collection and runs one at a time.
+/// IosTheme and Ui3Theme are static: classes that switch them share this collection, which runs
+/// alone, apart from the parallel tests.
 /// </summary>
+[CollectionDefinition("Theme", DisableParallelization = true)]
+public class ThemeCollection { }
+
+/// <summary>The rules the printer screens' painting rests on.</summary>
 [Collection("Theme")]
 public class UiKitTests
 {
