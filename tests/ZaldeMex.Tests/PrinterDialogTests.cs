@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using PrinterQueueManager;
 using Xunit;
 
@@ -11,8 +14,49 @@ using Xunit;
 /// computer rename.
 /// </summary>
 [Collection("Theme")]
-public class PrinterDialogTests
+public class PrinterDialogTests : IDisposable
 {
+    // The dialogs write history, usage counters and licence state under these folders.
+    static readonly string[] Vars = { "PD_DATA_DIR", "XDG_CONFIG_HOME", "DORROLINSUITE_DATA_DIR" };
+    readonly string[] saved = Vars.Select(Environment.GetEnvironmentVariable).ToArray();
+    readonly string root = Path.Combine(Path.GetTempPath(), "printer-dialogs-" + Guid.NewGuid().ToString("N"));
+
+    public PrinterDialogTests()
+    {
+        foreach (string v in Vars) Environment.SetEnvironmentVariable(v, Path.Combine(root, v));
+    }
+
+    public void Dispose()
+    {
+        for (int i = 0; i < Vars.Length; i++) Environment.SetEnvironmentVariable(Vars[i], saved[i]);
+        try { Directory.Delete(root, true); } catch { }
+    }
+
+    static IEnumerable<Control> All(Control c)
+    {
+        foreach (Control child in c.Controls) { yield return child; foreach (Control d in All(child)) yield return d; }
+    }
+
+    static T Find<T>(Control root, Func<T, bool> match) where T : Control
+    {
+        return All(root).OfType<T>().Where(c => c.Visible).FirstOrDefault(match);
+    }
+
+    static void Click(Control c)
+    {
+        Assert.NotNull(c);
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
+    }
+
+    /// <summary>Runs the message loop until the condition holds (work posted back through BeginInvoke).</summary>
+    static void PumpUntil(Func<bool> done, int seconds = 15)
+    {
+        DateTime end = DateTime.Now.AddSeconds(seconds);
+        while (!done() && DateTime.Now < end) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+        Assert.True(done(), "timed out");
+    }
+
+    static string StepTitle(Form f) { var h = Find<TestStepHeader>(f, x => true); return h == null ? null : h.Title; }
     /// <summary>
     /// Renders one page the way PrintDocument's PrintPage does: PrintPageEventArgs over a bitmap
     /// the size of the paper (hundredths of an inch at 100 dpi, so one pixel per unit).
@@ -118,5 +162,120 @@ public class PrinterDialogTests
         foreach (TestKind kind in Enum.GetValues(typeof(TestKind)))
             Assert.Equal(kind == TestKind.Queue, TestPageCatalog.QuestionsFor(kind, true).Count == 0);
         Assert.NotEqual(TestPageCatalog.QuestionsFor(TestKind.Quick, true)[0].Question, TestPageCatalog.QuestionsFor(TestKind.Quick, false)[0].Question);
+    }
+
+    [Fact]
+    public void WizardStepsThroughTheQuestionsAndTheAnswersReachTheResult()
+    {
+        var printers = new List<PrinterInfo> { new PrinterInfo { Name = "Office Inkjet", DriverName = "EPSON L3210 Series", IsDefault = true } };
+        using (var d = new TestPageDialog(printers, null, null, null))
+        {
+            d.Show();
+            // The pick panel offers the inkjet sets with the quick one chosen.
+            var print = Find<IosButton>(d, b => b.Text == "พิมพ์ชุด \"ด่วน\"");
+            Click(print);
+            // Mono here has no printer: the print thread's failure comes back as the failure step.
+            PumpUntil(() => StepTitle(d) == "พิมพ์ไม่สำเร็จ");
+            // As a printer would, the page goes out: the same hand-back with success.
+            typeof(TestPageDialog).GetMethod("AfterPrint", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(d, new object[] { ActionResult.Ok("ส่งหน้าทดสอบแล้ว") });
+            Click(Find<IosButton>(d, b => b.Text == "เริ่มดูผล"));
+            List<TestQuestion> qs = TestPageCatalog.QuestionsFor(TestKind.Quick, true);
+            Assert.Equal(qs[0].Question, StepTitle(d));
+            Click(Find<IosButton>(d, b => b.Text == "ใช่"));
+            Assert.Equal(qs[1].Question, StepTitle(d));
+            Click(Find<IosButton>(d, b => b.Text == "ไม่"));
+            Click(Find<IosButton>(d, b => b.Text == "ใช่"));
+            // Only the "no" answer becomes a finding, with its cause and fix.
+            Assert.Equal("พบปัญหา 1 อย่าง", StepTitle(d));
+            Assert.NotNull(Find<Label>(d, l => l.Text == qs[1].ProblemTitle));
+            Assert.NotNull(Find<Label>(d, l => l.Text == qs[1].ProblemFix));
+            Assert.Null(Find<Label>(d, l => l.Text == qs[0].ProblemTitle));
+            Assert.EndsWith("|ทดสอบชุดด่วน Office Inkjet: " + qs[1].ProblemTitle, CustomerSettings.ReadHistory()[0]);
+        }
+    }
+
+    [Fact]
+    public void DriverInfoDialogShowsThePrintersRows()
+    {
+        var p = new PrinterInfo { Name = "Canon G3010 series", DriverName = "Canon G3010 series", PortName = "USB001" };
+        p.Driver = new DriverAnalysis { DriverName = "Canon G3010 series", Manufacturer = "Canon", VersionString = "3.10.0.0", DriverDate = "2022-05-01", IsWhqlSigned = true };
+        List<KeyValuePair<string, string>> rows = null;
+        string header = null;
+        var t = new Timer { Interval = 300 };
+        t.Tick += delegate
+        {
+            t.Stop();
+            Form f = Application.OpenForms.Cast<Form>().Last();
+            rows = All(f).OfType<KvGrid>().SelectMany(k => k.Rows).ToList();
+            header = All(f).OfType<StatusHeader>().Select(h => h.Subtitle).FirstOrDefault();
+            f.Close();
+        };
+        t.Start();
+        DriverInfoDialog.Show(null, p, null);
+        t.Dispose();
+        Assert.Equal("Canon G3010 series", header);
+        Assert.Equal(new[] { "เครื่องพิมพ์", "Driver", "ผู้ผลิต Driver", "ลายเซ็นดิจิทัล", "เวอร์ชัน" }, rows.Select(r => r.Key).ToArray());
+        Assert.Equal("Canon", rows[2].Value);
+        Assert.Equal("ผ่านการรับรอง Microsoft (WHQL)", rows[3].Value);
+        Assert.Equal("3.10.0.0 · 2022-05-01", rows[4].Value);
+    }
+
+    [Fact]
+    public void RenameRefusesBadNamesAndAGoodOneReachesTheRenameService()
+    {
+        string name, error;
+        Assert.True(ComputerRenameService.ValidateName(" shop-pc01 ", out name, out error));
+        Assert.Equal("SHOP-PC01", name);
+        Assert.True(ComputerRenameService.ValidateName(new string('A', 15), out name, out error));
+        foreach (string bad in new[] { "", "123", "-AB", "AB-", new string('A', 16), "SHOP_PC", "ร้านค้า", "SHOP PC" })
+        {
+            Assert.False(ComputerRenameService.ValidateName(bad, out name, out error), bad);
+            Assert.StartsWith("ใช้ A-Z ตัวเลข หรือขีดกลาง 1–15 ตัว", error);
+        }
+        Assert.Equal("ต้องเปิดใช้งานคีย์แชร์ก่อน", ComputerRenameService.Rename("SHOP-PC01", false).Message);
+        Assert.StartsWith("ใช้ A-Z", ComputerRenameService.Rename("-AB", true).Message);
+        Assert.StartsWith("ชื่อใหม่ตรงกับชื่อเดิม", ComputerRenameService.Rename(Environment.MachineName.ToLowerInvariant(), true).Message);
+        // A good name goes on to Windows (WMI Win32_ComputerSystem.Rename); Mono has no WMI, so it
+        // ends in the service's own failure.
+        ActionResult r = ComputerRenameService.Rename("SHOP-PC01", true);
+        Assert.False(r.Success);
+        Assert.StartsWith("เปลี่ยนชื่อไม่สำเร็จ", r.Message);
+        // The dialog, without the share key, refuses before renaming.
+        using (var d = new ComputerRenameDialog())
+        {
+            d.Show();
+            Find<TextBox>(d, b => b.AccessibleName == "ชื่อคอมพิวเตอร์ใหม่").Text = "SHOP-PC01";
+            Find<CheckBox>(d, c => true).Checked = true;
+            var apply = Find<Button>(d, b => b.Text == "เปลี่ยนชื่อและรีสตาร์ต");
+            Assert.True(apply.Enabled);
+            apply.PerformClick();
+            Assert.NotNull(Find<WrapLabel>(d, l => l.Text == "ต้องเปิดใช้งานคีย์แชร์ก่อน"));
+        }
+    }
+
+    [Fact]
+    public void LicenceDialogStaysLockedAndChecksOnlyWellFormedKeys()
+    {
+        LicenseManager.Start();
+        PumpUntil(() => !LicenseManager.MachineCode.StartsWith("กำลัง"));
+        using (var d = new LicenseDialog(null))
+        {
+            d.Show();
+            Assert.Equal(LicenseManager.MachineCode, Find<TextBox>(d, b => b.AccessibleName == "รหัสเครื่องขอคีย์หลัก").Text);
+            Assert.False(LicenseManager.Allowed);
+            Assert.Contains(All(d).OfType<StatusHeader>(), h => h.Tone == IosTone.Danger && h.Title.StartsWith("คีย์หลัก"));
+            TextBox key = Find<TextBox>(d, b => b.AccessibleName == "คีย์หลัก");
+            Func<WrapLabel> refused = () => Find<WrapLabel>(d, l => l.Text.StartsWith("รูปแบบคีย์ไม่ถูกต้อง"));
+            key.Text = "DRARILIO-1234";
+            Click(Find<IosButton>(d, b => b.Text == "เปิดใช้งานคีย์หลัก"));
+            Assert.NotNull(refused());
+            // A key in the right form goes to the licence server, which is not reachable here.
+            key.Text = LicenseFormat.NewKey();
+            Click(Find<IosButton>(d, b => b.Text == "เปิดใช้งานคีย์หลัก"));
+            PumpUntil(() => Find<WrapLabel>(d, l => l.Text.StartsWith("เชื่อมต่อร้านไม่ได้")) != null);
+            Assert.False(LicenseManager.Allowed);
+            Assert.NotNull(Find<IosButton>(d, b => b.Text == "เปิดใช้งานคีย์หลัก" && b.Enabled));
+        }
     }
 }
