@@ -106,19 +106,15 @@ namespace PrinterQueueManager
         }
 
         /// <summary>
-        /// Rounded rectangle path, built as MonitorWindow.RoundedRect builds it: the diameter is
-        /// capped by the shorter side, so a radius of half the height gives a capsule.
+        /// Rounded rectangle path: the monitor's MonitorWindow.RoundedRect, whose diameter is capped
+        /// by the shorter side, so a radius of half the height gives a capsule. A zero radius or an
+        /// empty box gives the plain rectangle.
         /// </summary>
         public static GraphicsPath Round(RectangleF r, float radius)
         {
-            float d = Math.Min(radius * 2f, Math.Min(r.Width, r.Height));
+            if (radius > 0 && r.Width > 0 && r.Height > 0) return ZaldeMex.MonitorWindow.RoundedRect(r, radius);
             GraphicsPath path = new GraphicsPath();
-            if (d <= 0) { path.AddRectangle(r); return path; }
-            path.AddArc(r.X, r.Y, d, d, 180f, 90f);
-            path.AddArc(r.Right - d, r.Y, d, d, 270f, 90f);
-            path.AddArc(r.Right - d, r.Bottom - d, d, d, 0f, 90f);
-            path.AddArc(r.X, r.Bottom - d, d, d, 90f, 90f);
-            path.CloseFigure();
+            path.AddRectangle(r);
             return path;
         }
 
