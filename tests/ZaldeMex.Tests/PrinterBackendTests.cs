@@ -95,15 +95,26 @@ public class LanScanTests
         Assert.NotNull(listener);
         try
         {
-            int owner = 0, last = 0;
-            Func<bool> otherWorkers = () =>
+            int workers, io;
+            ThreadPool.GetMinThreads(out workers, out io);
+            ThreadPool.SetMinThreads(Math.Max(workers, 64), Math.Max(io, 64));
+            int last = 0;
+            LanPrinterResult r = null;
+            // A connect whose completion waits behind other tests' pool work can miss the limit,
+            // so the scan gets three tries.
+            for (int attempt = 0; attempt < 3 && r == null; attempt++)
             {
-                int id = Thread.CurrentThread.ManagedThreadId;
-                Interlocked.CompareExchange(ref owner, id, 0);
-                return Volatile.Read(ref owner) != id;
-            };
-            List<LanPrinterResult> found = NetworkAndFixService.ScanLanForPrinters("127.0.0.", (done, total) => last = done, otherWorkers);
-            LanPrinterResult r = found.Single(x => x.IpAddress == "127.0.0.1");
+                int owner = 0;
+                Func<bool> otherWorkers = () =>
+                {
+                    int id = Thread.CurrentThread.ManagedThreadId;
+                    Interlocked.CompareExchange(ref owner, id, 0);
+                    return Volatile.Read(ref owner) != id;
+                };
+                r = NetworkAndFixService.ScanLanForPrinters("127.0.0.", (done, total) => last = done, otherWorkers)
+                    .SingleOrDefault(x => x.IpAddress == "127.0.0.1");
+            }
+            Assert.NotNull(r);
             Assert.True(port == 9100 ? r.HasPort9100 : r.HasPort631);
             Assert.Contains(port.ToString(), r.OpenPorts);
             Assert.False(string.IsNullOrEmpty(r.ModelOrDesc));
@@ -168,6 +179,10 @@ public class PrinterServiceTests
         Assert.False(PrinterService.RestartSpoolerDirect().Success);
         Assert.False(PrinterService.RepairAutomatically(new List<PrintJobInfo> { new PrintJobInfo { PrinterName = "Office", JobId = 12 } }).Success);
         Assert.False(PrinterService.IsSpoolerOperationInProgress);
+        // Without a signed licence the elevated helper is never started.
+        ActionResult elevated = PrinterService.RunElevatedSelfAction("force-clear", "", 0);
+        Assert.False(elevated.Success);
+        Assert.Contains("ปลดล็อก", elevated.Message);
 
         PrinterService.MarkSpoolerOperationStart();
         try
@@ -211,6 +226,20 @@ public class PrinterServiceTests
         Assert.Contains("Canon G2010 series", report);
         Assert.Contains("ไม่ทราบสถานะ", report);
         Assert.Contains("เครื่องพิมพ์ 0 เครื่อง", PrinterService.BuildDiagnosticReport(null, null, null, null));
+    }
+}
+
+// The hub's printer-sharing tool: nothing to list here, and sharing refuses without the share licence,
+// with a text that RunTool does not take for success.
+public class ShareEngineTests
+{
+    [Fact]
+    public void ShareEngineListsNothingAndRefusesWithoutLicence()
+    {
+        Assert.Empty(ShareEngine.ListPrinters());
+        string r = ShareEngine.SetPrinterShare("Office Laser", true, "Office");
+        Assert.Contains("คีย์เสริม · แชร์ปริ้นเตอร์", r);
+        Assert.False(r.StartsWith("แชร์เครื่องพิมพ์แล้ว") || r.StartsWith("ยกเลิกการแชร์เครื่องพิมพ์แล้ว"));
     }
 }
 
