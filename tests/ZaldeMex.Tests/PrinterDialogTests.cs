@@ -196,6 +196,28 @@ public class PrinterDialogTests : IDisposable
     }
 
     [Fact]
+    public void QueueTestWatchesThePrintersQueueForItsOwnJobs()
+    {
+        var printers = new List<PrinterInfo> { new PrinterInfo { Name = "Office Inkjet", DriverName = "EPSON L3210 Series" } };
+        using (var d = new TestPageDialog(printers, "office inkjet", null, null))
+        {
+            d.Show();
+            // The queue set is the last of the six inkjet rows; the customer clicks it.
+            var options = Find<TestOptionList>(d, o => true);
+            typeof(Control).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(options,
+                new object[] { new MouseEventArgs(MouseButtons.Left, 1, 20, options.Height * 11 / 12, 0) });
+            Click(Find<IosButton>(d, b => b.Text == "พิมพ์ชุด \"คิวงาน\""));
+            PumpUntil(() => StepTitle(d) == "พิมพ์ไม่สำเร็จ");
+            typeof(TestPageDialog).GetMethod("AfterPrint", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(d, new object[] { ActionResult.Ok("ส่งงานทดสอบคิว 3 งานแล้ว") });
+            // The watch polls the printer's jobs for the test's document names; the spooler here
+            // lists none, so the three jobs count as gone on the first poll.
+            Assert.Equal("กำลังตรวจคิวงาน...", StepTitle(d));
+            PumpUntil(() => StepTitle(d) == "คิวงานไหลปกติ");
+        }
+    }
+
+    [Fact]
     public void DriverInfoDialogShowsThePrintersRows()
     {
         var p = new PrinterInfo { Name = "Canon G3010 series", DriverName = "Canon G3010 series", PortName = "USB001" };
