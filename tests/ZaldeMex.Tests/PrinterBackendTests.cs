@@ -19,6 +19,9 @@ public class PrinterBackendTests
         Assert.Equal(key, LicenseFormat.Canonical(key));
         Assert.Equal(key, LicenseFormat.Canonical(body.ToLowerInvariant()));
         Assert.Equal(key, LicenseFormat.Canonical(" drarilio " + body.Substring(0, 4) + " " + body.Substring(4, 4) + " " + body.Substring(8)));
+        // USB Drive Protection reads the same key format.
+        Assert.Equal(key, UsbGuard.LicenseFormat.Canonical(key));
+        Assert.Equal(key, UsbGuard.LicenseFormat.Canonical(body));
     }
 
     [Fact]
