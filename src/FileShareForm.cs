@@ -87,7 +87,8 @@ internal sealed class FileShareForm : Form
             shares.Items.Add(new ListViewItem(new[] { "แบบฟอร์ม", "C:\\Forms", "\\\\SHOP-PC\\แบบฟอร์ม" }));
             foreach (Control c in new Control[] { refresh, copy, stop, folder, pick, shareName, shareRead, shareWrite, profiles, firewall }) c.Enabled = false;
         }
-        else LoadShares();
+        // The first read starts once the window exists, so its answer has a handle to come back to.
+        else Load += delegate { LoadShares(); };
         ApplyMasterTheme(false);
     }
 

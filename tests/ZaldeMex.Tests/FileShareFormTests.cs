@@ -6,9 +6,9 @@ using System.Windows.Forms;
 using Xunit;
 
 // Folder Sharing screen: FileShareForm as the hub hosts it (preview, or live behind the licence
-// check) and the hub's elevated folder-sharing tool. One collection with the other screens of this
-// area, so only one test at a time pumps window messages.
-[Collection("DORROLINSUITE_DATA_DIR")]
+// check) and the hub's elevated folder-sharing tool. In the non-parallel Theme collection, so no
+// other test pumps window messages meanwhile.
+[Collection("Theme")]
 public class FileShareFormTests
 {
     static T Field<T>(object target, string name)
