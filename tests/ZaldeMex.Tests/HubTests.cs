@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -67,6 +68,47 @@ public class HubTests : IDisposable
         Assert.True(Shown(Get(f, "overview")));
         Assert.False(Shown(Get(f, "workspace")));
         Assert.True(f.Visible);
+    }
+
+    /// <summary>
+    /// The tray menu that SetupTray hands to the form's Disposed handler.
+    /// </summary>
+    static ContextMenuStrip Tray(Form f)
+    {
+        var events = (EventHandlerList)typeof(Component).GetProperty("Events", Any).GetValue(f);
+        foreach (var handler in events[typeof(Component).GetField("EventDisposed", Any).GetValue(null)].GetInvocationList())
+            foreach (var field in handler.Target?.GetType().GetFields(Any) ?? new FieldInfo[0])
+                if (field.GetValue(handler.Target) is ContextMenuStrip menu) return menu;
+        return null;
+    }
+
+    [Fact]
+    public void TrayOpensTheCarePageRestoresFollowsStartWithWindowsAndExits()
+    {
+        bool before = SuiteUpdate.ConfirmedStarting();
+        var f = Start();
+        try
+        {
+            var menu = Tray(f);
+            var items = menu.Items.Cast<ToolStripItem>().ToArray();
+            f.Hide();
+            items[0].PerformClick();
+            Assert.True(f.Visible);
+            Assert.True(Shown(Get(f, "care")));
+            f.Hide();
+            items[1].PerformClick();
+            Assert.True(f.Visible);
+            var startup = (ToolStripMenuItem)items[3];
+            Call(menu, "OnOpening", new CancelEventArgs());
+            Assert.Equal(before, startup.Checked);
+            startup.PerformClick();
+            Call(menu, "OnOpening", new CancelEventArgs());
+            Assert.Equal(!before, startup.Checked);
+            Assert.Equal(!before, SuiteUpdate.ConfirmedStarting());
+            items[4].PerformClick();
+            Assert.True(f.IsDisposed);
+        }
+        finally { SuiteUpdate.SetConfirmedStarting(before); f.Dispose(); }
     }
 
     [Fact]
