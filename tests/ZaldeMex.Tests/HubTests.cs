@@ -38,10 +38,22 @@ public class HubTests : IDisposable
         var type = o as Type ?? o.GetType();
         return type.GetMethods(Any).First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(o is Type ? null : o, args);
     }
+    /// <summary>
+    /// Mono posts every window's continuations to the thread that first made a window, so a test
+    /// that awaits UI work runs its continuations here, on the test's own thread, as Pump goes.
+    /// </summary>
+    sealed class Loop : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<Action> work = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+        public override void Post(SendOrPostCallback d, object state) { work.Enqueue(() => d(state)); }
+        public void Run() { while (work.TryDequeue(out var next)) next(); }
+    }
+    static readonly ThreadLocal<Loop> loop = new ThreadLocal<Loop>(() => new Loop());
+    static T Here<T>(Func<T> start) { SynchronizationContext.SetSynchronizationContext(loop.Value); return start(); }
     static void Pump(Func<bool> done)
     {
         var until = DateTime.Now.AddSeconds(20);
-        while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(10); }
+        while (!done() && DateTime.Now < until) { loop.Value.Run(); Application.DoEvents(); Thread.Sleep(10); }
         Assert.True(done());
     }
     static bool Shown(object control) { return ((Control)control).Visible; }
@@ -175,11 +187,11 @@ public class HubTests : IDisposable
         using var dialog = (Form)Activator.CreateInstance(type, Any, null, new object[] { module, SuiteHubForm.HubTheme.Palette(false), "KS-TEST-TEST-TEST", null }, null);
         dialog.Show();
         var feedback = (Label)Get(dialog, "feedbackLbl");
-        var empty = (Task)Call(dialog, "DoActivateAsync");
+        var empty = Here(() => (Task)Call(dialog, "DoActivateAsync"));
         Pump(() => empty.IsCompleted);
         Assert.Equal("กรุณากรอกคีย์ปลดล็อกก่อนครับ", feedback.Text);
         ((TextBox)Get(dialog, "keyInput")).Text = "ABCD-EFGH-JKLM-NPQR";
-        var keyed = (Task)Call(dialog, "DoActivateAsync");
+        var keyed = Here(() => (Task)Call(dialog, "DoActivateAsync"));
         Pump(() => keyed.IsCompleted);
         Assert.False(module.Unlocked);
         Assert.False(SuiteLicenseChecker.HasSignedLicense(module.ProductId));
