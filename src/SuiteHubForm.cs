@@ -154,6 +154,7 @@ internal sealed partial class SuiteHubForm : Form
             footer.Controls.Add(control);
         }
         sideLayout = new TableLayoutPanel { Dock = DockStyle.Left, ColumnCount = 1, BackColor = RailColor, Padding = new Padding(10, 8, 10, 10) };
+        foreach (var table in new[] { sideLayout, footer }) table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         var rail = new List<Control> { fold, careHome, healthNav };
         rail.AddRange(navItems);
         rail.Add(managerNav);
@@ -173,6 +174,7 @@ internal sealed partial class SuiteHubForm : Form
             bool narrow = folded || ClientSize.Width < 1000;
             sideLayout.Width = narrow ? 84 : 256;
             fold.Text = narrow ? "  ☰" : "  ☰   PC Care Tools";
+            themeSwitch.Text = (theme.IsDark ? "☀" : "☾") + (narrow ? "" : theme.IsDark ? "  โหมดกลางวัน" : "  โหมดกลางคืน");
             sideLayout.Invalidate(true);
         };
         Resize += (_, _) => layoutRail();
@@ -266,7 +268,7 @@ internal sealed partial class SuiteHubForm : Form
         PaintCare();
         PaintPreferences();
         toast.BackColor = theme.Ink; toast.ForeColor = theme.Canvas;
-        themeSwitch.Text = theme.IsDark ? "☀  โหมดกลางวัน" : "☾  โหมดกลางคืน";
+        layoutRail();
         if (IsHandleCreated) DarkFrame(); else HandleCreated += (_, _) => DarkFrame();
     }
 

@@ -180,6 +180,29 @@ public class HubTests : IDisposable
     }
 
     [Fact]
+    public void OverviewQuickToolsGoWhereTheySay()
+    {
+        using var f = Start();
+        var quick = (Button[])Get(Get(f, "overview"), "quick");
+        var modules = (SuiteModuleInfo[])Get(f, "modules");
+        quick[0].PerformClick();
+        Assert.True(Shown(Get(f, "care")));
+        Assert.Equal("Smart Cleaner", Get(f, "currentCheck"));
+        var home = (Button)Get(f, "careHome");
+        home.PerformClick();
+        quick[2].PerformClick();
+        Assert.False(Shown(Get(f, "care")));
+        Assert.Same(modules[1], Get(Get(f, "workspace"), "current"));
+        home.PerformClick();
+        quick[3].PerformClick();
+        Assert.Same(modules[4], Get(Get(f, "workspace"), "current"));
+        home.PerformClick();
+        ((Button)Get(Get(f, "overview"), "license")).PerformClick();
+        Assert.True(Shown(Get(f, "preferences")));
+        Assert.True((bool)Get(f, "licensesPage"));
+    }
+
+    [Fact]
     public void UnlockDialogRefusesAnEmptyKeyAndAKeyTheShopCannotConfirm()
     {
         var module = SuiteLicenseChecker.CreateDefaultModules()[1];
