@@ -8,7 +8,9 @@ using Xunit;
 using ZaldeMex;
 
 // The live pages are built behind the licence check, as the hub does after a successful check:
-// the window's own timer is stopped and its samples are handed over directly.
+// the window's own timer is stopped and its samples are handed over directly. The window itself is
+// not shown: a shown top-level monitor window left the hub's unlock-dialog test waiting in Mono.
+[Collection("DORROLINSUITE_DATA_DIR")]
 public class MonitorWindowTests
 {
     static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
@@ -20,7 +22,6 @@ public class MonitorWindowTests
     {
         var w = new MonitorWindow(false);
         Field<Timer>(w, "timer").Stop();
-        w.Show();
         Field<Action<bool>>(w, "SetLicensePanel")(false);
         return w;
     }
@@ -58,10 +59,10 @@ public class MonitorWindowTests
             Assert.Contains("IP=" + s.NetLink.Lan.IpAddress, report);
             Assert.Equal("✓ คัดลอกแล้ว", Field<Button>(w, "copyNetBtn").Text);
             Click(Field<Button>(w, "miniHudBtn"));
-            Assert.True(Field<Form>(w, "miniHud").Visible);
-            Assert.False(w.Visible);
-            Call(w, "RestoreFromMiniHud");
-            Assert.True(w.Visible && !Field<Form>(w, "miniHud").Visible);
+            Form hud = Field<Form>(w, "miniHud");
+            Assert.True(hud.Visible);
+            Call(w, "CloseMiniHud");
+            Assert.True(hud.IsDisposed);
         }
     }
 
