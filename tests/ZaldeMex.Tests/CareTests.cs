@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // The care files live in DORROLINSUITE_DATA_DIR, and the temp cleaner reads LocalApplicationData
@@ -13,6 +16,9 @@ public class CareTests : IDisposable
     readonly string root = Path.Combine(Path.GetTempPath(), "care-" + Guid.NewGuid().ToString("N"));
     readonly string savedData = Environment.GetEnvironmentVariable("DORROLINSUITE_DATA_DIR");
     readonly string savedXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    // Licence checks made while the hub runs go to a closed port of this machine.
+    static CareTests() { WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9", true); }
 
     public CareTests()
     {
@@ -150,5 +156,44 @@ public class CareTests : IDisposable
         CareLog.Record("second", null);
         Assert.EndsWith(" second " + Environment.NewLine, File.ReadAllText(log));
         Assert.Contains(" first ", File.ReadAllText(log + ".previous"));
+    }
+
+    /// <summary>
+    /// Mono posts window continuations to the thread that first made a window; the test runs them
+    /// on its own thread as it pumps.
+    /// </summary>
+    sealed class Loop : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<Action> work = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+        public override void Post(SendOrPostCallback d, object state) { work.Enqueue(() => d(state)); }
+        public void Run() { while (work.TryDequeue(out var next)) next(); }
+    }
+    static T Get<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+    [Fact]
+    public void CarePageListsChecksAndTicksFileRows()
+    {
+        var loop = new Loop();
+        SynchronizationContext.SetSynchronizationContext(loop);
+        Action<Func<bool>> pump = done => { var until = DateTime.Now.AddSeconds(20); while (!done() && DateTime.Now < until) { loop.Run(); Application.DoEvents(); Thread.Sleep(10); } Assert.True(done()); };
+        string folder = Path.Combine(root, "docs");
+        Write(Path.Combine(folder, "a.bin"), 1048576, 1);
+        Write(Path.Combine(folder, "b.bin"), 1048576, 1);
+        using (var f = new SuiteHubForm())
+        {
+            f.Show();
+            Get<Button>(f, "healthNav").PerformClick();
+            pump(() => !Get<bool>(f, "careBusy"));
+            var results = Get<CareResults>(f, "results");
+            Assert.False(results.CheckBoxes);
+            Assert.Contains(results.Items.Cast<ListViewItem>(), i => i.Text == "อุณหภูมิระบบ" && i.Tag is CareFiles.Entry);
+            typeof(SuiteHubForm).GetMethod("Check", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { "ไฟล์ใหญ่ / ซ้ำ", folder });
+            pump(() => !Get<bool>(f, "careBusy"));
+            Assert.True(results.CheckBoxes);
+            Assert.Equal(new[] { "a.bin", "b.bin" }, results.Items.Cast<ListViewItem>().Select(i => i.Text).OrderBy(n => n));
+            results.Items[0].Checked = true;
+            Assert.True(Get<Button>(f, "clean").Enabled);
+            Assert.StartsWith("เลือก 1 ไฟล์ • 1.00 MB", Get<Label>(f, "careStatus").Text);
+        }
     }
 }
