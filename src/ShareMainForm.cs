@@ -46,7 +46,7 @@ internal sealed class ShareMainForm : Form
             Text = preview ? "ข้อมูลตัวอย่าง · ปลดล็อกเพื่อแชร์และเชื่อมต่อเครื่องพิมพ์จริง" : "กำลังอ่านรายการเครื่องพิมพ์..." };
 
         // Host side: this computer's printers.
-        col.Controls.Add(Heading("เครื่องแม่ · แชร์เครื่องพิมพ์ของเครื่องนี้", "เครื่องลูกใช้ที่อยู่ในคอลัมน์ขวาเพื่อเชื่อมต่อ"));
+        Heading(col, "เครื่องแม่ · แชร์เครื่องพิมพ์ของเครื่องนี้", "เครื่องลูกใช้ที่อยู่ในคอลัมน์ขวาเพื่อเชื่อมต่อ");
         local = List(150, "เครื่องพิมพ์", 230, "สถานะ", 110, "ที่อยู่สำหรับเครื่องลูก", 300);
         col.Controls.Add(local);
         shareName = new TextBox { Width = 220, AccessibleName = "ชื่อแชร์" };
@@ -55,7 +55,7 @@ internal sealed class ShareMainForm : Form
         col.Controls.Add(Row(Caption("ชื่อแชร์"), shareName, share, refresh));
 
         // Client side: a host computer's shared printers.
-        col.Controls.Add(Heading("เครื่องลูก · เชื่อมต่อเครื่องพิมพ์จากเครื่องแม่", "ใส่ IP หรือชื่อเครื่องแม่ หรือ \\\\เครื่องแม่\\ชื่อแชร์"));
+        Heading(col, "เครื่องลูก · เชื่อมต่อเครื่องพิมพ์จากเครื่องแม่", "ใส่ IP หรือชื่อเครื่องแม่ หรือ \\\\เครื่องแม่\\ชื่อแชร์");
         host = new TextBox { Width = 300, AccessibleName = "IP หรือชื่อเครื่องแม่" };
         browse = new Button { Text = "ดูเครื่องพิมพ์ที่แชร์", Width = 190, Height = 36 };
         col.Controls.Add(Row(Caption("เครื่องแม่"), host, browse));
@@ -66,7 +66,7 @@ internal sealed class ShareMainForm : Form
         col.Controls.Add(Row(Caption("ชื่อแชร์"), remoteShare, connect));
 
         // Sharing errors: one row per fix with its status.
-        col.Controls.Add(Heading("แก้ปัญหาการแชร์", "ตั้งค่าที่เครื่องที่แสดงรหัสข้อผิดพลาด แล้วรีสตาร์ตเครื่องหรือ Print Spooler"));
+        Heading(col, "แก้ปัญหาการแชร์", "ตั้งค่าที่เครื่องที่แสดงรหัสข้อผิดพลาด แล้วรีสตาร์ตเครื่องหรือ Print Spooler");
         for (int i = 0; i < 3; i++)
         {
             int fix = i;
@@ -102,11 +102,14 @@ internal sealed class ShareMainForm : Form
         ApplyMasterTheme(false);
     }
 
-    Label Heading(string title, string sub)
+    /// <summary>A bold section title with a muted line under it.</summary>
+    void Heading(TableLayoutPanel col, string title, string sub)
     {
-        Label l = new Label { Text = title + "\n" + sub, AutoSize = false, Height = 50, Dock = DockStyle.Fill, UseMnemonic = false,
-            TextAlign = ContentAlignment.BottomLeft, Font = new Font(Font.FontFamily, 11f, FontStyle.Bold) };
-        return l;
+        col.Controls.Add(new Label { Text = title, AutoSize = false, Height = 34, Dock = DockStyle.Fill, UseMnemonic = false,
+            TextAlign = ContentAlignment.BottomLeft, Font = new Font(Font.FontFamily, 11f, FontStyle.Bold) });
+        Label l = new Label { Text = sub, AutoSize = false, Height = 22, Dock = DockStyle.Fill, UseMnemonic = false };
+        muted.Add(l);
+        col.Controls.Add(l);
     }
 
     Label Caption(string text)

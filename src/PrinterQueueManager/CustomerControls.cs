@@ -50,6 +50,8 @@ namespace PrinterQueueManager
         protected override void OnPaint(PaintEventArgs e)
         {
             HighlightColor = IosTheme.Blend(IosTheme.ToneColor(Tone), IosTheme.Surface, 0.45f);
+            // The button clears its corners with this control's colour, which must be the card's.
+            if (BackColor != IosTheme.Surface) BackColor = IosTheme.Surface;
             base.OnPaint(e);
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
