@@ -9,17 +9,17 @@ using Xunit;
 
 /// <summary>
 /// The Print Queue Fix screen (CustomerForm) and its LAN search dialog, run as the hub and the
-/// stand-alone start build them. Settings and statistics go to a temporary folder.
+/// stand-alone start build them. The user's customer.ini is put back after each test.
 /// </summary>
 [Collection("Theme")]
-public class CustomerFormTests
+public class CustomerFormTests : IDisposable
 {
-    static readonly string Home = Path.Combine(Path.GetTempPath(), "customer-tests-" + Guid.NewGuid().ToString("N"));
+    static readonly string Ini = Path.Combine(CustomerSettings.Folder, "customer.ini");
+    readonly byte[] savedIni = File.Exists(Ini) ? File.ReadAllBytes(Ini) : null;
 
-    public CustomerFormTests()
+    public void Dispose()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
-        Environment.SetEnvironmentVariable("PD_DATA_DIR", Path.Combine(Home, "data"));
+        if (savedIni != null) File.WriteAllBytes(Ini, savedIni); else File.Delete(Ini);
     }
 
     static T Field<T>(object o, string name)
@@ -73,7 +73,7 @@ public class CustomerFormTests
         CustomerSettings s = CustomerSettings.Load();
         s.AutoFix = false; s.Notify = true; s.StuckMinutes = 10;
         s.Save();
-        Assert.Contains("StuckMinutes=10", File.ReadAllText(Path.Combine(CustomerSettings.Folder, "customer.ini")));
+        Assert.Contains("StuckMinutes=10", File.ReadAllText(Ini));
         using (CustomerForm f = new CustomerForm(startHidden: false, updatedFrom: null, preview: false))
         {
             Assert.False(Field<IosSettingRow>(f, "_rowAuto").Switch.Checked);
@@ -85,8 +85,7 @@ public class CustomerFormTests
     [Fact]
     public void CustomerIniReadingRules()
     {
-        Directory.CreateDirectory(CustomerSettings.Folder);
-        File.WriteAllText(Path.Combine(CustomerSettings.Folder, "customer.ini"),
+        File.WriteAllText(Ini,
             "AutoFix=true\nNotify=0\n=1\nStuckMinutes=61\nKnownExpiry=abc\nLicNotice=a=b\nbroken line\n");
         CustomerSettings s = CustomerSettings.Load();
         Assert.False(s.AutoFix);          // only "1" is true

@@ -8,7 +8,10 @@ using Xunit;
 
 /// <summary>
 /// The Printer Sharing page (ShareMainForm) the hub hosts, and the sharing rules it rests on.
+/// It runs with the hub's tests: Mono posts every form's awaited work to the thread that made the
+/// first control, so forms built on a parallel thread can stall the hub's dialogs.
 /// </summary>
+[Collection("DORROLINSUITE_DATA_DIR")]
 public class ShareMainFormTests
 {
     static T Field<T>(object o, string name)
