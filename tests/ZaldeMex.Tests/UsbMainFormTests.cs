@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -43,20 +42,6 @@ public class UsbMainFormTests : IDisposable
     }
 
     // ---- harness ----
-
-    /// <summary>
-    /// Runs the body on its own STA thread, where its forms live and die. A dialog nobody answers
-    /// fails the test after a minute instead of hanging the run.
-    /// </summary>
-    static void Ui(Action body)
-    {
-        Exception error = null;
-        var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromMinutes(1)), "a modal prompt was left unanswered");
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
-    }
 
     sealed class Window : IDisposable
     {
@@ -128,7 +113,7 @@ public class UsbMainFormTests : IDisposable
         var timer = new System.Windows.Forms.Timer { Interval = 60 };
         timer.Tick += delegate
         {
-            var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !answered.Contains(f));
+            var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.InvokeRequired && !answered.Contains(f));
             if (top == null) return;
             answered.Add(top);
             shown.Add(top.Text + "\n" + Texts(top));
@@ -160,22 +145,19 @@ public class UsbMainFormTests : IDisposable
     [Fact]
     public void PreviewOpensWithSamplePagesAndEveryActionLocked()
     {
-        Ui(() =>
+        using (var form = (MainForm)typeof(MainForm).GetMethod("CreatePreview", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null))
         {
-            using (var form = (MainForm)typeof(MainForm).GetMethod("CreatePreview", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null))
-            {
-                form.Show();
-                Application.DoEvents();
-                Assert.Equal(2, ((ListView)Field(form, "_lvScanResults")).Items.Count);
-                Assert.Equal("sample.tmp", ((ListView)Field(form, "_lvVault")).Items[0].Text);
-                Assert.Single(((ListView)Field(form, "_lvLogs")).Items);
-                Assert.False(form.AreGatedActionsEnabled());
-                Assert.False(((Button)Field(form, "_btnVaultRestore")).Enabled);
-                Assert.False(((Control)Field(form, "_licenseBanner")).Visible);
-                form.SwitchSection(3);
-                Assert.True(((Control)Field(form, "_lvVault")).Visible);
-            }
-        });
+            form.Show();
+            Application.DoEvents();
+            Assert.Equal(2, ((ListView)Field(form, "_lvScanResults")).Items.Count);
+            Assert.Equal("sample.tmp", ((ListView)Field(form, "_lvVault")).Items[0].Text);
+            Assert.Single(((ListView)Field(form, "_lvLogs")).Items);
+            Assert.False(form.AreGatedActionsEnabled());
+            Assert.False(((Button)Field(form, "_btnVaultRestore")).Enabled);
+            Assert.False(((Control)Field(form, "_licenseBanner")).Visible);
+            form.SwitchSection(3);
+            Assert.True(((Control)Field(form, "_lvVault")).Visible);
+        }
     }
 
     static object Field(MainForm form, string name) { return typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form); }
@@ -183,262 +165,229 @@ public class UsbMainFormTests : IDisposable
     [Fact]
     public void LiveWindowWithoutLicenceLocksScanningButKeepsVaultAndLogs()
     {
-        Ui(() =>
+        using (var w = new Window())
         {
-            using (var w = new Window())
-            {
-                Assert.True(w.Get<Control>("_licenseBanner").Visible);
-                Assert.False(w.Form.AreGatedActionsEnabled());
-                Assert.True(w.Form.IsQuarantineViewAccessible());
-                Assert.True(w.Form.IsLogsViewAccessible());
-                // The USB list comes from WMI, which this machine lacks: the dashboard shows its placeholder.
-                Assert.Equal(I18n.T("dash.no_usb"), w.Get<ListBox>("_lstDashUsb").Items[0]);
-                Assert.Empty(w.List("_lvUsbDrives").Items);
-            }
-        });
+            Assert.True(w.Get<Control>("_licenseBanner").Visible);
+            Assert.False(w.Form.AreGatedActionsEnabled());
+            Assert.True(w.Form.IsQuarantineViewAccessible());
+            Assert.True(w.Form.IsLogsViewAccessible());
+            // The USB list comes from WMI, which this machine lacks: the dashboard shows its placeholder.
+            Assert.Equal(I18n.T("dash.no_usb"), w.Get<ListBox>("_lstDashUsb").Items[0]);
+            Assert.Empty(w.List("_lvUsbDrives").Items);
+        }
     }
 
     [Fact]
     public void LockedWindowAnswersDropAndQuickScanWithTheLicenceInfo()
     {
-        Ui(() =>
+        using (var w = new Window())
         {
-            using (var w = new Window())
-            {
-                var data = new DataObject(DataFormats.FileDrop, new[] { drive });
-                var shown = Answer(Ok, Ok);
-                w.Call("OnFormDragDrop", w.Form, new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
-                w.Call("OnQuickScanClick");
-                Assert.Equal(2, shown.Count);
-                Assert.Empty(w.List("_lvScanResults").Items);
-                Assert.True(File.Exists(Path.Combine(drive, "autorun.inf")));
-                Assert.Empty(new ScanOrchestrator(null, null, null).LoadLogs());
-            }
-        });
+            var data = new DataObject(DataFormats.FileDrop, new[] { drive });
+            var shown = Answer(Ok, Ok);
+            w.Call("OnFormDragDrop", w.Form, new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+            w.Call("OnQuickScanClick");
+            Assert.Equal(2, shown.Count);
+            Assert.Empty(w.List("_lvScanResults").Items);
+            Assert.True(File.Exists(Path.Combine(drive, "autorun.inf")));
+            Assert.Empty(new ScanOrchestrator(null, null, null).LoadLogs());
+        }
     }
 
     [Fact]
     public void ManualFolderScanListsResultsAndQuarantinesTheSelectedRow()
     {
-        Ui(() =>
+        using (var w = new Window())
         {
-            using (var w = new Window())
-            {
-                w.ScanFolder(drive);
-                Assert.Equal(I18n.Tf("scan.done", 3, 1, 1, 1), w.Get<Label>("_lblScanStatus").Text);
-                var files = w.Column("_lvScanResults", 1);
-                Assert.Equal(3, files.Length);
-                int autorun = Array.FindIndex(files, f => f.EndsWith("autorun.inf"));
-                Assert.Equal(I18n.T("verdict.malicious"), w.List("_lvScanResults").Items[autorun].Text);
-                Assert.Equal("Quarantined", w.Column("_lvScanResults", 2)[autorun]);
-                Assert.False(File.Exists(Path.Combine(drive, "autorun.inf")));
+            w.ScanFolder(drive);
+            Assert.Equal(I18n.Tf("scan.done", 3, 1, 1, 1), w.Get<Label>("_lblScanStatus").Text);
+            var files = w.Column("_lvScanResults", 1);
+            Assert.Equal(3, files.Length);
+            int autorun = Array.FindIndex(files, f => f.EndsWith("autorun.inf"));
+            Assert.Equal(I18n.T("verdict.malicious"), w.List("_lvScanResults").Items[autorun].Text);
+            Assert.Equal("Quarantined", w.Column("_lvScanResults", 2)[autorun]);
+            Assert.False(File.Exists(Path.Combine(drive, "autorun.inf")));
 
-                w.Select("_lvScanResults", i => i.SubItems[1].Text.EndsWith("invoice.pdf.exe"));
-                Assert.Contains("USB.DoubleExtension", w.Get<TextBox>("_txtEvidenceDetail").Text + string.Join(" ", ((FileScanResult)w.List("_lvScanResults").SelectedItems[0].Tag).Findings.Select(f => f.RuleId)));
-                Assert.Contains("Double extension", w.Get<TextBox>("_txtEvidenceDetail").Text);
-                w.Call("OnQuarantineSelectedClick");
-                Assert.False(File.Exists(Path.Combine(drive, "invoice.pdf.exe")));
-                Assert.Equal("Quarantined", w.List("_lvScanResults").SelectedItems[0].SubItems[2].Text);
-                Assert.Equal(2, w.List("_lvVault").Items.Count);
-                Assert.True(File.Exists(Path.Combine(drive, "notes.txt")));
-            }
-        });
+            w.Select("_lvScanResults", i => i.SubItems[1].Text.EndsWith("invoice.pdf.exe"));
+            Assert.Contains("USB.DoubleExtension", w.Get<TextBox>("_txtEvidenceDetail").Text + string.Join(" ", ((FileScanResult)w.List("_lvScanResults").SelectedItems[0].Tag).Findings.Select(f => f.RuleId)));
+            Assert.Contains("Double extension", w.Get<TextBox>("_txtEvidenceDetail").Text);
+            w.Call("OnQuarantineSelectedClick");
+            Assert.False(File.Exists(Path.Combine(drive, "invoice.pdf.exe")));
+            Assert.Equal("Quarantined", w.List("_lvScanResults").SelectedItems[0].SubItems[2].Text);
+            Assert.Equal(2, w.List("_lvVault").Items.Count);
+            Assert.True(File.Exists(Path.Combine(drive, "notes.txt")));
+        }
     }
 
     [Fact]
     public void VaultPageRestoresAndDeletesAfterConfirmation()
     {
-        Ui(() =>
+        using (var w = new Window())
         {
-            using (var w = new Window())
-            {
-                w.ScanFolder(drive);
-                w.Form.SwitchSection(3);
-                Assert.Equal(new[] { "autorun.inf" }, w.Column("_lvVault", 0));
-                w.Select("_lvVault", i => true);
-                w.Click("_btnVaultRestore");
-                Assert.True(File.Exists(Path.Combine(drive, "autorun.inf")));
-                Assert.Empty(w.List("_lvVault").Items);
+            w.ScanFolder(drive);
+            w.Form.SwitchSection(3);
+            Assert.Equal(new[] { "autorun.inf" }, w.Column("_lvVault", 0));
+            w.Select("_lvVault", i => true);
+            w.Click("_btnVaultRestore");
+            Assert.True(File.Exists(Path.Combine(drive, "autorun.inf")));
+            Assert.Empty(w.List("_lvVault").Items);
 
-                w.ScanFolder(drive);
-                w.Form.SwitchSection(3);
-                w.Select("_lvVault", i => true);
-                var asked = Answer(Cancel);
-                w.Call("OnDeleteSelectedVaultClick");
-                Assert.Contains(I18n.T("vault.delete_confirm"), asked[0]);
-                Assert.Single(w.Vault.List());
-                Answer(Ok);
-                w.Call("OnDeleteSelectedVaultClick");
-                Assert.Empty(w.Vault.List());
-                Assert.Empty(w.List("_lvVault").Items);
-                Assert.False(File.Exists(Path.Combine(drive, "autorun.inf")));
-            }
-        });
+            w.ScanFolder(drive);
+            w.Form.SwitchSection(3);
+            w.Select("_lvVault", i => true);
+            var asked = Answer(Cancel);
+            w.Call("OnDeleteSelectedVaultClick");
+            Assert.Contains(I18n.T("vault.delete_confirm"), asked[0]);
+            Assert.Single(w.Vault.List());
+            Answer(Ok);
+            w.Call("OnDeleteSelectedVaultClick");
+            Assert.Empty(w.Vault.List());
+            Assert.Empty(w.List("_lvVault").Items);
+            Assert.False(File.Exists(Path.Combine(drive, "autorun.inf")));
+        }
     }
 
     [Fact]
     public void LogsPageListsScansAndExportsCsv()
     {
-        Ui(() =>
+        using (var w = new Window())
         {
-            using (var w = new Window())
-            {
-                w.ScanFolder(drive);
-                w.Form.SwitchSection(4);
-                Assert.Equal(new[] { drive }, w.Column("_lvLogs", 2));
-                Assert.Equal(new[] { "Manual" }, w.Column("_lvLogs", 1));
-                string csv = Path.Combine(root, "report.csv");
-                var shown = Answer(FileName(csv, "Save"), Ok);
-                w.Call("ExportLogsInteractive", "csv");
-                Assert.Contains(csv, shown[1]);
-                var lines = File.ReadAllLines(csv);
-                Assert.Equal(2, lines.Length);
-                Assert.Contains(drive, lines[1]);
-            }
-        });
+            w.ScanFolder(drive);
+            w.Form.SwitchSection(4);
+            Assert.Equal(new[] { drive }, w.Column("_lvLogs", 2));
+            Assert.Equal(new[] { "Manual" }, w.Column("_lvLogs", 1));
+            string csv = Path.Combine(root, "report.csv");
+            var shown = Answer(FileName(csv, "Save"), Ok);
+            w.Call("ExportLogsInteractive", "csv");
+            Assert.Contains(csv, shown[1]);
+            var lines = File.ReadAllLines(csv);
+            Assert.Equal(2, lines.Length);
+            Assert.Contains(drive, lines[1]);
+        }
     }
 
     [Fact]
     public void SettingsPageSavesAndReadsBack()
     {
-        Ui(() =>
+        using (var w = new Window())
         {
-            using (var w = new Window())
-            {
-                Assert.True(w.Get<CheckBox>("_chkAutoUsb").Checked);
-                w.Get<CheckBox>("_chkAutoUsb").Checked = false;
-                w.Get<CheckBox>("_chkVtEnable").Checked = true;
-                w.Get<TextBox>("_txtVtKey").Text = "vt-key-1";
-                var shown = Answer(Ok);
-                w.Call("OnSaveSettingsClick");
-                Assert.Contains(I18n.T("set.saved"), shown[0]);
-            }
-            using (var w = new Window())
-            {
-                Assert.False(w.Get<CheckBox>("_chkAutoUsb").Checked);
-                Assert.True(w.Get<CheckBox>("_chkVtEnable").Checked);
-                Assert.True(w.Get<CheckBox>("_chkAutoQuarantine").Checked);
-                Assert.Equal("vt-key-1", w.Get<TextBox>("_txtVtKey").Text);
-                Assert.Equal("", w.Get<TextBox>("_txtAbuseKey").Text);
-            }
-        });
+            Assert.True(w.Get<CheckBox>("_chkAutoUsb").Checked);
+            w.Get<CheckBox>("_chkAutoUsb").Checked = false;
+            w.Get<CheckBox>("_chkVtEnable").Checked = true;
+            w.Get<TextBox>("_txtVtKey").Text = "vt-key-1";
+            var shown = Answer(Ok);
+            w.Call("OnSaveSettingsClick");
+            Assert.Contains(I18n.T("set.saved"), shown[0]);
+        }
+        using (var w = new Window())
+        {
+            Assert.False(w.Get<CheckBox>("_chkAutoUsb").Checked);
+            Assert.True(w.Get<CheckBox>("_chkVtEnable").Checked);
+            Assert.True(w.Get<CheckBox>("_chkAutoQuarantine").Checked);
+            Assert.Equal("vt-key-1", w.Get<TextBox>("_txtVtKey").Text);
+            Assert.Equal("", w.Get<TextBox>("_txtAbuseKey").Text);
+        }
     }
 
     [Fact]
     public void LanguageSwitchRelabelsTheWindowAndIsKept()
     {
-        Ui(() =>
+        using (var w = new Window())
         {
-            using (var w = new Window())
-            {
-                Assert.Equal("ภาพรวม", w.Form.GetNavButtonText(0));
-                w.Click("_btnLangQuick");
-                Assert.Equal("Dashboard", w.Form.GetNavButtonText(0));
-                Assert.Equal("USB drives", w.Form.GetNavButtonText(2));
-                Assert.Equal("ไทย / EN", w.Get<Button>("_btnLangQuick").Text);
-                Assert.Equal("en", SettingsStore.Load().Language);
-            }
-            using (var w = new Window())
-            {
-                Assert.Equal("Dashboard", w.Form.GetNavButtonText(0));
-                w.Click("_btnLangQuick");
-                Assert.Equal("ไดรฟ์ USB", w.Form.GetNavButtonText(2));
-            }
-        });
+            Assert.Equal("ภาพรวม", w.Form.GetNavButtonText(0));
+            w.Click("_btnLangQuick");
+            Assert.Equal("Dashboard", w.Form.GetNavButtonText(0));
+            Assert.Equal("USB drives", w.Form.GetNavButtonText(2));
+            Assert.Equal("ไทย / EN", w.Get<Button>("_btnLangQuick").Text);
+            Assert.Equal("en", SettingsStore.Load().Language);
+        }
+        using (var w = new Window())
+        {
+            Assert.Equal("Dashboard", w.Form.GetNavButtonText(0));
+            w.Click("_btnLangQuick");
+            Assert.Equal("ไดรฟ์ USB", w.Form.GetNavButtonText(2));
+        }
     }
 
     [Fact]
     public void DarkThemeRecoloursTheWindowAndTheQuickToggleKeepsIt()
     {
-        Ui(() =>
+        using (var w = new Window())
         {
-            using (var w = new Window())
-            {
-                var light = w.List("_lvVault").BackColor;
-                w.Click("_btnThemeQuick");
-                Assert.True(SettingsStore.Load().DarkMode);
-                Assert.Equal(UiTheme.BgMain, w.Form.BackColor);
-                Assert.True(UiTheme.BgMain.GetBrightness() < 0.3f);
-                Assert.NotEqual(light, w.List("_lvVault").BackColor);
-                Assert.Equal(UiTheme.BgCard, w.List("_lvVault").BackColor);
-                Assert.Equal(UiTheme.TextPrimary, w.Get<Label>("_lblShieldStatus").ForeColor);
-                // The hub takes the theme over: the toggle hides and the hub's choice is applied.
-                w.Form.ApplyMasterTheme(false);
-                Assert.False(w.Get<Button>("_btnThemeQuick").Visible);
-                Assert.Equal(light, w.List("_lvVault").BackColor);
-            }
-        });
+            var light = w.List("_lvVault").BackColor;
+            w.Click("_btnThemeQuick");
+            Assert.True(SettingsStore.Load().DarkMode);
+            Assert.Equal(UiTheme.BgMain, w.Form.BackColor);
+            Assert.True(UiTheme.BgMain.GetBrightness() < 0.3f);
+            Assert.NotEqual(light, w.List("_lvVault").BackColor);
+            Assert.Equal(UiTheme.BgCard, w.List("_lvVault").BackColor);
+            Assert.Equal(UiTheme.TextPrimary, w.Get<Label>("_lblShieldStatus").ForeColor);
+            // The hub takes the theme over: the toggle hides and the hub's choice is applied.
+            w.Form.ApplyMasterTheme(false);
+            Assert.False(w.Get<Button>("_btnThemeQuick").Visible);
+            Assert.Equal(light, w.List("_lvVault").BackColor);
+        }
     }
 
     [Fact]
     public void OfflineThreatPackExportsAndImportsIntoAnotherDatabase()
     {
-        Ui(() =>
+        string pack = Path.Combine(root, "pack.zip");
+        string sha = ThreatDatabase.ComputeSha256Streaming(Path.Combine(drive, "notes.txt"));
+        using (var w = new Window())
         {
-            string pack = Path.Combine(root, "pack.zip");
-            string sha = ThreatDatabase.ComputeSha256Streaming(Path.Combine(drive, "notes.txt"));
-            using (var w = new Window())
-            {
-                w.Db.WriteSortedHashStore(new[] { sha });
-                var shown = Answer(FileName(pack, "Save"), Ok);
-                w.Call("OnExportOfflineDbClick");
-                Assert.Contains(pack, shown[1]);
-                using (var zip = ZipFile.OpenRead(pack)) Assert.NotNull(zip.GetEntry("hashes.bin"));
-            }
-            Environment.SetEnvironmentVariable("DORROLINSUITE_DATA_DIR", Path.Combine(root, "other"));
-            using (var w = new Window())
-            {
-                Assert.Equal(0, w.Db.HashCount);
-                var shown = Answer(FileName(pack, "Open"), Ok);
-                w.Call("OnImportOfflineDbClick");
-                Assert.Contains("นำเข้าฐานข้อมูลแล้ว", shown[1]);
-                Assert.Equal(1, w.Db.HashCount);
-                Assert.True(w.Db.ContainsMaliciousHash(sha));
-            }
-        });
+            w.Db.WriteSortedHashStore(new[] { sha });
+            var shown = Answer(FileName(pack, "Save"), Ok);
+            w.Call("OnExportOfflineDbClick");
+            Assert.Contains(pack, shown[1]);
+            using (var zip = ZipFile.OpenRead(pack)) Assert.NotNull(zip.GetEntry("hashes.bin"));
+        }
+        Environment.SetEnvironmentVariable("DORROLINSUITE_DATA_DIR", Path.Combine(root, "other"));
+        using (var w = new Window())
+        {
+            Assert.Equal(0, w.Db.HashCount);
+            var shown = Answer(FileName(pack, "Open"), Ok);
+            w.Call("OnImportOfflineDbClick");
+            Assert.Contains("นำเข้าฐานข้อมูลแล้ว", shown[1]);
+            Assert.Equal(1, w.Db.HashCount);
+            Assert.True(w.Db.ContainsMaliciousHash(sha));
+        }
     }
 
     [Fact]
     public void AllowlistedFileScansCleanNextTime()
     {
-        Ui(() =>
+        using (var w = new Window())
         {
-            using (var w = new Window())
-            {
-                w.ScanFolder(drive);
-                w.Select("_lvScanResults", i => i.SubItems[1].Text.EndsWith("invoice.pdf.exe"));
-                w.Call("OnAllowSelectedClick");
-                Assert.Equal("Allowlisted", w.List("_lvScanResults").SelectedItems[0].SubItems[2].Text);
-                Assert.Single(SettingsStore.Load().Allowlist);
-                w.ScanFolder(drive);
-                int row = Array.FindIndex(w.Column("_lvScanResults", 1), f => f.EndsWith("invoice.pdf.exe"));
-                Assert.Equal(I18n.T("verdict.clean"), w.List("_lvScanResults").Items[row].Text);
-                Assert.Equal("Allowlisted", w.Column("_lvScanResults", 2)[row]);
-            }
-        });
+            w.ScanFolder(drive);
+            w.Select("_lvScanResults", i => i.SubItems[1].Text.EndsWith("invoice.pdf.exe"));
+            w.Call("OnAllowSelectedClick");
+            Assert.Equal("Allowlisted", w.List("_lvScanResults").SelectedItems[0].SubItems[2].Text);
+            Assert.Single(SettingsStore.Load().Allowlist);
+            w.ScanFolder(drive);
+            int row = Array.FindIndex(w.Column("_lvScanResults", 1), f => f.EndsWith("invoice.pdf.exe"));
+            Assert.Equal(I18n.T("verdict.clean"), w.List("_lvScanResults").Items[row].Text);
+            Assert.Equal("Allowlisted", w.Column("_lvScanResults", 2)[row]);
+        }
     }
 
     [Fact]
     public void UninstallPromptReturnsTheChoiceMade()
     {
-        Ui(() =>
+        using (var owner = new Form())
         {
-            using (var owner = new Form())
-            {
-                owner.Show();
-                Answer(Press(I18n.T("uninst.keep")));
-                Assert.Equal(UninstallMode.KeepQuarantine, UninstallPromptDialog.Show(owner, 2));
-                Answer(Press(I18n.T("uninst.wipe")));
-                Assert.Equal(UninstallMode.WipeAll, UninstallPromptDialog.Show(owner, 2));
-                Answer(f => f.Close());
-                Assert.Equal(UninstallMode.Cancel, UninstallPromptDialog.Show(owner, 2));
-                // With nothing in the vault a plain yes/no box asks instead.
-                var shown = Answer(Press("Yes"));
-                Assert.Equal(UninstallMode.WipeAll, UninstallPromptDialog.Show(owner, 0));
-                Answer(Press("No"));
-                Assert.Equal(UninstallMode.Cancel, UninstallPromptDialog.Show(owner, 0));
-            }
-        });
+            owner.Show();
+            Answer(Press(I18n.T("uninst.keep")));
+            Assert.Equal(UninstallMode.KeepQuarantine, UninstallPromptDialog.Show(owner, 2));
+            Answer(Press(I18n.T("uninst.wipe")));
+            Assert.Equal(UninstallMode.WipeAll, UninstallPromptDialog.Show(owner, 2));
+            Answer(f => f.Close());
+            Assert.Equal(UninstallMode.Cancel, UninstallPromptDialog.Show(owner, 2));
+            // With nothing in the vault a plain yes/no box asks instead.
+            var shown = Answer(Press("Yes"));
+            Assert.Equal(UninstallMode.WipeAll, UninstallPromptDialog.Show(owner, 0));
+            Answer(Press("No"));
+            Assert.Equal(UninstallMode.Cancel, UninstallPromptDialog.Show(owner, 0));
+        }
     }
 
     // ---- rules ----
