@@ -224,18 +224,26 @@ public class PrinterDialogTests : IDisposable
         p.Driver = new DriverAnalysis { DriverName = "Canon G3010 series", Manufacturer = "Canon", VersionString = "3.10.0.0", DriverDate = "2022-05-01", IsWhqlSigned = true };
         List<KeyValuePair<string, string>> rows = null;
         string header = null;
+        Exception error = null;
         var t = new Timer { Interval = 300 };
         t.Tick += delegate
         {
+            // This thread's dialog only (other test classes run alongside); it is closed even if a read throws.
+            Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && !x.InvokeRequired);
+            if (f == null) return;
             t.Stop();
-            Form f = Application.OpenForms.Cast<Form>().Last();
-            rows = All(f).OfType<KvGrid>().SelectMany(k => k.Rows).ToList();
-            header = All(f).OfType<StatusHeader>().Select(h => h.Subtitle).FirstOrDefault();
+            try
+            {
+                rows = All(f).OfType<KvGrid>().SelectMany(k => k.Rows).ToList();
+                header = All(f).OfType<StatusHeader>().Select(h => h.Subtitle).FirstOrDefault();
+            }
+            catch (Exception ex) { error = ex; }
             f.Close();
         };
         t.Start();
         DriverInfoDialog.Show(null, p, null);
         t.Dispose();
+        Assert.Null(error);
         Assert.Equal("Canon G3010 series", header);
         Assert.Equal(new[] { "เครื่องพิมพ์", "Driver", "ผู้ผลิต Driver", "ลายเซ็นดิจิทัล", "เวอร์ชัน" }, rows.Select(r => r.Key).ToArray());
         Assert.Equal("Canon", rows[2].Value);

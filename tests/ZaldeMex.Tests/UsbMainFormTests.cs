@@ -35,10 +35,15 @@ public class UsbMainFormTests : IDisposable
 
     public void Dispose()
     {
+        if (watch != null) { watch.Dispose(); watch = null; }
+        pending.Clear();
+        seen.Clear();
+        log.Clear();
         Environment.SetEnvironmentVariable("DORROLINSUITE_DATA_DIR", previous);
         I18n.SetLanguage("th");
         UiTheme.DarkMode = false;
         try { Directory.Delete(root, true); } catch { }
+        Check();
     }
 
     // ---- harness ----
@@ -68,6 +73,7 @@ public class UsbMainFormTests : IDisposable
         {
             var m = typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             m.Invoke(Form, m.GetParameters().Length == 2 && args.Length == 0 ? new object[] { null, EventArgs.Empty } : args);
+            Check();
         }
         internal void Click(string button) { typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Get<Button>(button), new object[] { EventArgs.Empty }); }
         internal ListView List(string field) { return Get<ListView>(field); }
@@ -103,25 +109,62 @@ public class UsbMainFormTests : IDisposable
     }
 
     /// <summary>
-    /// Answers the next modal dialogs in order and returns the texts each one showed. The timer ticks
-    /// inside the modal loop that ShowDialog runs.
+    /// Answers the next modal dialogs in order and returns the texts each one showed. One timer per test ticks
+    /// inside the modal loops; each answer runs after its tick, so the timer also ticks in a prompt the answer
+    /// opens. A prompt still open 10 s after it showed (unanswered, or its answer threw or left it open) is
+    /// cancelled, and the test fails with its text instead of hanging.
     /// </summary>
     static List<string> Answer(params Action<Form>[] steps)
     {
         var shown = new List<string>();
-        var answered = new HashSet<Form>();
-        var timer = new System.Windows.Forms.Timer { Interval = 60 };
-        timer.Tick += delegate
-        {
-            var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.InvokeRequired && !answered.Contains(f));
-            if (top == null) return;
-            answered.Add(top);
-            shown.Add(top.Text + "\n" + Texts(top));
-            steps[answered.Count - 1](top);
-            if (answered.Count == steps.Length) { timer.Stop(); timer.Dispose(); }
-        };
-        timer.Start();
+        foreach (var step in steps) pending.Enqueue(Tuple.Create(step, shown));
+        if (watch == null) { watch = new System.Windows.Forms.Timer { Interval = 60 }; watch.Tick += Watch; watch.Start(); }
         return shown;
+    }
+
+    static System.Windows.Forms.Timer watch;
+    static readonly Queue<Tuple<Action<Form>, List<string>>> pending = new Queue<Tuple<Action<Form>, List<string>>>();
+    static readonly Dictionary<Form, DateTime> seen = new Dictionary<Form, DateTime>();
+    static readonly List<string> log = new List<string>();
+    static string stuck;
+
+    static void Watch(object sender, EventArgs e)
+    {
+        foreach (var f in Application.OpenForms.Cast<Form>().Where(x => x.Modal && x.Visible && !x.InvokeRequired).ToList())
+        {
+            DateTime since;
+            if (seen.TryGetValue(f, out since))
+            {
+                if (DateTime.UtcNow - since > TimeSpan.FromSeconds(10)) GiveUp(f, "was still open after 10 s");
+                continue;
+            }
+            seen[f] = DateTime.UtcNow;
+            log.Add("[" + Describe(f) + "]");
+            if (pending.Count == 0) continue;
+            var next = pending.Dequeue();
+            next.Item2.Add(f.Text + "\n" + Texts(f));
+            f.BeginInvoke(new Action(() => { try { next.Item1(f); } catch (Exception ex) { GiveUp(f, "could not be answered: " + ex.Message); } }));
+        }
+    }
+
+    static void GiveUp(Form f, string why)
+    {
+        stuck = stuck ?? "Modal prompt '" + f.Text + "' " + why + "; prompts shown: " + string.Join(" ", log);
+        f.DialogResult = DialogResult.Cancel;
+        f.Close();
+    }
+
+    static string Describe(Form f)
+    {
+        var box = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+        return f.Text + ": " + (box != null ? box.GetValue(f) : string.Join(" ", Texts(f).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)));
+    }
+
+    static void Check()
+    {
+        string why = stuck;
+        stuck = null;
+        if (why != null) throw new Xunit.Sdk.XunitException(why);
     }
 
     static string Texts(Control c) { return string.Join("\n", c.Controls.Cast<Control>().Select(x => x.Text + "\n" + Texts(x))); }
@@ -135,6 +178,10 @@ public class UsbMainFormTests : IDisposable
     {
         return f =>
         {
+            // Mono's dialog refuses a name while the folder it shows is missing (a remembered folder since
+            // deleted, or no Desktop): show the file's own folder first.
+            var view = typeof(FileDialog).GetField("mwfFileView", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Dialog(f));
+            view.GetType().GetMethod("ChangeDirectory", new[] { typeof(object), typeof(string), typeof(string) }).Invoke(view, new object[] { null, Path.GetDirectoryName(path), null });
             f.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
             Press(button)(f);
         };
