@@ -1,7 +1,7 @@
 /*
  * Plain data holders with no behaviour of their own. PrinterInfo gathers everything known
  * about one printer, PrinterPortInfo describes one port, and PrinterRow carries what a single list
- * row displays; the driver analysis, hardware, job, LAN, share and instance records follow.
+ * row displays; the job, LAN, share and instance records follow.
  * Their constructors leave strings empty and lists allocated, so callers can read or
  * append without first checking for null.
  */
@@ -112,79 +112,6 @@ namespace PrinterQueueManager {
         public string BrandKey;
         public PortKind PortKind;
     }
-
- // ===================== ข้อมูลฮาร์ดแวร์สำหรับ Diag =====================
- public class DiskHardwareInfo
- {
-    public string m; public string t; public long gb;
- }
- public class DriveHardwareInfo
- {
-    public string d; public string l; public double tgb; public double fgb;
- }
-
- // ===================== ผลวิเคราะห์ Driver =====================
- public class DriverAnalysis
- {
-    /// <summary>
-    /// Strings start as "" (or "-" for version and date) so display code gets text even when a
-    /// field is never set.
-    /// </summary>
-    public string DriverName { get; set; } = "";
-    public string Manufacturer { get; set; } = "";
-    public string Provider { get; set; } = "";
-    public int MajorVersion { get; set; } = 0;
-    public ulong RawDriverVersion { get; set; } = 0;
-    public string VersionString { get; set; } = "-";
-    public string DriverDate { get; set; } = "-";
-    public string Environment { get; set; } = "";
-    public string InfPath { get; set; } = "";
-    public string InfProvider { get; set; } = "";
-    public string InfDriverVer { get; set; } = "";
-    public string InfCatalogFile { get; set; } = "";
-    public string DriverPath { get; set; } = "";
-    public string ConfigFile { get; set; } = "";
-    public string DataFile { get; set; } = "";
-    public string HardwareId { get; set; } = "";
-    public string OemUrl { get; set; } = "";
-    public bool IsPackageAware { get; set; } = false;
-
-    // PE Metadata
-    public string FileCompanyName { get; set; } = "";
-    public string FileDescription { get; set; } = "";
-
-    // Authenticode
-    public string DigitalSigner { get; set; } = "";
-    public bool IsWhqlSigned { get; set; } = false;
-
-    // Verdict
-    public DriverCategory Category { get; set; } = DriverCategory.UnknownOrCustom;
-    public string ShortBadge { get; set; } = "";
-    public string CategoryTitleThai { get; set; } = "";
-    public string SummaryThai { get; set; } = "";
-    public string DetectedBrand { get; set; } = "";
-    public string OfficialSupportUrl { get; set; } = "";
-    public int UsedByPrinterCount { get; set; } = 0;
-
-    /// <summary>
-    /// Both lists start empty rather than null, so callers can add items or loop over them
-    /// directly.
-    /// </summary>
-    public List<string> Reasons { get; set; } = new List<string>();
-    public List<string> Recommendations { get; set; } = new List<string>();
-    public string DriverTypeLabel
-    {
-        get
-        {
-            // For example, MajorVersion 4 gives "Type 4 (v4)", 5 gives "Type 5", and 0 or negative
-            // gives "-".
-            if (MajorVersion == 4) return "Type 4 (v4)";
-            if (MajorVersion == 3) return "Type 3 (v3)";
-            if (MajorVersion > 0) return string.Format("Type {0}", MajorVersion);
-            return "-";
-        }
-    }
- }
 
     /// <summary>
     /// One print job as PrinterService reads it from Win32_PrintJob. StatusMask holds the raw
