@@ -174,7 +174,15 @@ public class CareTests : IDisposable
     public void CarePageListsChecksAndTicksFileRows()
     {
         var loop = new Loop();
+        SynchronizationContext before = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(loop);
+        try { CarePage(loop); }
+        // Later tests on this thread must not post their continuations to a loop nobody runs.
+        finally { SynchronizationContext.SetSynchronizationContext(before); }
+    }
+
+    void CarePage(Loop loop)
+    {
         Action<Func<bool>> pump = done => { var until = DateTime.Now.AddSeconds(20); while (!done() && DateTime.Now < until) { loop.Run(); Application.DoEvents(); Thread.Sleep(10); } Assert.True(done()); };
         string folder = Path.Combine(root, "docs");
         Write(Path.Combine(folder, "a.bin"), 1048576, 1);
