@@ -203,6 +203,19 @@ public class HubTests : IDisposable
     }
 
     [Fact]
+    public void ToolsMenuOfALockedModuleOnlyDescribesTheTool()
+    {
+        using var f = Start();
+        var workspace = Get(f, "workspace");
+        foreach (var (index, command) in new[] { (4, "usbsettings"), (4, "logs"), (1, "report"), (3, "unshare") })
+        {
+            Call(f, "SelectModule", index);
+            Call(workspace, "Command", command, "เครื่องมือ");
+            Assert.Equal("ตัวอย่าง · เครื่องมือ ใช้กับเครื่องจริงหลังปลดล็อก", ((Label)Get(workspace, "state")).Text);
+        }
+    }
+
+    [Fact]
     public void UnlockDialogRefusesAnEmptyKeyAndAKeyTheShopCannotConfirm()
     {
         var module = SuiteLicenseChecker.CreateDefaultModules()[1];
