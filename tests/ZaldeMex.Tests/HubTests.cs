@@ -49,7 +49,12 @@ public class HubTests : IDisposable
         public void Run() { while (work.TryDequeue(out var next)) next(); }
     }
     static readonly ThreadLocal<Loop> loop = new ThreadLocal<Loop>(() => new Loop());
-    static T Here<T>(Func<T> start) { SynchronizationContext.SetSynchronizationContext(loop.Value); return start(); }
+    static T Here<T>(Func<T> start)
+    {
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(loop.Value);
+        try { return start(); } finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    }
     static void Pump(Func<bool> done)
     {
         var until = DateTime.Now.AddSeconds(20);
