@@ -49,7 +49,12 @@ public class HubTests : IDisposable
         public void Run() { while (work.TryDequeue(out var next)) next(); }
     }
     static readonly ThreadLocal<Loop> loop = new ThreadLocal<Loop>(() => new Loop());
-    static T Here<T>(Func<T> start) { SynchronizationContext.SetSynchronizationContext(loop.Value); return start(); }
+    static T Here<T>(Func<T> start)
+    {
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(loop.Value);
+        try { return start(); } finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    }
     static void Pump(Func<bool> done)
     {
         var until = DateTime.Now.AddSeconds(20);
@@ -200,6 +205,19 @@ public class HubTests : IDisposable
         ((Button)Get(Get(f, "overview"), "license")).PerformClick();
         Assert.True(Shown(Get(f, "preferences")));
         Assert.True((bool)Get(f, "licensesPage"));
+    }
+
+    [Fact]
+    public void ToolsMenuOfALockedModuleOnlyDescribesTheTool()
+    {
+        using var f = Start();
+        var workspace = Get(f, "workspace");
+        foreach (var (index, command) in new[] { (4, "usbsettings"), (4, "logs"), (1, "report"), (3, "unshare") })
+        {
+            Call(f, "SelectModule", index);
+            Call(workspace, "Command", command, "เครื่องมือ");
+            Assert.Equal("ตัวอย่าง · เครื่องมือ ใช้กับเครื่องจริงหลังปลดล็อก", ((Label)Get(workspace, "state")).Text);
+        }
     }
 
     [Fact]
