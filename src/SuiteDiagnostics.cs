@@ -447,7 +447,7 @@ internal sealed class HistorySession : IDisposable
     internal void SetNetwork(bool on) { Set(NetworkFile, on); }
     private static void Set(string path, bool on)
     {
-        if (!on) { File.Delete(path); return; }
+        if (!on) { if (File.Exists(path)) File.Delete(path); return; }
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllText(path, DateTime.UtcNow.ToString("o"));
     }

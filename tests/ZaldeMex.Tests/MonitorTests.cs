@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
 
+// HistorySession's consent files live in DORROLINSUITE_DATA_DIR, which is process-wide.
+[Collection("DORROLINSUITE_DATA_DIR")]
 public class MonitorTests
 {
     static Snapshot Read()
@@ -103,6 +106,39 @@ public class MonitorTests
             // This machine's Ethernet card is up: it is the LAN card and the active link.
             Assert.True(after.Lan.Present && after.Lan.Connected && after.Lan.IpAddress != null);
             Assert.Equal("LAN", after.Kind);
+        }
+    }
+
+    [Fact]
+    public void HistoryConsentDecidesWhatDiagnosticsSend()
+    {
+        string saved = Environment.GetEnvironmentVariable("DORROLINSUITE_DATA_DIR");
+        string folder = Path.Combine(Path.GetTempPath(), "history-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("DORROLINSUITE_DATA_DIR", folder);
+        try
+        {
+            using (var history = new HistorySession())
+            {
+                // Turning off before the data folder exists changes nothing.
+                history.SetNetwork(false); history.Enable(false);
+                Assert.False(history.Enabled);
+                Assert.Null(SuiteDiagnostics.PrepareCheck("usb-guard"));
+                // The hub sets the network choice first, then sharing itself.
+                history.SetNetwork(true); history.Enable(true);
+                Assert.True(history.Enabled && history.NetworkEnabled);
+                Assert.StartsWith(folder, HistorySession.Preference);
+                Assert.NotNull(SuiteDiagnostics.PrepareCheck("usb-guard"));
+                history.SetNetwork(false);
+                Assert.False(history.NetworkEnabled);
+                history.Enable(false);
+                Assert.False(SuiteDiagnostics.NetworkEnabled);
+                Assert.Null(SuiteDiagnostics.PrepareCheck("usb-guard"));
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DORROLINSUITE_DATA_DIR", saved);
+            Directory.Delete(folder, true);
         }
     }
 }
