@@ -498,6 +498,79 @@ exit $LASTEXITCODE":@"& ""$env:SystemRoot\System32\sfc.exe"" /verifyonly; exit $
   }
 }
 /// <summary>
+/// Only the GPU name, load, memory figures and optional temperature live here.
+/// </summary>
+sealed class GpuSnapshot {
+    public bool Available {get;set;} public string Name {get;set;} public double Usage {get;set;}
+    public long VramUsed {get;set;} public long VramTotal {get;set;} public long SharedUsed {get;set;}
+    public double? TempC {get;set;}
+}
+/// <summary>
+/// The health text set on this type is compared against fixed labels in CareChecks to decide
+/// whether a disk warns.
+/// </summary>
+sealed class DiskHealthSnapshot {
+    public int Number {get;set;}
+    public string MediaType {get;set;}
+    public string Health {get;set;}
+    public double? TempC {get;set;}
+}
+sealed class BatterySnapshot {
+    public bool Present {get;set;}
+    public int Percent {get;set;}
+    public bool Charging {get;set;}
+    /// <summary>
+    /// Null when no capacity figure is available, which the battery row reports as no data.
+    /// </summary>
+    public int? HealthPercent {get;set;}
+}
+sealed class NetAdapterSnapshot {
+    public bool Present {get;set;}
+    public bool Connected {get;set;}
+    public string Name {get;set;}
+    public string Description {get;set;}
+    public long SpeedMbps {get;set;}
+    public string IpAddress {get;set;}
+    public string Gateway {get;set;}
+    public string Dns {get;set;}
+    public string Ssid {get;set;}
+    /// <summary>
+    /// Null means the signal is unknown; the Wi-Fi row then shows no data and raises no warning.
+    /// </summary>
+    public int? SignalPercent {get;set;}
+    public double RecvBytesPerSec {get;set;}
+    public double SentBytesPerSec {get;set;}
+}
+sealed class NetDiagSnapshot {
+    public long? GatewayPingMs {get;set;}
+    public long? InternetPingMs {get;set;}
+    public int InternetLossPercent {get;set;}
+    public bool DnsOk {get;set;}
+    public long? DnsMs {get;set;}
+}
+sealed class NetLinkSnapshot {
+    public string Kind {get;set;}
+    public string Name {get;set;}
+    public long SpeedMbps {get;set;}
+    public int? SignalPercent {get;set;}
+    /// <summary>
+    /// CareChecks reads only Wifi, and only its connected flag and signal.
+    /// </summary>
+    public NetAdapterSnapshot Lan {get;set;}
+    public NetAdapterSnapshot Wifi {get;set;}
+    public long SessionRecvBytes {get;set;}
+    public long SessionSentBytes {get;set;}
+    public NetDiagSnapshot Diag {get;set;}
+}
+sealed class HealthSummary {
+    /// <summary>
+    /// Score, level and alert list are held together as one summary result.
+    /// </summary>
+    public int Score {get;set;}
+    public string Level {get;set;}
+    public string[] Alerts {get;set;}
+}
+/// <summary>
 /// Starts the Windows repair for the care page. Machines the normal run does not suit (a virtual
 /// machine, BitLocker on the system drive, or a legacy BIOS start on UEFI firmware) get Safe Mode
 /// prepared instead: the repair runs at the next start and the normal start comes back after it.
