@@ -50,8 +50,9 @@ public class MonitorWindowTests
             Assert.Contains("(" + Environment.ProcessorCount + " คอร์)", Field<Label>(w, "cpuPageHeader").Text);
             Assert.Contains("โปรเซส " + s.ProcessCount.ToString("N0"), Field<Label>(w, "procStatusBar").Text);
             Assert.Equal(s.Apps.Length, Names(w).Length);
-            Field<TextBox>(w, "search").Text = "mono";
-            Assert.All(Names(w), n => Assert.Contains("mono", n, StringComparison.OrdinalIgnoreCase));
+            string self = System.Diagnostics.Process.GetCurrentProcess().ProcessName;
+            Field<TextBox>(w, "search").Text = self;
+            Assert.All(Names(w), n => Assert.Contains(self, n, StringComparison.OrdinalIgnoreCase));
             Assert.NotEmpty(Names(w));
             Call(w, "CopyNetworkSummary");
             string report = Clipboard.GetText();
