@@ -183,7 +183,7 @@ public class AppSettings
         return s;
     }
 
-    private static void WriteAllTextAtomic(string path, string content)
+    internal static void WriteAllTextAtomic(string path, string content)
     {
         // The content goes to path.tmp first, with a UTF-8 BOM, so the target is replaced only
         // after the whole text is written and an interrupted write leaves the old file intact.
