@@ -98,7 +98,8 @@ internal sealed class ShareMainForm : Form
             foreach (Control c in new Control[] { shareName, share, refresh, host, browse, remoteShare, connect, restore, rename }) c.Enabled = false;
             foreach (Button b in fixApply) b.Enabled = false;
         }
-        else { LoadLocal(); ShowFixStatus(); }
+        // The first read starts once the window exists, so its answer has a handle to come back to.
+        else { Load += delegate { LoadLocal(); }; ShowFixStatus(); }
         ApplyMasterTheme(false);
     }
 
@@ -151,7 +152,10 @@ internal sealed class ShareMainForm : Form
         return PrinterSharingService.BuildUncPath(addresses.Count > 0 ? addresses[0] : Environment.MachineName, p.ShareName);
     }
 
-    void LoadLocal()
+    /// <summary>
+    /// Re-reads the list; after an action its answer stays in the status line instead of the count.
+    /// </summary>
+    void LoadLocal(string result = null)
     {
         refresh.Enabled = share.Enabled = false;
         ThreadPool.QueueUserWorkItem(delegate
@@ -164,7 +168,7 @@ internal sealed class ShareMainForm : Form
                 foreach (ShareablePrinterInfo p in printers)
                     local.Items.Add(new ListViewItem(new[] { p.Name, p.Shared ? "แชร์แล้ว" : "ยังไม่แชร์", UncFor(p, addresses) }) { Tag = p });
                 refresh.Enabled = true;
-                state.Text = printers.Count == 0 ? "ไม่พบเครื่องพิมพ์ที่แชร์ได้ในเครื่องนี้" : "พบเครื่องพิมพ์ " + printers.Count + " เครื่อง · เลือกเครื่องที่จะแชร์หรือหยุดแชร์";
+                state.Text = result ?? (printers.Count == 0 ? "ไม่พบเครื่องพิมพ์ที่แชร์ได้ในเครื่องนี้" : "พบเครื่องพิมพ์ " + printers.Count + " เครื่อง · เลือกเครื่องที่จะแชร์หรือหยุดแชร์");
             });
         });
     }
@@ -192,7 +196,7 @@ internal sealed class ShareMainForm : Form
         {
             // The helper runs elevated; its answer text is shown as it comes back.
             string result = HostedSharingActions.SetPrinterShare(p.Name, on, alias);
-            Post(delegate { LoadLocal(); state.Text = result; });
+            Post(delegate { LoadLocal(result); });
         });
     }
 

@@ -153,13 +153,13 @@ internal sealed partial class SuiteHubForm : Form
         void UpdateFileSharingAction() { action.Enabled = !scanning && current.Unlocked; }
         /// <summary>
         /// Tools-menu commands: usb-guard's scan, folder, settings and database commands run in
-        /// OperateAsync behind the usb-guard licence; its scan history and every printer and share
-        /// command go to Work, which checks the licence itself.
+        /// OperateAsync behind the usb-guard licence; its scan history, drive removal and port
+        /// repair and every printer and share command go to Work, which checks the licence itself.
         /// </summary>
         async void Command(string command, string label)
         {
             if (current == null) return;
-            if (current.ProductId == "usb-guard" && command != "logs")
+            if (current.ProductId == "usb-guard" && command != "logs" && command != "dangerous-usb" && command != "usb-ports")
             {
                 if (!Authorized("usb-guard")) { state.Text = "ตัวอย่าง · " + label + " ใช้กับเครื่องจริงหลังปลดล็อก"; return; }
                 try { await OperateAsync(command); }
@@ -185,6 +185,8 @@ internal sealed partial class SuiteHubForm : Form
                     AddCommand(menu, "ตั้งค่าป้องกันแฟลชไดรฟ์", "usbsettings");
                     AddCommand(menu, "นำเข้าฐานข้อมูลออฟไลน์", "importdb");
                     AddCommand(menu, "ส่งออกฐานข้อมูลออฟไลน์", "exportdb");
+                    AddCommand(menu, "ลบไดรฟ์ USB เสี่ยงสูง", "dangerous-usb");
+                    AddCommand(menu, "ซ่อม USB Port", "usb-ports");
                     break;
                 case "printer-doctor":
                     AddCommand(menu, "รายงานวิเคราะห์เครื่องพิมพ์", "report");

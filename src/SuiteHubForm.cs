@@ -673,17 +673,20 @@ internal sealed partial class SuiteHubForm : Form
 }
 
 /// <summary>
-/// Runs a request in an elevated copy of this program. The request travels with the caller's
+/// Runs a request in an elevated ZaldeMex.exe, whose RunOperation answers it, from whichever program
+/// of the suite asks (PrinterDoctor.exe ships beside it). The request travels with the caller's
 /// signed licence for the product as its last argument, and the elevated copy accepts it only when
 /// Check verifies that licence for this machine. Without a signed licence nothing is started.
 /// </summary>
 internal static class ElevatedAction
 {
+    internal static readonly string Program = typeof(ElevatedAction).Assembly.Location;
+
     internal static Process Start(string productId, string request)
     {
         string token = SuiteLicenseChecker.Bearer(productId);
         if (token == null) throw new InvalidOperationException("ไม่พบสิทธิ์ใช้งานที่ลงนามของโปรแกรมนี้ · ปลดล็อกด้วยคีย์ก่อน");
-        return Process.Start(new ProcessStartInfo(Application.ExecutablePath, request + " " + token) { UseShellExecute = true, Verb = "runas" });
+        return Process.Start(new ProcessStartInfo(Program, request + " " + token) { UseShellExecute = true, Verb = "runas" });
     }
 
     internal static bool Check(string productId, string token) { return SuiteLicenseChecker.VerifyBearer(productId, token); }

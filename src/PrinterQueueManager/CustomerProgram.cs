@@ -186,6 +186,9 @@ namespace PrinterQueueManager
                 // is null for ordinary launches.
                 string nextExe = Updater.UpdatedFrom(args);
                 CustomerForm form = new CustomerForm(trayLaunch, nextExe);
+                // Stand-alone, the share card and the tray's sharing item open the Printer Sharing
+                // page in its own window, as a preview while the sharing licence is locked.
+                form.OpenSharingModule = delegate { new ShareMainForm(preview: !LicenseManager.ShareAllowed).Show(); };
                 // Order matters: WaitAny returns 0 for show and 1 for upgrade-exit, and the loop
                 // below depends on that.
                 EventWaitHandle[] signals = new EventWaitHandle[] { showEvent, upgradeExitEvent };

@@ -934,7 +934,7 @@ namespace ZaldeMex
                 pingBurstBtn.Text = "กำลังทดสอบ…";
                 try
                 {
-                    string result = await Task.Run(() => HardwareSensors.RunPingBurst("1.1.1.1", 10));
+                    string result = await Task.Run(() => HardwareSensors.RunPingBurst(HardwareSensors.InternetHost, 10));
                     if (!IsDisposed)
                     {
                         netDiagCard.SetBurstResult(result);

@@ -212,7 +212,7 @@ public class HubTests : IDisposable
     {
         using var f = Start();
         var workspace = Get(f, "workspace");
-        foreach (var (index, command) in new[] { (4, "usbsettings"), (4, "logs"), (1, "report"), (3, "unshare") })
+        foreach (var (index, command) in new[] { (4, "usbsettings"), (4, "logs"), (4, "dangerous-usb"), (4, "usb-ports"), (1, "report"), (3, "unshare") })
         {
             Call(f, "SelectModule", index);
             Call(workspace, "Command", command, "เครื่องมือ");
@@ -292,6 +292,15 @@ public class HubTests : IDisposable
         Assert.False(ElevatedAction.Check("printer-doctor", "%%%"));
         Assert.Throws<InvalidOperationException>(() => ElevatedAction.Start("printer-doctor", "--tool printer-doctor eA=="));
         Assert.Equal("ตรวจสิทธิ์ใช้งานไม่ผ่าน", ElevatedAction.Result(6, "repair"));
+    }
+
+    [Fact]
+    public void ElevatedRequestsStartZaldeMexWhicheverProgramAsks()
+    {
+        // The test host stands where PrinterDoctor.exe would: another program of the suite.
+        Assert.NotEqual("ZaldeMex.exe", Path.GetFileName(Application.ExecutablePath));
+        Assert.Equal("ZaldeMex.exe", Path.GetFileName(ElevatedAction.Program));
+        Assert.True(File.Exists(ElevatedAction.Program));
     }
 
     [Fact]

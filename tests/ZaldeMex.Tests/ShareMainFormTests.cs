@@ -73,8 +73,16 @@ public class ShareMainFormTests
         Assert.False(PrinterSharingService.TryParseUncInput(@"\\SHOP-PC", out host, out share));
     }
 
+    /// <summary>Pumps messages until the status line leaves the given text.</summary>
+    static string NextState(ShareMainForm f, string before)
+    {
+        Label state = Field<Label>(f, "state");
+        for (DateTime end = DateTime.UtcNow.AddSeconds(20); state.Text == before && DateTime.UtcNow < end; System.Threading.Thread.Sleep(20)) Application.DoEvents();
+        return state.Text;
+    }
+
     [Fact]
-    public void LiveScreenReadsTheFixStatus()
+    public void LiveScreenReadsItsPrintersAndTheFixStatusAndKeepsAShareAnswer()
     {
         try
         {
@@ -86,6 +94,19 @@ public class ShareMainFormTests
                 Assert.Equal("ยังไม่ได้แก้", state[0].Text);
                 Assert.Equal("แก้แล้ว", state[2].Text);
                 Assert.False(Field<Button[]>(f, "fixApply")[2].Enabled);
+                // Shown as the hub shows it; WMI is not on this machine, so the list is empty.
+                f.Show();
+                Assert.Equal("ไม่พบเครื่องพิมพ์ที่แชร์ได้ในเครื่องนี้", NextState(f, "กำลังอ่านรายการเครื่องพิมพ์..."));
+                Button refresh = Field<Button>(f, "refresh");
+                Assert.True(refresh.Enabled);
+                // The share answer (no licence here) stays on screen after the reload it starts.
+                ListView local = Field<ListView>(f, "local");
+                local.Items.Add(new ListViewItem(new[] { "Laser", "ยังไม่แชร์", "" }) { Tag = new ShareablePrinterInfo { Name = "Laser" } }).Selected = true;
+                Field<Button>(f, "share").PerformClick();
+                Assert.Equal("กรุณาตรวจสิทธิ์ก่อน", NextState(f, "กำลังแชร์ Laser ..."));
+                for (DateTime end = DateTime.UtcNow.AddSeconds(20); !refresh.Enabled && DateTime.UtcNow < end; System.Threading.Thread.Sleep(20)) Application.DoEvents();
+                Assert.True(refresh.Enabled);
+                Assert.Equal("กรุณาตรวจสิทธิ์ก่อน", Field<Label>(f, "state").Text);
             }
         }
         finally { NetworkAndFixService.ApplyFix0bcb(false); }
