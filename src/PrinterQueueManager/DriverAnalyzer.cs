@@ -12,6 +12,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Management;
 using System.Security;
@@ -400,15 +401,21 @@ namespace PrinterQueueManager
                                 if (string.IsNullOrEmpty(existing.DriverDate) || existing.DriverDate == "-")
                                 {
                                     // A DriverDate of "-" counts as missing, the same as an empty
-                                    // one. The registry value is taken as text through SafeStr,
+                                    // one. A binary or numeric registry value is read as a
+                                    // FILETIME and written as MM/dd/yyyy, other values as text,
                                     // and a value equal to 01/01/1601 is never copied.
-                                    string dDate = SafeStr(driverKey.GetValue("DriverDate"));
+                                    string dDate = RegDateStr(driverKey.GetValue("DriverDate"));
                                     if (!string.IsNullOrEmpty(dDate) && dDate != "01/01/1601")
                                         existing.DriverDate = dDate;
                                 }
                                 if (string.IsNullOrEmpty(existing.VersionString) || existing.VersionString == "-")
                                 {
-                                    string rawVer = SafeStr(driverKey.GetValue("DriverVersion"));
+                                    // A numeric or binary registry version is decoded the same
+                                    // way as MSFT_PrinterDriver's, other values are taken as text.
+                                    object regVer = driverKey.GetValue("DriverVersion");
+                                    byte[] verBytes = regVer as byte[];
+                                    string rawVer = regVer is long ? DecodeDriverVersion((ulong)(long)regVer)
+                                        : verBytes != null && verBytes.Length >= 8 ? DecodeDriverVersion(BitConverter.ToUInt64(verBytes, 0)) : SafeStr(regVer);
                                     if (!string.IsNullOrEmpty(rawVer) && rawVer != "0.0.0.0")
                                         existing.VersionString = rawVer;
                                 }
@@ -1152,6 +1159,16 @@ namespace PrinterQueueManager
 
         // Safe data getters
         private static string SafeStr(object o) { return o == null ? "" : o.ToString().Trim(); }
+        private static string RegDateStr(object o)
+        {
+            long ft;
+            if (o is byte[] b) { if (b.Length < 8) return ""; ft = BitConverter.ToInt64(b, 0); }
+            else if (o is long l) ft = l;
+            else return SafeStr(o);
+            if (ft <= 0) return "";
+            try { return DateTime.FromFileTimeUtc(ft).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture); }
+            catch { return ""; }
+        }
         /// <summary>
         /// These helpers turn WMI or registry values into strings or numbers without throwing. Null
         /// gives an empty string, 0 or false, and text that does not parse gives 0 or false;

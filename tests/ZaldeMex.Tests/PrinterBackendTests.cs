@@ -73,6 +73,25 @@ public class PrinterBackendTests
         Assert.Equal(DriverCategory.UnknownOrCustom, DriverAnalyzer.FindDriverForPrinter(all, "POS-80 Thermal", "Receipt", "USB002").Category);
         Assert.Equal(DriverCategory.UnknownOrCustom, new DriverAnalysis().Category);
     }
+
+    // The driver key keeps its date as a FILETIME and its version as a number, as Windows stores them.
+    [Fact]
+    public void RegistryDriverDateAndVersionAreReadAsWindowsStoresThem()
+    {
+        const string Drivers = @"SYSTEM\CurrentControlSet\Control\Print\Environments\Windows x64\Drivers\Version-3";
+        using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Drivers + @"\Zz Registry Driver"))
+        {
+            key.SetValue("DriverDate", BitConverter.GetBytes(new DateTime(2006, 6, 21, 0, 0, 0, DateTimeKind.Utc).ToFileTimeUtc()), Microsoft.Win32.RegistryValueKind.Binary);
+            key.SetValue("DriverVersion", (10L << 48) | (19041L << 16) | 1, Microsoft.Win32.RegistryValueKind.QWord);
+        }
+        try
+        {
+            DriverAnalysis d = DriverAnalyzer.CollectAllDrivers().Single(x => string.Equals(x.DriverName, "Zz Registry Driver", StringComparison.OrdinalIgnoreCase));
+            Assert.Equal("06/21/2006", d.DriverDate);
+            Assert.Equal("10.0.19041.1", d.VersionString);
+        }
+        finally { Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(Drivers + @"\Zz Registry Driver", false); }
+    }
 }
 
 // Job 3: the LAN scan finds a printer port that answers on this machine. The single-address probe
