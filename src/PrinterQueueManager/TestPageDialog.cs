@@ -362,15 +362,15 @@ namespace PrinterQueueManager
                     {
                         // Counts this tool's queue-test jobs still in the queue, matched by
                         // document-name prefix, and records whether any is in error; if the lookup
-                        // throws, both keep their starting values.
-                        foreach (PrintJobInfo j in PrinterService.GetPrintJobs(printer))
+                        // throws, the poll is treated as an error.
+                        foreach (PrintJobInfo j in PrinterService.GetPrintJobsStrict(printer))
                             if (j.DocumentName != null && j.DocumentName.StartsWith(TestPagePrinter.QueueDocPrefix))
                             {
                                 left++;
                                 if (j.IsError) error = true;
                             }
                     }
-                    catch { }
+                    catch { error = true; }
                     try
                     {
                         BeginInvoke((MethodInvoker)delegate

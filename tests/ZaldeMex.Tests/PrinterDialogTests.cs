@@ -210,10 +210,11 @@ public class PrinterDialogTests : IDisposable
             PumpUntil(() => StepTitle(d) == "พิมพ์ไม่สำเร็จ");
             typeof(TestPageDialog).GetMethod("AfterPrint", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(d, new object[] { ActionResult.Ok("ส่งงานทดสอบคิว 3 งานแล้ว") });
-            // The watch polls the printer's jobs for the test's document names; the spooler here
-            // lists none, so the three jobs count as gone on the first poll.
+            // The watch polls the printer's jobs for the test's document names; no spooler can be
+            // read here, and an unreadable queue is a failure, not an empty queue.
             Assert.Equal("กำลังตรวจคิวงาน...", StepTitle(d));
-            PumpUntil(() => StepTitle(d) == "คิวงานไหลปกติ");
+            PumpUntil(() => StepTitle(d) == "งานค้างในคิว");
+            Assert.EndsWith("|ทดสอบคิวงาน Office Inkjet: มีงานทดสอบเกิด Error ในคิว", CustomerSettings.ReadHistory()[0]);
         }
     }
 
