@@ -493,6 +493,11 @@ public class AppSettings
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 target = Path.Combine(dir, baseName + ".png");
                 RemoveOldAssetVariants(dir, baseName);
+                // An image still left beside the executable would be found first by
+                // FindShopAssetPath, so the new one could never be shown.
+                string remaining = FindShopAssetPath(baseName);
+                if (!string.IsNullOrEmpty(remaining))
+                    throw new IOException("ไม่สามารถลบไฟล์รูปเดิมได้ (" + remaining + ") รูปใหม่จะไม่ถูกใช้แสดง");
                 img.Save(target, System.Drawing.Imaging.ImageFormat.Png);
             }
             savedPath = target;
