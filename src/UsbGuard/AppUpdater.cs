@@ -412,6 +412,7 @@ namespace UsbGuard
             string currentExe = Process.GetCurrentProcess().MainModule.FileName;
             string backup = currentExe + ".old";
             Process newProc = null;
+            bool movedToBackup = false;
             try
             {
                 // One handle with FileShare.Read is held through both the checks and the copy, so
@@ -456,6 +457,7 @@ namespace UsbGuard
 
                     // current → .old
                     File.Move(currentExe, backup);
+                    movedToBackup = true;
 
                     // copy the verified bytes to the executable path from the same open handle,
                     // so the file that was checked is the one that gets installed.
@@ -525,11 +527,14 @@ namespace UsbGuard
                 // attempt rollback
                 try
                 {
-                    // Restores the backup only when nothing sits at the executable path, for
-                    // example when the failure came after the move but before the new file was
-                    // created.
+                    // Restores the backup whenever the running executable was moved to it,
+                    // removing any partly written file at the executable path first.
                     if (newProc != null && !newProc.HasExited) { newProc.Kill(); newProc.WaitForExit(3000); }
-                    if (!File.Exists(currentExe) && File.Exists(backup)) File.Move(backup, currentExe);
+                    if (movedToBackup && File.Exists(backup))
+                    {
+                        if (File.Exists(currentExe)) File.Delete(currentExe);
+                        File.Move(backup, currentExe);
+                    }
                 }
                 catch { }
                 // On this path the caller gets the exception's own message rather than one of the
