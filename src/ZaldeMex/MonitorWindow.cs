@@ -1546,6 +1546,8 @@ namespace ZaldeMex
                 lastCriticalBalloonDate = DateTime.Today;
                 try
                 {
+                    tray.Icon = Icon ?? SystemIcons.Warning;
+                    tray.Visible = true;
                     tray.ShowBalloonTip(6000, "แจ้งเตือนสุขภาพเครื่อง", message, ToolTipIcon.Warning);
                 }
                 catch

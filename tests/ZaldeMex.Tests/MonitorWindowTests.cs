@@ -68,6 +68,19 @@ public class MonitorWindowTests
     }
 
     [Fact]
+    public void FailingDiskShowsTheTrayWarning()
+    {
+        using (MonitorWindow w = Live())
+        {
+            var s = new Snapshot { DiskHealth = new Dictionary<string, DiskHealthSnapshot> { { "0", new DiskHealthSnapshot { Health = "เสี่ยงเสีย" } } } };
+            Call(w, "CheckCriticalTrayAlert", s);
+            NotifyIcon tray = Field<NotifyIcon>(w, "tray");
+            Assert.True(tray.Visible);
+            Assert.NotNull(tray.Icon);
+        }
+    }
+
+    [Fact]
     public void ThemeSwitchIsSavedAndReadBack()
     {
         string folder = Path.Combine(Path.GetTempPath(), "monitor-" + Guid.NewGuid().ToString("N"));
