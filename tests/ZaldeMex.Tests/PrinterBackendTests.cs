@@ -10,7 +10,7 @@ using Xunit;
 
 public class PrinterBackendTests
 {
-    // Job 1: a key in the shown format, bare or spaced, normalises and passes its checksum.
+    // A key in the shown format, bare or spaced, normalises and passes its checksum.
     [Fact]
     public void KeyInShownFormatWithOrWithoutPrefixIsAccepted()
     {
@@ -36,7 +36,7 @@ public class PrinterBackendTests
         Assert.False(LicenseFormat.IsValidBody("ABCDEFGHJK"));
     }
 
-    // Job 2: the net view fallback keeps each print share once, after the dashed line.
+    // The net view fallback keeps each print share once, after the dashed line.
     [Fact]
     public void NetViewOutputGivesPrintSharesWithUncPaths()
     {
@@ -54,7 +54,7 @@ public class PrinterBackendTests
     }
 
 
-    // Job 4: drivers are classified from their names, makers and the printer they serve.
+    // Drivers are classified from their names, makers and the printer they serve.
     [Fact]
     public void DriverAnalyzerSortsDriversIntoTheirCategories()
     {
@@ -94,7 +94,7 @@ public class PrinterBackendTests
     }
 }
 
-// Job 3: the LAN scan finds a printer port that answers on this machine. The single-address probe
+// The LAN scan finds a printer port that answers on this machine. The single-address probe
 // refuses loopback, so the scan runs over 127.0.0.x, which never leaves the machine; its cancel hook
 // lets one worker probe every host in turn, and the test runs alone, because connects that wait on
 // a busy Mono thread pool miss the scan's 320 ms limit.
@@ -161,7 +161,7 @@ public class LanScanTests
     }
 }
 
-// Job 6: every PrinterService operation reaches its Windows call; here each answers "failed".
+// Every PrinterService operation reaches its Windows call; here each answers "failed".
 public class PrinterServiceTests
 {
     [Fact]
@@ -265,7 +265,7 @@ public class ShareEngineTests
     }
 }
 
-// Job 5: a new copy replaces only older verified copies of itself in its own session; a queue
+// A new copy replaces only older verified copies of itself in its own session; a queue
 // counts as busy while any job is active or a printer reports printing.
 public class PrinterHandoverTests
 {
@@ -302,7 +302,7 @@ public class PrinterHandoverTests
     }
 }
 
-// Job 1, the licence side: the embedded key is a public key only, and with no server and no token
+// The licence side: the embedded key is a public key only, and with no server and no token
 // every module stays locked.
 public class PrinterLicenceTests
 {

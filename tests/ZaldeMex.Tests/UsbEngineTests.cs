@@ -47,7 +47,7 @@ public class UsbEngineTests : IDisposable
         return r;
     }
 
-    // ---- Job 2: the quarantine vault ----
+    // ---- The quarantine vault ----
 
     [Fact]
     public void VaultQuarantinesUnrunnableThenRestoresAndDeletes()
@@ -114,7 +114,7 @@ public class UsbEngineTests : IDisposable
         Assert.Equal(0, vault.Count);
     }
 
-    // ---- Job 5: settings ----
+    // ---- Settings ----
 
     [Fact]
     public void SettingsSaveLoadWithKeysStoredEncrypted()
@@ -148,7 +148,7 @@ public class UsbEngineTests : IDisposable
         Assert.Equal("th", SettingsStore.Load().Language);
     }
 
-    // ---- Job 4 (part): the hash store ----
+    // ---- The hash store ----
 
     [Fact]
     public void HashStoreSortsDedupesAndMatchesAnyCase()
@@ -218,7 +218,7 @@ public class UsbEngineTests : IDisposable
 
     ScanSummary Scan(ScanOrchestrator orch) { return orch.RunScan(new[] { work }, ScanMode.Manual, "", null, null, null, null); }
 
-    // ---- Job 1: scan a folder, auto-quarantine ----
+    // ---- Scan a folder, auto-quarantine ----
 
     [Fact]
     public void FolderScanFindsEachThreatAndQuarantinesMalicious()
@@ -263,7 +263,7 @@ public class UsbEngineTests : IDisposable
         Assert.Equal(0, new QuarantineVault().Count);
     }
 
-    // ---- Job 3: scan logs ----
+    // ---- Scan logs ----
 
     [Fact]
     public void ScanLogsSaveLoadAndExportCsv()
@@ -282,7 +282,7 @@ public class UsbEngineTests : IDisposable
         Assert.EndsWith(",\"Manual\",\"" + work + "\",1,1,0,1,0,0,False", csv[2]);
     }
 
-    // ---- Job 4: threat database ----
+    // ---- Threat database ----
 
     [Fact]
     public void HashStoreAndAllowlistDecideTheScan()
