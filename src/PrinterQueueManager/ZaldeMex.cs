@@ -361,7 +361,7 @@ namespace PrinterQueueManager
                 DialogKit.FitHeight(f, stack);
                 // The owner is attached only when it is actually a Control; other window handles
                 // are shown without it.
-                if ((object)owner is Control) SuiteButtons.AttachChild((Control)(object)owner, f);
+                if (owner is Control) SuiteButtons.AttachChild((Control)owner, f);
                 f.ShowDialog(owner);
             }
         }

@@ -650,7 +650,7 @@ namespace UsbGuard
                         // Example: 10 MB declared from 100 KB compressed is about 102x, which is
                         // above 50, so it is capped. Entries of 64 KB or less skip the check, so
                         // small, highly compressible files are never flagged.
-                        double ratio = (double)entry.Length / (double)entry.CompressedLength;
+                        double ratio = (double)entry.Length / entry.CompressedLength;
                         if (ratio > MaxZipRatio)
                         {
                             MarkZipBombCap(result, string.Format("Compression ratio {0:0.0}x exceeds 50x Zip Bomb cap ({1})", ratio, entryName));
