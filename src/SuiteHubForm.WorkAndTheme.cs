@@ -205,7 +205,7 @@ internal sealed partial class SuiteHubForm : Form
             using (GraphicsPath path = SuiteHubForm.RoundedRect(new RectangleF(1, 1, Width - 3, Height - 3), 9))
             using (var brush = new SolidBrush(fill))
             using (var border = new Pen(Focused && ShowFocusCues ? Color.White :
-                kind == 0 ? Color.FromArgb(54, 138, 165) : Color.FromArgb(SuiteRow, 63, 83)))
+                kind == 0 ? Color.FromArgb(54, 138, 165) : Color.FromArgb(44, 63, 83)))
             { graphics.FillPath(brush, path); graphics.DrawPath(border, path); }
             GraphicsState state = graphics.Save();
             // Glyphs are drawn in an 18 by 18 box. Under 90 pixels wide it is centred, e.g. width
