@@ -412,10 +412,7 @@ namespace PrinterQueueManager
                                 {
                                     // A numeric or binary registry version is decoded the same
                                     // way as MSFT_PrinterDriver's, other values are taken as text.
-                                    object regVer = driverKey.GetValue("DriverVersion");
-                                    byte[] verBytes = regVer as byte[];
-                                    string rawVer = regVer is long ? DecodeDriverVersion((ulong)(long)regVer)
-                                        : verBytes != null && verBytes.Length >= 8 ? DecodeDriverVersion(BitConverter.ToUInt64(verBytes, 0)) : SafeStr(regVer);
+                                    string rawVer = RegVersionStr(driverKey.GetValue("DriverVersion"));
                                     if (!string.IsNullOrEmpty(rawVer) && rawVer != "0.0.0.0")
                                         existing.VersionString = rawVer;
                                 }
@@ -1168,6 +1165,12 @@ namespace PrinterQueueManager
             if (ft <= 0) return "";
             try { return DateTime.FromFileTimeUtc(ft).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture); }
             catch { return ""; }
+        }
+        private static string RegVersionStr(object o)
+        {
+            if (o is byte[] b) return b.Length < 8 ? "" : DecodeDriverVersion(BitConverter.ToUInt64(b, 0));
+            if (o is long l) return DecodeDriverVersion((ulong)l);
+            return SafeStr(o);
         }
         /// <summary>
         /// These helpers turn WMI or registry values into strings or numbers without throwing. Null
